@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+
+namespace ServiceManagers.Managers
+{
+   public class CmdManager
+   {
+      private readonly Process _proc;
+
+      public CmdManager(string command)
+      {
+         MyLogManager.MyLoggers.AvLog2("CmdWrapper preparing to run command : '/c " + command + "'");
+         try
+         {
+            _proc = new Process
+            {
+               StartInfo = new ProcessStartInfo
+               {
+                  FileName = "cmd.exe",
+                  Arguments = "/c \"" + command + "\"",
+                  UseShellExecute = false,
+                  RedirectStandardOutput = true,
+                  RedirectStandardError = true,
+                  CreateNoWindow = true
+               }
+            };
+            // Verb is ignored when UseShellExecute is false.
+            _proc.StartInfo.Verb = "runas";
+
+         }
+         catch(Exception ex)
+         {
+            // If the setup fails, _proc stays null and Return throws when it starts the process.
+            MyLogManager.MyLoggers.AvLog2Error("CMD " + command, ex);
+         }
+      }
+
+      public List<string> Return()
+      {
+         var resultList = new List<string>();
+
+         _proc.Start();
+         try
+         {
+            // Standard output is read to the end before standard error; a process that fills the
+            // error pipe first can block both sides.
+            while(!_proc.StandardOutput.EndOfStream)
+            {
+               string tData = _proc.StandardOutput.ReadLine().Trim().Replace("/n", "\r\n");
+               if(!string.IsNullOrEmpty(tData))
+               {
+                  resultList.Add(tData);
+               }
+            }
+
+            string err = _proc.StandardError.ReadToEnd();
+            if(!string.IsNullOrEmpty(err))
+            {
+               err = err.Trim().Replace("/n", "\r\n");
+               MyLogManager.MyLoggers.AvLog2Error("CMD: " + err);
+               // Error text is also returned to the caller as the last list entry.
+               resultList.Add(err);
+            }
+            
+            _proc.WaitForExit();
+         }
+         catch(Exception ex)
+         {
+            MyLogManager.MyLoggers.AvLog2Error("CMD: " + ex);
+         }
+
+         return (resultList);
+      }
+
+      public static bool TryExec_Sync(string command)
+      {
+         try
+         {
+            // True only means the process started without throwing; the exit code and output are
+            // discarded.
+            new CmdManager(command).Return();
+            return true;
+         }
+         catch(Exception)
+         {
+            return false;
+         }
+      }
+   }
+}
