@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GlobalStuff;
+using ComBasic = GlobalStuff.ComBasic;
 using ICoreAntiVirusGw;
 using ICoreAntiVirusGw.Entities;
 
@@ -63,20 +64,20 @@ namespace CoreAntiVirusGateway
             }
             catch (Exception e)
             {
-                return MkRetCode(ApiResult.NoSuccess, Enums.SvInternalRetCode.errInStaticServCmdFunc, e.Message);
+                return MkRetCode(ApiResult.ConnectionError, Enums.SvInternalRetCode.errInStaticServCmdFunc, e.Message);
             }
             // check 01
             if (rslt == null)
-                return ApiResult.TimedOut;
+                return ApiResult.ConnectionError;
             // check 02
             if (rslt.Type != cmd)
-                return ApiResult.ComError;
+                return ApiResult.ProtocolError;
             // check 03
             if (rslt.Data == null)
-                return MkRetCode(ApiResult.ComError, Enums.SvInternalRetCode.serviceCmdDataIsNull);
+                return MkRetCode(ApiResult.ProtocolError, Enums.SvInternalRetCode.serviceCmdDataIsNull);
             // check 04
             if (rslt.DataType != TypeCode.String)
-                return MkRetCode(ApiResult.ComError, Enums.SvInternalRetCode.serviceCmdDataTypeIsNotString, 
+                return MkRetCode(ApiResult.ProtocolError, Enums.SvInternalRetCode.serviceCmdDataTypeIsNotString, 
                     rslt.Data?.GetType().ToString()
                 );
             // check 05
@@ -86,13 +87,13 @@ namespace CoreAntiVirusGateway
             }
             catch (Exception e)
             {
-                return MkRetCode(ApiResult.ComError, Enums.SvInternalRetCode.serviceCmdErrConvDataToString, 
+                return MkRetCode(ApiResult.ProtocolError, Enums.SvInternalRetCode.serviceCmdErrConvDataToString, 
                     e.Message + "\n" + rslt.DataStr
                 ); 
             }
             // check 06
             if (dataStr.Length < 2)
-                return MkRetCode(ApiResult.ComError, Enums.SvInternalRetCode.serviceCmdRetCodeLenBad, 
+                return MkRetCode(ApiResult.ProtocolError, Enums.SvInternalRetCode.serviceCmdRetCodeLenBad, 
                     dataStr);
             byte KexRetCode;
             try
@@ -103,14 +104,14 @@ namespace CoreAntiVirusGateway
             }
             catch
             {
-                return MkRetCode(ApiResult.ComError, Enums.SvInternalRetCode.serviceCmdRetCodeFailInParse, 
+                return MkRetCode(ApiResult.ProtocolError, Enums.SvInternalRetCode.serviceCmdRetCodeFailInParse, 
                     dataStr);
             }
             // The first two hex digits of every reply are a status byte; values 12 and above fall
             // outside the accepted range and are reported as a communication error with the whole
             // reply attached.
             if (KexRetCode >= 12)
-                return MkRetCode(ApiResult.ComError, Enums.SvInternalRetCode.serviceCmdRetCodeInvalid, 
+                return MkRetCode(ApiResult.ProtocolError, Enums.SvInternalRetCode.serviceCmdRetCodeInvalid, 
                     dataStr);
             // check 07
             if (KexRetCode != 0x00)
@@ -145,8 +146,8 @@ namespace CoreAntiVirusGateway
         public ApiResult SetLicenseKey(string activationKey, string email)
         {
             if (string.IsNullOrEmpty(activationKey) || string.IsNullOrEmpty(email))
-                return MkRetCode(ApiResult.ParameterWrong, activationKey + "|" + email);
-            ApiResult recvCode = ServiceCommand(Enums.SvCmd._003_SimpleActivation, 
+                return MkRetCode(ApiResult.WrongParameter, activationKey + "|" + email);
+            ApiResult recvCode = ServiceCommand(Enums.SvCmd.RaSetLicenseKey, 
                 activationKey + "|" + email);
             // The local licence file is reread only after the service accepted the command; a
             // failure there is logged and does not change the returned result.
@@ -166,7 +167,7 @@ namespace CoreAntiVirusGateway
         }
         public ApiResult RevokeLicenseKey()
         {
-            ApiResult recvCode = ServiceCommand(Enums.SvCmd._004_Revocation);
+            ApiResult recvCode = ServiceCommand(Enums.SvCmd.RaRevokeLicenseKey);
             if (recvCode == ApiResult.Success)
             {
                 // citeste info local
@@ -183,19 +184,19 @@ namespace CoreAntiVirusGateway
         }
         public ApiResult EnableRealTimeProtection(bool enabled)
         {
-            return ServiceCommand(Enums.SvCmd._016_REPsetButton, Util.BoolStr(enabled));
+            return ServiceCommand(Enums.SvCmd.OnAccessSvc, Util.BoolStr(enabled));
         }
         public ApiResult StartScan(ScanType scanType, ActionOnDetection action, string customScanPath)
         {
             // Parameters are sent as "scanType|action|path" using the enums' numeric values; a
             // null path becomes an empty field.
-            return ServiceCommand(Enums.SvCmd._043_SvOnDemandScan, string.Format("{0}|{1}|{2}", 
+            return ServiceCommand(Enums.SvCmd.RaStartScan, string.Format("{0}|{1}|{2}", 
                 (int)scanType, (int)action, customScanPath
                 ));
         }
         public ApiResult StartUpdate()
         {
-            return ServiceCommand(Enums.SvCmd._009_manualAvUpdate);
+            return ServiceCommand(Enums.SvCmd.SilentUpdate);
         }
         public ApiResult GetConfiguration(out LandeFenConfiguration cfg)
         {
@@ -204,7 +205,7 @@ namespace CoreAntiVirusGateway
             {
                 cfg = new LandeFenConfiguration();
                 string str;
-                ApiResult recvCode = ServiceCommand(Enums.SvCmd._048_guiRequestCfgInfo, out str);
+                ApiResult recvCode = ServiceCommand(Enums.SvCmd.GetConfig, out str);
                 if (recvCode != ApiResult.Success)
                 {
                     cfg = null;
@@ -231,13 +232,13 @@ namespace CoreAntiVirusGateway
             catch (Exception e)
             {
                 cfg = null;
-                return MkRetCode(ApiResult.Not_Defined, Enums.SvInternalRetCode.errGettingCfg, e.Message);
+                return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errGettingCfg, e.Message);
             }
         }
         public ApiResult SetConfiguration(LandeFenConfiguration configuration)
         {
             if (configuration == null)
-                return ApiResult.ParameterWrong;
+                return ApiResult.WrongParameter;
             try
             {
                 // The write order differs from the read order in GetConfiguration; it follows the
@@ -250,18 +251,18 @@ namespace CoreAntiVirusGateway
                 d.Add(configuration.ScheduledScanParameters.CustomPath);
                 // Only one day value is sent: the day of the month for monthly schedules,
                 // otherwise the day of the week.
-                d.Add(configuration.ScheduledScanParameters.IntervalType == ScheduledScanParams.ScanIntervalType.Monthly 
+                d.Add(configuration.ScheduledScanParameters.IntervalType == ScheduledScanParams.ScanIntervalType.Month 
                     ? configuration.ScheduledScanParameters.DayOfTheMonth : configuration.ScheduledScanParameters.DayOfTheWeek);
                 d.Add(configuration.ScheduledScanParameters.Hour);
                 d.Add(configuration.ScheduledScanParameters.IntervalType);
                 d.Add(configuration.ScheduledScanParameters.Minute);
                 d.Add(configuration.ScheduledScanParameters.ScanType);
                 d.Add(configuration.ScheduledUpdateInterval);
-                return ServiceCommand(Enums.SvCmd._037_guiExistingAvSettings, d.ToString());
+                return ServiceCommand(Enums.SvCmd.RaSetConfig, d.ToString());
             }
             catch (Exception e)
             {
-                return MkRetCode(ApiResult.Not_Defined, Enums.SvInternalRetCode.errGettingCfg, e.Message);
+                return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errGettingCfg, e.Message);
             }
         }
         public ApiResult GetReportFiles(ScanType scanType, out List<LogFile> reportFiles)
@@ -269,7 +270,7 @@ namespace CoreAntiVirusGateway
             try
             {
                 string str;
-                ApiResult recvCode = ServiceCommand(Enums.SvCmd._045_GetReportForUi, ((int)scanType).ToString(),
+                ApiResult recvCode = ServiceCommand(Enums.SvCmd.RaGetReportFiles, ((int)scanType).ToString(),
                     out str);
                 if (recvCode != ApiResult.Success)
                 {
@@ -287,7 +288,7 @@ namespace CoreAntiVirusGateway
             catch (Exception e)
             {
                 reportFiles = null;
-                return MkRetCode(ApiResult.Not_Defined, Enums.SvInternalRetCode.errGettingCfg, e.Message);
+                return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errGettingCfg, e.Message);
             }
         }
         public ApiResult GetHealthStatus(out HealthStatus healthStatus)
@@ -296,7 +297,7 @@ namespace CoreAntiVirusGateway
             try
             {
                 string str;
-                ApiResult recvCode = ServiceCommand(Enums.SvCmd._046_GetRequestedInfo, out str);
+                ApiResult recvCode = ServiceCommand(Enums.SvCmd.GetHealthStatus, out str);
                 if (recvCode != ApiResult.Success)
                 {
                     healthStatus = null;
@@ -344,7 +345,7 @@ namespace CoreAntiVirusGateway
             catch (Exception e)
             {
                 healthStatus = null;
-                return MkRetCode(ApiResult.Not_Defined, Enums.SvInternalRetCode.errGettingCfg, e.Message);
+                return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errGettingCfg, e.Message);
             }
         }
         // exceptions possible here!
@@ -375,7 +376,7 @@ namespace CoreAntiVirusGateway
             try
             {
                 string str;
-                ApiResult recvCode = ServiceCommand(Enums.SvCmd.Statistics_050_GetCurrent, out str);
+                ApiResult recvCode = ServiceCommand(Enums.SvCmd.RaGetStatistics, out str);
                 if (recvCode != ApiResult.Success)
                     return recvCode;
                 TxtDeserializer d = new TxtDeserializer(str, 2);
@@ -384,14 +385,14 @@ namespace CoreAntiVirusGateway
                 string str2 = d.GetNextString();
                 Statistics auxS = StrToStatistics(str2);
                 if (auxS == null)
-                    return MkRetCode(ApiResult.Not_Defined, Enums.SvInternalRetCode.errAvStats_2, str2);
+                    return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errAvStats_2, str2);
                 stats = auxS;
                 return ApiResult.Success;
             }
             catch (Exception e)
             {
                 stats = null;
-                return MkRetCode(ApiResult.Not_Defined, Enums.SvInternalRetCode.errGettingCfg, e.Message);
+                return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errGettingCfg, e.Message);
             }
         }
         public ApiResult ResetStatistics()
@@ -399,11 +400,11 @@ namespace CoreAntiVirusGateway
             try
             {
                 string dummy_recvstr;
-                return ServiceCommand(Enums.SvCmd.Statistics_051_ResetAll, out dummy_recvstr);
+                return ServiceCommand(Enums.SvCmd.RaResetStatistics, out dummy_recvstr);
             }
             catch (Exception e)
             {
-                return MkRetCode(ApiResult.Not_Defined, Enums.SvInternalRetCode.errGettingCfg, e.Message);
+                return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errGettingCfg, e.Message);
             }
         }
         public ApiResult GetStatisticsHistory(DateTime startingDate, 
@@ -413,7 +414,7 @@ namespace CoreAntiVirusGateway
             try
             {
                 string str;
-                ApiResult recvCode = ServiceCommand(Enums.SvCmd.Statistics_052_GetHistory, 
+                ApiResult recvCode = ServiceCommand(Enums.SvCmd.RaGetStatisticsHistory, 
                     Util.SafeConvertDatetimeToString2(startingDate), out str);
                 if (recvCode != ApiResult.Success)
                     return recvCode;
@@ -443,7 +444,7 @@ namespace CoreAntiVirusGateway
             }
             catch (Exception e)
             {
-                return MkRetCode(ApiResult.Not_Defined, Enums.SvInternalRetCode.errGettingCfg, e.Message);
+                return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errGettingCfg, e.Message);
             }
         }
         public ApiResult GetQuarantineInfos(out List<QuarantineFile> quarantineInfos)
@@ -451,7 +452,7 @@ namespace CoreAntiVirusGateway
             try
             {
                 string str;
-                ApiResult recvCode = ServiceCommand(Enums.SvCmd._042_GetQuarantinedInfo, out str);
+                ApiResult recvCode = ServiceCommand(Enums.SvCmd.GetQuarantinedFileList, out str);
                 if (recvCode != ApiResult.Success)
                 {
                     quarantineInfos = null;
@@ -498,24 +499,24 @@ namespace CoreAntiVirusGateway
             catch (Exception e)
             {
                 quarantineInfos = null;
-                return MkRetCode(ApiResult.Not_Defined, Enums.SvInternalRetCode.errGettingCfg, e.Message);
+                return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errGettingCfg, e.Message);
             }
         }
         public ApiResult ReleaseFilesFromQuarantine(List<int> quarantineFileIDs)
         {
             // An empty or null list is rejected locally and never reaches the service.
             if (quarantineFileIDs == null || quarantineFileIDs.Count == 0)
-                return ApiResult.ParameterWrong;
+                return ApiResult.WrongParameter;
             // IDs are sent as a pipe-separated list, for example 4, 9 becomes "4|9".
             string str = string.Join("|", quarantineFileIDs);
-            return ServiceCommand(Enums.SvCmd.girlsJustWannaHaveFun_039_startQfileDecryptAndRelease, str);
+            return ServiceCommand(Enums.SvCmd.RaRestoreQuarantinedItemsById, str);
         }
         public ApiResult DeleteFilesInQuarantine(List<int> quarantineFileIDs)
         {
             if (quarantineFileIDs == null || quarantineFileIDs.Count == 0)
-                return ApiResult.ParameterWrong;
+                return ApiResult.WrongParameter;
             string str = string.Join("|", quarantineFileIDs);
-            return ServiceCommand(Enums.SvCmd.girlsJustWannaHaveFun_040_startQfileDel, str);
+            return ServiceCommand(Enums.SvCmd.RaDeleteQuarantinedItemsById2, str);
         }
         public string LastErrorDetails { get; private set; }
     }

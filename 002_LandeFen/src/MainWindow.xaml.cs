@@ -214,7 +214,7 @@ namespace LandeFen
 				}
 				switch (guiEvent)
 				{
-					case Variables.GuiEvent.RefreshScreen:
+					case Variables.GuiEvent.UpdateOnAccessStatus:
 						switch (this.CrtSelectedTab)
 						{
 							case MainWinTab.Overview: 
@@ -225,10 +225,10 @@ namespace LandeFen
 								break;
 						}
 						break;
-					case Variables.GuiEvent.RefreshLicense:
+					case Variables.GuiEvent.ReloadLicenseInfoFile:
 						LicensingManager.ReloadLicenseInfoFile();
 						break;
-					case Variables.GuiEvent.ActivateWindow:
+					case Variables.GuiEvent.BringToFront:
 						// Window state can only be changed on the UI thread. If the window is
 						// minimized or maximized it is restored to normal, otherwise it is only
 						// brought to the front.

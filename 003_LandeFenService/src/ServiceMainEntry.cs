@@ -43,7 +43,7 @@ namespace LandeFenService
             MyLogManager.MyLoggers.AvLog2("LandeFenService.exe started");
             Util.TaskRun("InitService-InitAppCenter_Async", delegate ()
             {
-                MyLogManager.MyLoggers.InitAppCenter_Async(ConfigApi.GetBoolValue(Enums.ConfigKeys.ErrorReportEnabled));
+                MyLogManager.MyLoggers.InitAppCenter_Async(ConfigApi.GetBoolValue(Enums.ConfigKeys.LogOperationStateToCloud));
             });
 
             // Blocks until the service has stopped.

@@ -130,7 +130,7 @@ namespace LandeFenService
                 if (Variables.StoppingService == false)
                 {
                     Variables.StoppingService = true;
-                    Variables.SetLandeFenSvcEvent(Variables.SvcEvent.Quit);
+                    Variables.SetLandeFenSvcEvent(Variables.SvcEvent.StoppingSvc);
                 }
         }
 

@@ -12,7 +12,7 @@ using GlobalStuff;
 using System.Linq;
 using GlobalStuff.ComBasic;
 using GlobalStuff.ComBasic.LowLevelLogic;
-using GlobalStuff.Enums;
+using static GlobalStuff.Enums;
 
 namespace LandeFenTray
 {
@@ -27,6 +27,7 @@ namespace LandeFenTray
             string.Empty,
             Localizer.Res("IDS_TY_PerformingScheduledUpdate:Performing Scheduled Update"),
             Localizer.Res("IDS_TY_PerformingScheduledScan:Performing Scheduled Scan"),
+            string.Empty,
             string.Empty,
             string.Empty,
             string.Empty,
@@ -249,9 +250,9 @@ namespace LandeFenTray
             {
                 // Data can be present but not mean "true"; the check only makes sure there is a
                 // non-blank reply of the right type.
-                var dto = ComFacade.StaticComUi.ServiceQuery(SvCmd.MsgGetOaStatus_Sync, "");
+                var dto = StaticComUi.ServiceQuery(SvCmd.RaGetOnAccessActualStatus, "");
                 var dtoData = dto?.DataStr;
-                if (dto != null && dto.Type == SvCmd.MsgGetOaStatus_Sync && dtoData.IsNotNullOrWhiteSpace())
+                if (dto != null && dto.Type == SvCmd.RaGetOnAccessActualStatus && dtoData.IsNotNullOrWhiteSpace())
                 {
                     var oaEnabled = Util.SafeConvertBool(dto.Data);
 
@@ -353,7 +354,7 @@ namespace LandeFenTray
                     // keep the enum order.
                     switch (CrtEvent)
                     {
-                        case Variables.TrayEvent.OnAccessStatusChanged:
+                        case Variables.TrayEvent.UpdateOnAccessStatus:
                             var onAccessEnabled = ReadOnAccessStatusFromSvc();
 
                             // Uses the fresh status, not the stored one, so the tooltip is right
@@ -370,14 +371,13 @@ namespace LandeFenTray
                             UpdateTrayIcon(onAccessEnabled);                            
                             break;
 
-                        case Variables.TrayEvent.LicenseReactivated:
-                        case Variables.TrayEvent.LicenseExpired:
+                        case Variables.TrayEvent.ResetTooltip:
                             ShowBaloon_Async(tooltipText);
                             break;
 
-                        case Variables.TrayEvent.ServiceBaloonMsgChanged:
-                            var dtoBM = ComFacade.StaticComUi.ServiceQuery(SvCmd.MsgGetBaloonMsg_Sync, string.Empty, 3000);
-                            if (dtoBM != null && dtoBM.Type == SvCmd.MsgGetBaloonMsg_Sync)
+                        case Variables.TrayEvent.ShowMsgFromService:
+                            var dtoBM = StaticComUi.ServiceQuery(SvCmd.GetTrayBaloonMessageToBeDisplayed, string.Empty, 3000);
+                            if (dtoBM != null && dtoBM.Type == SvCmd.GetTrayBaloonMessageToBeDisplayed)
                             {
                                 var dtoBmStr = dtoBM.DataStr;
                                 // An empty message skips the balloon, but the tooltip is still set
@@ -392,11 +392,11 @@ namespace LandeFenTray
                             }
                             break;
 
-                        case Variables.TrayEvent.ActivateLicense:
+                        case Variables.TrayEvent.ReloadLicenseInfoFile:
                             LicensingManager.ReloadLicenseInfoFile();
                             break;
 
-                        case Variables.TrayEvent.CheckLicenseSoon:
+                        case Variables.TrayEvent.VerifyLicenseActivation:
                             // Pushes the next periodic check 90 minutes out, so it does not run
                             // again right after this immediate check.
                             LicenseVerificationTimer.Change(1000 * 60 * 90, 1000 * 60 * 90);

@@ -3,6 +3,7 @@ using MyLogManager;
 using System;
 using System.IO;
 using System.Linq;
+using ComBasic = GlobalStuff.ComBasic;
 
 namespace Quarantine
 {

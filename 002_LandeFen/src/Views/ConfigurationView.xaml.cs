@@ -118,8 +118,8 @@ namespace LandeFen.Views {
                         return;
                     }
                     // The same list is used for both real-time and on-demand scanning.
-                    StaticComUi.SetConfigValue(ConfigKeys.ExcludedPathsFromScan_Realtime, exclPath);
-                    StaticComUi.SetConfigValue(ConfigKeys.ExcludedPathsFromScan_OnDemand, exclPath);
+                    StaticComUi.SetConfigValue(ConfigKeys.UpdateWhitelist, exclPath);
+                    StaticComUi.SetConfigValue(ConfigKeys.FoldersExcludedFromScan, exclPath);
                     excludedPathsFromScan_SavedValue = exclPath;
                 }
             }
@@ -133,14 +133,14 @@ namespace LandeFen.Views {
                 new Windows.TrialExpiredWindow().ShowDialog();
                 return;
             }
-            StaticComUi.SetConfigValue(ConfigKeys.EicarFileProtectionChecked  , EFPC.IsChecked);
-            StaticComUi.SetConfigValue(ConfigKeys.EnhancedRansomCanaryChecked, ERCC.IsChecked);
-            StaticComUi.SetConfigValue(ConfigKeys.DetectPossibleFakeSignatures, DPFS.IsChecked);
-            StaticComUi.SetConfigValue(ConfigKeys.DetectPossiblyUnwantedPrograms, DPUP.IsChecked);
-            StaticComUi.SetConfigValue(ConfigKeys.ArchivedWhenExecChecked, AWE.IsChecked);
-            StaticComUi.SetConfigValue(ConfigKeys.InformationChecked, Information.IsChecked);
-            StaticComUi.SetConfigValue(ConfigKeys.ExtendedLevelChecked, Extended.IsChecked);
-            StaticComUi.SetConfigValue(ConfigKeys.ExcludeAttachmentChecked, EAS.IsChecked);
+            StaticComUi.SetConfigValue(ConfigKeys.OdFileProtectionDriver, EFPC.IsChecked);
+            StaticComUi.SetConfigValue(ConfigKeys.security__is_savapi_header_heuristics, ERCC.IsChecked);
+            StaticComUi.SetConfigValue(ConfigKeys.OdAdware, DPFS.IsChecked);
+            StaticComUi.SetConfigValue(ConfigKeys.OdPua, DPUP.IsChecked);
+            StaticComUi.SetConfigValue(ConfigKeys.UpdateScheduled, AWE.IsChecked);
+            StaticComUi.SetConfigValue(ConfigKeys.UpdateUpdate, Information.IsChecked);
+            StaticComUi.SetConfigValue(ConfigKeys.EnableLogging, Extended.IsChecked);
+            StaticComUi.SetConfigValue(ConfigKeys.LogOperationStateToCloud, EAS.IsChecked);
             // The exclusion list is saved after the checkbox values, and the confirmation box is
             // shown either way.
             ExcludedFilesOrFolders_ApplyChanges();

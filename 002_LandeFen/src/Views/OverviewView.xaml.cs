@@ -7,7 +7,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using LandeFen.Windows;
 using GlobalStuff.ComBasic;
-using GlobalStuff.Enums;
+using static GlobalStuff.Enums;
 
 namespace LandeFen.Views
 {
@@ -140,10 +140,10 @@ namespace LandeFen.Views
                 return;
             }
 
-            Dto dto = GlobalStuff.ComBasic.LowLevelLogic.StaticComUi.ServiceCommand(SvCmd.SetOnAccessEnabled, "1");
+            Dto dto = GlobalStuff.ComBasic.LowLevelLogic.StaticComUi.ServiceCommand(SvCmd.OnAccessSvc, "1");
             // The view changes only after the service confirms the command. On failure the switch
             // and labels stay as they were.
-            if (!GlobalStuff.ComBasic.LowLevelLogic.StaticComUi.ServiceCmdSucceeded(dto, SvCmd.SetOnAccessEnabled))
+            if (!GlobalStuff.ComBasic.LowLevelLogic.StaticComUi.ServiceCmdSucceeded(dto, SvCmd.OnAccessSvc))
             {
                 MyLogManager.MyLoggers.AvLog2Error($"OverviewToggleButton_MouseDown ServiceCommand failed");
                 return;
@@ -168,8 +168,8 @@ namespace LandeFen.Views
         /// </summary>
         public void UpdateOaStatus()
         {
-            var dto = GlobalStuff.ComBasic.LowLevelLogic.StaticComUi.ServiceQuery(SvCmd.GetOnAccessEnabled, string.Empty, 3000);
-            if (dto?.Type == SvCmd.GetOnAccessEnabled)
+            var dto = GlobalStuff.ComBasic.LowLevelLogic.StaticComUi.ServiceQuery(SvCmd.RaGetOnAccessActualStatus, string.Empty, 3000);
+            if (dto?.Type == SvCmd.RaGetOnAccessActualStatus)
             {
                 // The caller is not necessarily the UI thread so we need to 'dispatch' our code
                 var dsp = Dispatcher;

@@ -10,8 +10,7 @@ using AutoMapper;
 using LandeFen.ViewModels;
 using GlobalStuff;
 using GlobalStuff.ComBasic.LowLevelLogic;
-using GlobalStuff.Enums;
-using GlobalStuff.SvNanny;
+using static GlobalStuff.Enums;
 using Quarantine;
 using Newtonsoft.Json;
 
@@ -69,7 +68,7 @@ namespace LandeFen.Views
 
         public void HandleServiceResponse(string message, SvCmd comType)
         {
-            if (comType != SvCmd.ScanFinished)
+            if (comType != SvCmd.ScanStage_ScanFinished)
             {
                 return;
             }
@@ -138,7 +137,7 @@ namespace LandeFen.Views
                                 continue;
                             }
 
-                            var rslt = StaticComUi.StartScan(SvCmd.ScanQuarantineFile,
+                            var rslt = StaticComUi.StartScan(SvCmd.Rescan,
                                 quarantineVm.QuarantineFileName, HandleServiceResponse);
                             if (!rslt)
                             {
@@ -294,9 +293,9 @@ namespace LandeFen.Views
 
         private List<QuarantineViewModel> GetQuarantineItems()
         {
-            var response = StaticComUi.QuarantineAction(SvCmd.GetQuarantinedFiles, string.Empty);
+            var response = StaticComUi.QuarantineAction(SvCmd.GetQuarantinedFileList, string.Empty);
             // A null response also lands here. This is the only path that returns null.
-            if (response?.Type != SvCmd.GetQuarantinedFiles)
+            if (response?.Type != SvCmd.GetQuarantinedFileList)
             {
                 MyLogManager.MyLoggers.AvLog2Error("QuarantineView-GetQuarantinedFileList returned wrong code " + response?.Type);
                 Dispatcher.BeginInvoke(new Action(() =>
@@ -312,7 +311,7 @@ namespace LandeFen.Views
             List<QuarantineFileRaw> lstRaw = null;
             try
             {
-                var txt = new TxtDeserializer(response.Data);
+                var txt = new TxtDeserializer(response.DataStr, 2);
                 // Record layout: count, then for each file: timestamp, file name, directory,
                 // detection count, that many triples of script, malware name and tag, then hash
                 // and quarantine file name.

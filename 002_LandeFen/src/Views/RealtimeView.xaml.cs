@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using GlobalStuff;
 using GlobalStuff.ComBasic;
-using GlobalStuff.Utils;
 using static GlobalStuff.Util;
 using static GlobalStuff.Localizer;
 using static GlobalStuff.Enums;
@@ -47,8 +46,8 @@ namespace LandeFen.Views
         private void InitializeFromConfig() {
             // A valid response has exactly three '|'-separated fields: the on-access enabled flag,
             // the action on detection, and the extensions mode.
-            var RealtimeWindowParams = LowLevelLogic.StaticComUi.ServiceQuery(SvCmd.GetRealtimeWindowParams_Request, string.Empty);
-            if (RealtimeWindowParams != null && RealtimeWindowParams.Type == SvCmd.GetRealtimeWindowParams_Response) {
+            var RealtimeWindowParams = StaticComUi.ServiceQuery(SvCmd.GetRealtimeViewSettings, string.Empty);
+            if (RealtimeWindowParams != null && RealtimeWindowParams.Type == SvCmd.GetRealtimeViewSettings) {
                 var ps = RealtimeWindowParams.DataStr.Split('|');
                 // With any other field count only an error is logged, and the controls keep their
                 // XAML state with no radio button checked.
@@ -111,7 +110,7 @@ namespace LandeFen.Views
                     MessageBox.Show(Res("IDS_RP_OnAccessFeatureIsLocked:OnAccess feature is locked"), "Core Antivirus");
                     return;
                 }
-                var r = LowLevelLogic.StaticComUi.ServiceCommand(SvCmd.OnAccessSvc, "1");
+                var r = StaticComUi.ServiceCommand(SvCmd.OnAccessSvc, "1");
                 // On failure the switch is left untouched, so it keeps showing the state the
                 // service still has.
                 if (!ServiceCmdSucceeded(r, SvCmd.OnAccessSvc)) { log.AvLogError("ToggleOaButton service command failed"); return; }
@@ -123,7 +122,7 @@ namespace LandeFen.Views
                 // Turning protection off needs an elevation prompt. If it is declined, nothing is
                 // sent.
                 if (!GetUACPermission()) { return; }
-                var r = LowLevelLogic.StaticComUi.ServiceCommand(SvCmd.OnAccessSvc, "0");
+                var r = StaticComUi.ServiceCommand(SvCmd.OnAccessSvc, "0");
                 if (!ServiceCmdSucceeded(r, SvCmd.OnAccessSvc)) { log.AvLogError("ToggleOaButton service command failed"); return; }
                 // turning off
                 ToggleButtonOA.Rectangle.Fill = ToggleButtonOA.Off;
@@ -136,11 +135,11 @@ namespace LandeFen.Views
 
         private void AllFiles_Checked(object sender, RoutedEventArgs e) {
             if (duringInitialize) { return; }
-            SetConfigValue(ConfigKeys.OnAccessExtensions, OAExtensions.AllFiles);
+            SetConfigValue(ConfigKeys.OAExtensions, OAExtensions.AllFiles);
         }
         private void SmartExtensions_Checked(object sender, RoutedEventArgs e) {
             if (duringInitialize) { return; }
-            SetConfigValue(ConfigKeys.OnAccessExtensions, OAExtensions.Smart);
+            SetConfigValue(ConfigKeys.OAExtensions, OAExtensions.Smart);
         }
         /// <summary>
         /// Each Checked handler already guards on initialization. This guard also covers any direct
@@ -148,7 +147,7 @@ namespace LandeFen.Views
         /// </summary>
         private void OnOaAutomaticActionChanged(OAActionOnDetection newValue) {
             if (duringInitialize) { return; }
-            SetConfigValue(ConfigKeys.OnAccessAutomaticAction, newValue);
+            SetConfigValue(ConfigKeys.OAAutomaticAction, newValue);
         }
         private void Ignore_Checked(object sender, RoutedEventArgs e) {
             if (duringInitialize) { return; }
@@ -174,8 +173,8 @@ namespace LandeFen.Views
         /// <summary> Вызывается извне </summary>
         public void UpdateOaStatus() {
             // UI changes go through the dispatcher, so this can be called off the UI thread.
-            var RealtimeWindowParams = LowLevelLogic.StaticComUi.ServiceQuery(SvCmd.GetOnAccessEnabled_Request, string.Empty);
-            if (RealtimeWindowParams?.Type == SvCmd.GetOnAccessEnabled_Response) {
+            var RealtimeWindowParams = StaticComUi.ServiceQuery(SvCmd.RaGetOnAccessActualStatus, string.Empty);
+            if (RealtimeWindowParams?.Type == SvCmd.RaGetOnAccessActualStatus) {
                 Dispatcher.BeginInvoke(new Action(() => {
                     // A response that does not convert shows protection as off.
                     UpdateOaStatus(SafeConvertBool(RealtimeWindowParams.DataStr, false));

@@ -13,20 +13,13 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Shapes;
-using LandeFen.Backup;
-using LandeFen.Exclusion;
-using LandeFen.Reports;
-using LandeFen.SettingsGui;
 using GlobalStuff;
 using GlobalStuff.ComBasic;
-using GlobalStuff.Enums;
-using GlobalStuff.Settings;
-using GlobalStuff.Tasking;
+using GlobalStuff.ComBasic.LowLevelLogic;
+using static GlobalStuff.Enums;
 using ICoreAntiVirusGw;
 using MyLogManager;
 using LandeFen.ViewModels;
-using LandeFen.Finder;
-using GlobalStuff.Events;
 using MessageBox = System.Windows.MessageBox;
 
 namespace LandeFen.Views
@@ -340,7 +333,7 @@ namespace LandeFen.Views
             // All selected paths go to the service as one "|"-separated argument. The command is
             // sent even when nothing is selected.
             var paths = Util.SafeStrJoin(itemsToDelete, "|");
-            var errDto = LowLevelLogic.StaticComUi.ServiceCommand(SvCmd.SafeDeleteLogs, paths);
+            var errDto = StaticComUi.ServiceCommand(SvCmd.DeleteItemsFromOS, paths);
             // A null reply or any non-Error result counts as success. Errors are only logged and
             // never shown to the user.
             if (errDto != null && errDto.ApiResult == ApiResult.Error) {

@@ -32,7 +32,7 @@ namespace LandeFen.Views
         // gets the config values for scanning and sets the radio buttons and checkboxes values
         private void GetConfigValues()
         {
-            Core.ComBasic.Dto resObj = Core.ComBasic.LowLevelLogic.StaticComUi.ServiceQuery(SvCmd.GetScanWindowParams);
+            Core.ComBasic.Dto resObj = Core.ComBasic.LowLevelLogic.StaticComUi.ServiceQuery(SvCmd.GetScanWindowParams, string.Empty);
             if (resObj != null && resObj.Type == SvCmd.GetScanWindowParams)
             {
                 string[] configValues = resObj.DataStr.Split('|');
@@ -47,7 +47,7 @@ namespace LandeFen.Views
 
                     switch (odAction)
                     {
-                        case ODActionOnDetection.Ignore:
+                        case ODActionOnDetection.ProvideFeedback:
                             ODIgnore.IsChecked = true;
                             break;
                         case ODActionOnDetection.Quarantine:
@@ -110,7 +110,7 @@ namespace LandeFen.Views
         /// </summary>
         private static bool CheckScanFeatureEnabled()
         {
-            if (Core.LicensingManager.IsFeatureEnabled(Core.LicensingManager.Feature.ScanOnDemand))
+            if (Core.LicensingManager.IsFeatureEnabled(Core.LicensingManager.Feature.Av))
             {
                 return true;
             }
@@ -135,7 +135,7 @@ namespace LandeFen.Views
             var scanWindow = new ScanningWindow(scanType);
             // The window is shown only when the service accepts the start request. Its
             // HandleServiceResponse receives the service replies.
-            if (Core.ComBasic.LowLevelLogic.StaticComUi.StartScan(Core.Util.TranslateEnum(scanType, SvCmd.ScanQuick, ScanType.Full, SvCmd.ScanFull, ScanType.Quick, SvCmd.ScanQuick, ScanType.Custom, SvCmd.ScanCustom), pathToScan, scanWindow.HandleServiceResponse))
+            if (Core.ComBasic.LowLevelLogic.StaticComUi.StartScan(Core.Util.TranslateEnum(scanType, SvCmd.QuickScan, ScanType.Full, SvCmd.FullScan, ScanType.Quick, SvCmd.QuickScan, ScanType.Custom, SvCmd.CustomScan), pathToScan, scanWindow.HandleServiceResponse))
             {
                 // Started before ShowDialog because ShowDialog blocks until the scanning window
                 // closes.
@@ -211,7 +211,7 @@ namespace LandeFen.Views
                 return;
 
             MyLoggers.AvLog("ODActionOnDetection = Ignore");
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ODActionOnDetection, Core.Enums.ODActionOnDetection.Ignore);
+            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ODActionOnDetection, Core.Enums.ODActionOnDetection.ProvideFeedback);
         }
 
         private void ODMoveToQuarantine_Checked(object sender, RoutedEventArgs e)
@@ -251,7 +251,7 @@ namespace LandeFen.Views
             bool newValue = cb.IsChecked.GetValueOrDefault();
             MyLoggers.AvLog("ODScanArchives = " + newValue);
 
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ODScanArchives, newValue);
+            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.OdScanInsideCompressedFiles, newValue);
         }
 
         private void ODScanEmails_Click(object sender, RoutedEventArgs e)
@@ -263,7 +263,7 @@ namespace LandeFen.Views
             bool newValue = cb.IsChecked.GetValueOrDefault();
             MyLoggers.AvLog("ODScanEmails = " + newValue);
 
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ODScanEmails, newValue);
+            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.OdScanMimAttachSeparately, newValue);
         }
 
         #region ScheduledScan
@@ -293,7 +293,7 @@ namespace LandeFen.Views
 
             MyLoggers.AvLog("ScheduledScanHour = " + num);
 
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ScheduledScanHour, num);
+            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.AutomaticScanHour, num);
             // The displayed value changes only if the service stored it, so the spinner keeps
             // showing the last accepted hour.
             if (retVal)
@@ -325,7 +325,7 @@ namespace LandeFen.Views
 
             MyLoggers.AvLog("ScheduledScanMinute = " + num);
 
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ScheduledScanMinute, num);
+            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.AutomaticScanMinutes, num);
             if (retVal)
                 spinner.Content = num.ToString();
         }
@@ -355,7 +355,7 @@ namespace LandeFen.Views
 
             MyLoggers.AvLog("ScheduledScanDayOfTheMonth = " + num);
 
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ScheduledScanDayOfTheMonth, num);
+            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.AutomaticScanDayInMonth, num);
             if (retVal)
                 spinner.Content = num.ToString();
         }
@@ -376,7 +376,7 @@ namespace LandeFen.Views
             ScheduledScanDayOfWeek.Visibility = newValue != Core.Enums.ScheduledScanIntervalType.Monthly ? Visibility.Visible : Visibility.Hidden;
             SpinButtonDayOfTheMonth.Visibility = newValue == Core.Enums.ScheduledScanIntervalType.Monthly ? Visibility.Visible : Visibility.Hidden;
 
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ScheduledScanInterval, newValue);
+            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.AutomaticScanIntervalType, newValue);
         }
 
         private void ScheduledScanDayOfWeek_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -388,7 +388,7 @@ namespace LandeFen.Views
             DayOfWeek newValue = (DayOfWeek)(sender as ComboBox).SelectedIndex;
             MyLoggers.AvLog("ScheduledScanDayOfWeek = " + newValue);
 
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ScheduledScanDayOfWeek, newValue);
+            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.AutomaticScanDayInWeek, newValue);
         }
         #endregion ScheduledScan
     }

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using GlobalStuff;
+using GlobalStuff.ComBasic.LowLevelLogic;
 using Newtonsoft.Json;
 using Util = GlobalStuff.Util;
 
@@ -65,7 +66,7 @@ namespace LandeFen.Views
 
         private void GetValuesFromService()
         {
-            var ret = ComBasic.LowLevelLogic.StaticComUi.ServiceQuery(Enums.SvCmd.GetUpdateWindowParams);
+            var ret = StaticComUi.ServiceQuery(Enums.SvCmd.GetUpdateWindowParams, string.Empty);
             // A missing reply or a reply of another type aborts the refresh. The message box is
             // queued so it does not block the constructor.
             if (ret == null || ret.Type != Enums.SvCmd.GetUpdateWindowParams)
@@ -91,7 +92,7 @@ namespace LandeFen.Views
             }
 
             // Defaults to "2" hours when no interval is stored.
-            var intervalHr = ComBasic.LowLevelLogic.StaticComUi.GetConfigValue(Enums.ConfigKeys.updateIntervalHr, "2");
+            var intervalHr = StaticComUi.GetConfigValue(Enums.ConfigKeys.UpdateIntervalHour, "2");
             if (intervalHr == null)
             {
                 return;
@@ -154,7 +155,7 @@ namespace LandeFen.Views
                 return;
             }
 
-            if (!isActivated || !LicensingManager.IsFeatureEnabled(LicensingManager.Feature.UpdateProduct))
+            if (!isActivated || !LicensingManager.IsFeatureEnabled(LicensingManager.Feature.VirusDefinitionUpdate))
             {
                 MyLogManager.MyLoggers.AvLog("Update feature is locked");
 
@@ -168,7 +169,7 @@ namespace LandeFen.Views
                 return;
             }
 
-            bool ret = ComBasic.LowLevelLogic.StaticComUi.StartUpdate(AddServiceResponseToView);
+            bool ret = StaticComUi.StartUpdate(AddServiceResponseToView);
 
             if (!ret)
             {
@@ -244,7 +245,7 @@ namespace LandeFen.Views
 
             MyLogManager.MyLoggers.AvLog("UpdateInterval = " + content);
 
-            var ret = ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(Enums.ConfigKeys.updateIntervalHr, content);
+            var ret = StaticComUi.SetConfigValue(Enums.ConfigKeys.UpdateIntervalHour, content);
             if (!ret)
             {
                 MyLogManager.MyLoggers.AvLogError("Could not set updateintervalHr = " + content);

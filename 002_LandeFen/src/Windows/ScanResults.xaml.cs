@@ -2,7 +2,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using GlobalStuff;
-using ICoreAntiVirusGateway;
 using MyLogManager;
 using static GlobalStuff.Enums;
 using System.Collections.ObjectModel;
@@ -80,7 +79,7 @@ namespace LandeFen.Windows {
             {
                 if (item is ScanResultsViewModel result && result.Selected)
                 {
-                    result.Action = ODActionOnDetection.ODADid_Ignore;
+                    result.Action = ODActionOnDetection.ProvideFeedback;
                     result.Selected = false;
                 }
             }
@@ -98,7 +97,7 @@ namespace LandeFen.Windows {
             {
                 if (item is ScanResultsViewModel result && result.Selected)
                 {
-                    result.Action = ODActionOnDetection.ODADid_Rename;
+                    result.Action = ODActionOnDetection.Rename;
                     result.Selected = false;
                 }
             }
@@ -114,7 +113,7 @@ namespace LandeFen.Windows {
             {
                 if (item is ScanResultsViewModel result && result.Selected)
                 {
-                    result.Action = ODActionOnDetection.ODADid_Delete;
+                    result.Action = ODActionOnDetection.Delete;
                     result.Selected = false;
                 }
             }
@@ -130,7 +129,7 @@ namespace LandeFen.Windows {
             {
                 if (item is ScanResultsViewModel result && result.Selected)
                 {
-                    result.Action = ODActionOnDetection.ODADid_Quarantine;
+                    result.Action = ODActionOnDetection.Quarantine;
                     result.Selected = false;
                 }
             }

@@ -7,15 +7,14 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using LandeFen.ViewModels;
 using GlobalStuff;
-using GlobalStuff.ComBasic.Dto;
 using GlobalStuff.ComBasic.LowLevelLogic;
 using MyLogManager;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
-using GlobalStuff.Enums;
-using ScanResults;
+using static GlobalStuff.Enums;
+using static LandeFen.Windows.ScanResults;
 
 namespace LandeFen.Windows
 {
@@ -218,7 +217,7 @@ namespace LandeFen.Windows
 			// Every response is handled on the UI thread, and the caller blocks until it is done.
 			Dispatcher.Invoke(() =>
 			{
-				if (dtoType == GlobalStuff.Enums.SvCmd.ScanningKnownBad)
+				if (dtoType == GlobalStuff.Enums.SvCmd.ScanDetection)
 				{
 					// Expects exactly four fields: detection, malware info, action and full path.
 					// Any other count drops the message.
@@ -236,13 +235,11 @@ namespace LandeFen.Windows
 					tmpListView.Add(tmpItem);
 					CrtScannedFile = tmpDtoStr[3];
 				}
-				else if (dtoType == GlobalStuff.Enums.SvCmd.GetCurrentlyScannedFile)
+				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanClean)
 				{
 					CrtScannedFile = dtoStr;
 				}
-				else if (dtoType == SvCmd.ServiceScanError_CannotStartNewScan
-					|| dtoType == SvCmd.ServiceScanError_InvalidLicenseKey
-					|| dtoType == GlobalStuff.Enums.SvCmd.ServiceScanError_InternalError)
+				else if (dtoType == GlobalStuff.Enums.SvCmd.Error)
 				{
 					// This must be set before Close, because Window_Closing cancels while a scan
 					// is running. It also ends the first phase of the progress loop.
@@ -254,7 +251,7 @@ namespace LandeFen.Windows
 						MyLoggers.AvLog2Error(nameof(ScanningWindow) + " - " + nameof(Close), ex);
 					}
 				}
-				else if (dtoType == GlobalStuff.Enums.SvCmd.GetScannedItems)
+				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStatistics)
 				{
 					// Fixed order: scanned files, scanned items, detected files, detected items,
 					// errors.
@@ -265,12 +262,12 @@ namespace LandeFen.Windows
 					DetectedItems = tmpHandlerScannedItems[3];
 					NrOfErrors = tmpHandlerScannedItems[4];
 				}
-				else if (dtoType == GlobalStuff.Enums.SvCmd.GetQuarantinedItems)
+				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_ActionOnDetectionStatistics)
 				{
 					ulong tmpHandlerScannedItems = Convert.ToUInt64(dtoStr);
 					QuarantinedFilesCount = tmpHandlerScannedItems;
 				}
-				else if (dtoType == GlobalStuff.Enums.SvCmd.GetQuarantinedItemsGoal)
+				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_ActionOnDetectionStarted)
 				{
 					ulong tmpHandlerScannedItems = Convert.ToUInt64(dtoStr);
 					// A goal of zero leaves the status text and counters untouched.
@@ -282,7 +279,7 @@ namespace LandeFen.Windows
 						QuarantinedFilesCount = 0;
 					}		
 				}
-				else if (dtoType == GlobalStuff.Enums.SvCmd.QuarantiningFinished)
+				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_ActionOnDetectionFinished)
 				{
 					ActionTextBlock.Text = FinalStatusTxt;
 					ProgressPercent = 100;
@@ -300,7 +297,7 @@ namespace LandeFen.Windows
 					}
 				}
 
-				else if(dtoType == GlobalStuff.Enums.SvCmd.ODScanGetResults)
+				else if(dtoType == GlobalStuff.Enums.SvCmd.ScanStage_TransferScanResults)
 				{
 					// The offsets assume the payload starts with the path length in decimal.
 					// Example: "8C:\x.exeTrojan.X" gives the path "C:\x.exe" and the detection
@@ -311,18 +308,18 @@ namespace LandeFen.Windows
 						Selected = false,
 						Path = dtoStr.Substring(tmpSizeOfPath.ToString().Length, tmpSizeOfPath),
 						Detection = dtoStr.Substring(tmpSizeOfPath.ToString().Length + tmpSizeOfPath),
-						Action = ODActionOnDetection.ACT_Ignore,
+						Action = ODActionOnDetection.ProvideFeedback,
 					};
 					ScanResultsList.Add(tmpVmItem);
 				}
-				else if (dtoType == GlobalStuff.Enums.SvCmd.ODScanOpenResultsWindow)
+				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_TransferScanResultsFinished)
 				{
-					var tmpSd = new ScanResults.ScanResults();
+					var tmpSd = new ScanResults();
 					// Modal inside Invoke, so the service caller stays blocked until this dialog
 					// closes.
 					tmpSd.ShowDialog();
 				}
-				else if (dtoType == GlobalStuff.Enums.SvCmd.GetScannedItems_Finished)
+				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_ScanFinished)
 				{
 					// This unblocks closing and ends the first phase of the loop. The printed
 					// totals are the last GetScannedItems values.
@@ -335,7 +332,7 @@ namespace LandeFen.Windows
 					ScanTextBox.AppendText(Environment.NewLine + GlobalStuff.Localizer.Res("IDS_SW_ScanErrors:Scan Errors:") + " " + NrOfErrors);
 					ScanTextBox.ScrollToEnd();
 				}
-				else if (dtoType == GlobalStuff.Enums.SvCmd.ProcessKilled)
+				else if (dtoType == GlobalStuff.Enums.SvCmd.CancelConfirmation)
 				{
 					ScanTextBox.AppendText(Environment.NewLine + "---------" + GlobalStuff.Localizer.Res("IDS_SW_ScanCanceled:Scan canceled") + "---------");
 				}

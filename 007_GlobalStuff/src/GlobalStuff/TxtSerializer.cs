@@ -5,11 +5,11 @@ namespace GlobalStuff
 {
     /// <summary>
     /// This builds a string of "length:payload" fields. Every buffer starts with the hex form of
-    /// AvApiOK, written without a length prefix.
+    /// Success, written without a length prefix.
     /// </summary>
     public class TxtSerializer
     {
-        private readonly StringBuilder Buffer = new StringBuilder(Util.Enum2Hex(ICoreAntiVirusGw.ApiResult.AvApiOK));
+        private readonly StringBuilder Buffer = new StringBuilder(Util.Enum2Hex(ICoreAntiVirusGw.ApiResult.Success));
 
         public TxtSerializer()
         {
@@ -36,8 +36,8 @@ namespace GlobalStuff
         public void Add(string str)
         {
             if (str == null) str = string.Empty;
-            // The prefix counts UTF-8 bytes, not UTF-16 chars. For ASCII, "abc" becomes "3:abc".
-            AddPrefix(Encoding.UTF8.GetByteCount(str));
+            // The prefix counts chars, as TxtDeserializer.GetNextString reads them: "abc" becomes "3:abc".
+            AddPrefix(str.Length);
             Buffer.Append(str);
         }
         public void Add(DateTime dt) { Add(Util.SafeConvertDatetimeToString(dt)); }

@@ -28,6 +28,10 @@ namespace GlobalStuff
     public const string BuildType = "RELEASE";
 
     public const string BuildInfoStr = "1.0.181.0";
+    /// <summary>
+    /// The running product version, compared with the version offered by an update.
+    /// </summary>
+    public const string Version = ProductVersion.Version.ProductVersion;
 
     public const string AppTitle = "Core Antivirus";
 
@@ -65,9 +69,10 @@ namespace GlobalStuff
     public static readonly string CProgramData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\LandeFen\";
     /// <summary>
     /// BaseDirectory normally ends with a separator, so file names are appended directly, except
-    /// SavapiFolder, which is left without one.
+    /// SavapiFolder, which is left without one. Under Mono a test runner's AppDomain gives it without
+    /// one, so it is added there.
     /// </summary>
-    public static readonly string CProgramFiles = AppDomain.CurrentDomain.BaseDirectory;
+    public static readonly string CProgramFiles = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\') + System.IO.Path.DirectorySeparatorChar;
     public static readonly string CSystemDirectory = Environment.SystemDirectory;
 
     public static readonly string ConfigFolder = CProgramData + @"config\";
@@ -130,6 +135,7 @@ namespace GlobalStuff
       ReloadLicenseInfoFile,
       UpdateOnAccessStatus,
       BringToFront,
+      ExitingLandeFenApp,
       Count
     }
     public enum SvcEvent
@@ -149,6 +155,7 @@ namespace GlobalStuff
       ResetTooltip,
       ReloadLicenseInfoFile,
       VerifyLicenseActivation,
+      TrayClosed,
       Count
     }
     /// <summary>
@@ -260,10 +267,10 @@ namespace GlobalStuff
     public const int LicenseVerificationTimeoutMs = 60_000;
     public const int LicenseVerificationGuiRetCode = 33;
     
-    public const Enums.ScheduledScanIntervalType ScheduledScanIntervalTypeDefault = Enums.ScheduledScanIntervalType.Week;
+    public const Enums.ScheduledScanIntervalType ScheduledScanIntervalTypeDefault = Enums.ScheduledScanIntervalType.Weekly;
     public const DayOfWeek ScheduledScanWeekDayDefault = DayOfWeek.Wednesday;
     public const int ScheduledScanMonthDayDefault = 15;
-    public const Enums.ScanType ScheduledScanTypeDefault = Enums.ScanType.QuickScan;
+    public const Enums.ScanType ScheduledScanTypeDefault = Enums.ScanType.Quick;
     public const int ScheduledScanHourDefault = 10;
     public const int ScheduledScanMinuteDefault = 0;
 
@@ -284,7 +291,7 @@ namespace GlobalStuff
     public static string TraySingleInstanceMutexName = "Global\\{{{2A0D23E8BC834F20AE65AF2D67DCF900}}}";
     /// <summary>
     /// Order must follow TrayEvent: index 0 is UpdateOnAccessStatus, index 6 is
-    /// VerifyLicenseActivation.
+    /// VerifyLicenseActivation, index 7 is TrayClosed.
     /// </summary>
     public static string[] TrayEventIDs =new string[]{
       "Global\\{{{2A0D23E8BC834F20AE65AF2D67DCF901}}}",
@@ -293,19 +300,21 @@ namespace GlobalStuff
       "Global\\{{{2A0D23E8BC834F20AE65AF2D67DCF904}}}",
       "Global\\{{{2A0D23E8BC834F20AE65AF2D67DCF905}}}",
       "Global\\{{{2A0D23E8BC834F20AE65AF2D67DCF906}}}",
-      "Global\\{{{2A0D23E8BC834F20AE65AF2D67DCF907}}}"
+      "Global\\{{{2A0D23E8BC834F20AE65AF2D67DCF907}}}",
+      "Global\\{{{2A0D23E8BC834F20AE65AF2D67DCF908}}}"
     };
     public static string[] SvcEventIDs = new string[]{
       "Global\\{{{33EF5209FEAB45FC81A2AD6478C3AD61}}}"
     };
     public static string GuiSingleInstanceMutexName = "Global\\{{{A47ABF518E404C519F448D0A4FF45080}}}";
     /// <summary>
-    /// Order must follow GuiEvent: ReloadLicenseInfoFile, UpdateOnAccessStatus, BringToFront.
+    /// Order must follow GuiEvent: ReloadLicenseInfoFile, UpdateOnAccessStatus, BringToFront, ExitingLandeFenApp.
     /// </summary>
     public static string[] GuiEventIDs = new string[]{
       "Global\\{{{A47ABF518E404C519F448D0A4FF45081}}}",
       "Global\\{{{A47ABF518E404C519F448D0A4FF45082}}}",
-      "Global\\{{{A47ABF518E404C519F448D0A4FF45083}}}"
+      "Global\\{{{A47ABF518E404C519F448D0A4FF45083}}}",
+      "Global\\{{{A47ABF518E404C519F448D0A4FF45084}}}"
     };
     public const int LocalClientTcpTimeoutMs = 30_000;
   }

@@ -3,9 +3,9 @@ using MyLogManager;
 using System;
 using System.Collections.Generic;
 using GlobalStuff;
-using GlobalStuff.Enums;
+using static GlobalStuff.Enums;
 using ServiceManagers.AviraBridge;
-using DormeNix.UpdateHistoryConnector;
+using static DormeNix.UpdateHistoryConnector;
 
 namespace ServiceManagers.API
 {
@@ -157,21 +157,21 @@ namespace ServiceManagers.API
     {
       switch (key)
       {
-        case ConfigKeys.OD_MinuteScheduled:
-        case ConfigKeys.OD_DayScheduled:
-        case ConfigKeys.OD_WeekScheduled:
-        case ConfigKeys.OD_TimerScheduled:
-        case ConfigKeys.OA_MinuteScheduled:
-        case ConfigKeys.OA_DayScheduled:
-        case ConfigKeys.OA_WeekScheduled:
+        case ConfigKeys.AutomaticScanType:
+        case ConfigKeys.AutomaticScanHour:
+        case ConfigKeys.AutomaticScanMinutes:
+        case ConfigKeys.AutomaticScanCustomPath:
+        case ConfigKeys.AutomaticScanIntervalType:
+        case ConfigKeys.AutomaticScanDayInWeek:
+        case ConfigKeys.AutomaticScanDayInMonth:
           ScanApi.UpdateScheduledScanParam(key, value);
           break;
 
-        case ConfigKeys.UpdateInterval:
+        case ConfigKeys.UpdateIntervalHour:
           UpdateApi.ScheduleNextUpdate();
           break;
 
-        case ConfigKeys.ActionAutomatic:
+        case ConfigKeys.OAAutomaticAction:
           BridgeOnAccess.OnOaAutomaticActionChanged(value);
           break;
 
@@ -199,7 +199,7 @@ namespace ServiceManagers.API
           MyLoggers.InitAppCenter_Async(Util.SafeConvertBool(value));
           break;
 
-        case ConfigKeys.UpdateBlacklist:
+        case ConfigKeys.FoldersExcludedFromScan:
           ScanApi.Exclusions.SetExcludedPathsOD(value);
           break;
 
@@ -222,7 +222,7 @@ namespace ServiceManagers.API
       rawUISettings.Add(BridgeOnAccess.OnAccessEnabled.ToString());
       rawUISettings.Add(BridgeOnAccess.OAFilesScanned.ToString());
       rawUISettings.Add(BridgeOnAccess.OAMalwareRemoved.ToString());
-      rawUISettings.Add(GetValue(ConfigKeys.CurrentVersion, ""));
+      rawUISettings.Add(GetValue(ConfigKeys.LastScanTime, ""));
       rawUISettings.Add(BridgeOnAccess.OALastMalwareFound);
       rawUISettings.Add(GetValue(ConfigKeys.LastUpdate, ""));
       rawUISettings.Add(Util.SafeConvertDatetimeToString(UpdateApi.NextUpdateScheduledTime));
@@ -353,14 +353,14 @@ namespace ServiceManagers.API
     {
       return new List<string>()
       {
-        ConfigApi.GetValue(ConfigKeys.UpdateConsiderFiletype),
-        ConfigApi.GetValue(ConfigKeys.UpdateThreatCategory),
-        ConfigApi.GetValue(ConfigKeys.UpdateScheduledSelectDrive),
-        ConfigApi.GetValue(ConfigKeys.OA_MinuteScheduled),
-        ConfigApi.GetValue(ConfigKeys.OA_DayScheduled),
-        ConfigApi.GetValue(ConfigKeys.OA_WeekScheduled),
-        ConfigApi.GetValue(ConfigKeys.OD_DayScheduled),
-        ConfigApi.GetValue(ConfigKeys.OD_WeekScheduled)
+        ConfigApi.GetValue(ConfigKeys.ODActionOnDetection),
+        ConfigApi.GetValue(ConfigKeys.OdScanInsideCompressedFiles),
+        ConfigApi.GetValue(ConfigKeys.OdScanMimAttachSeparately),
+        ConfigApi.GetValue(ConfigKeys.AutomaticScanIntervalType),
+        ConfigApi.GetValue(ConfigKeys.AutomaticScanDayInWeek),
+        ConfigApi.GetValue(ConfigKeys.AutomaticScanDayInMonth),
+        ConfigApi.GetValue(ConfigKeys.AutomaticScanHour),
+        ConfigApi.GetValue(ConfigKeys.AutomaticScanMinutes)
       };
     }
 
@@ -371,10 +371,10 @@ namespace ServiceManagers.API
     {
       return new List<string>()
       {
-        ConfigApi.GetValue(ConfigKeys.UpdateCloud),
-        ConfigApi.GetValue(ConfigKeys.SendStatistics),
-        ConfigApi.GetValue(ConfigKeys.UpdateAutomatic),
-        ConfigApi.GetValue(ConfigKeys.UpdateManually),
+        ConfigApi.GetValue(ConfigKeys.OdFileProtectionDriver),
+        ConfigApi.GetValue(ConfigKeys.security__is_savapi_header_heuristics),
+        ConfigApi.GetValue(ConfigKeys.OdAdware),
+        ConfigApi.GetValue(ConfigKeys.OdPua),
         ConfigApi.GetValue(ConfigKeys.UpdateScheduled),
         ConfigApi.GetValue(ConfigKeys.UpdateUpdate),
         ConfigApi.GetValue(ConfigKeys.EnableLogging),
@@ -388,7 +388,7 @@ namespace ServiceManagers.API
       return new List<string>()
       {
         BridgeOnAccess.OnAccessEnabled.ToString(),
-        ConfigApi.GetValue(ConfigKeys.ActionAutomatic),
+        ConfigApi.GetValue(ConfigKeys.OAAutomaticAction),
         ConfigApi.GetValue(ConfigKeys.OAExtensions)
       };
     }

@@ -5,9 +5,8 @@ using static ServiceManagers.TCP.StaticSocket;
 using System;
 using Util = GlobalStuff.Util;
 using GlobalStuff.ComBasic;
-using GlobalStuff.Enums;
+using static GlobalStuff.Enums;
 using ServiceManagers.AviraBridge;
-using ServiceManagers.BusinessLogic;
 
 namespace ServiceManagers.API
 {
@@ -27,7 +26,7 @@ namespace ServiceManagers.API
                         ? ToogleBridge.Service_InitSavapi()
                         : ToogleBridge.Service_DeInitSavapi();
 
-        TCP.StaticSocket.SrvTcpWriteMsg(OffuscationManager.DtoEncrypt(new Dto(SvCmd.ToggleSavapi, outPut)), ctx);
+        TCP.StaticSocket.SrvTcpWriteMsg(OffuscationManager.DtoEncrypt(new Dto(SvCmd.SavapiApiAnswer, outPut)), ctx);
         MyLoggers.AvLog2("SAVAPI TOOGLE | EXIT | Savapi='" + Savapi.IsInitialized.ToString() + "', Savapi.OnAccess='" + Savapi.IsOnAccessInitialized.ToString() + "'");
       }
       catch (Exception ex)
@@ -57,7 +56,7 @@ namespace ServiceManagers.API
       {
         MyLoggers.AvLog2Error("ToogleOnAccess(" + onAccessEnabled + ")", ex);
         // Any exception is reported as a failed toggle instead of propagating to the caller.
-        return SavapiState.ToogleFailed;
+        return SavapiState.SAVAPI_ERROR;
       }
     }
   }

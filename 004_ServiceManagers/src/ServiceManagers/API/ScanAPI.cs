@@ -7,7 +7,7 @@ using System.Threading;
 using DormeNix.Managers;
 using GlobalStuff;
 using GlobalStuff.ComBasic;
-using GlobalStuff.Enums;
+using static GlobalStuff.Enums;
 using Quarantine;
 using ServiceManagers.AviraBridge;
 using ServiceManagers.Managers;
@@ -55,7 +55,7 @@ namespace ServiceManagers.API
             Variables.ScanInProgress = true;
             if (showTrayBaloon)
             {
-                Variables.SetLandeFenTrayEvent(Variables.TrayEvent.ScanStarted);
+                Variables.SetLandeFenTrayEvent(Variables.TrayEvent.ScheduledScanStarted);
             }
             // The same timestamp names the log files and is later stored as LastScanTime, so both
             // refer to when the scan started rather than when it ended.
@@ -90,7 +90,7 @@ namespace ServiceManagers.API
             });
             if (showTrayBaloon)
             {
-                Variables.SetLandeFenTrayEvent(Variables.TrayEvent.ScanFinished);
+                Variables.SetLandeFenTrayEvent(Variables.TrayEvent.ResetTooltip);
             }
             ClearScanContext();
         }
@@ -128,14 +128,14 @@ namespace ServiceManagers.API
                 // requested, so a second cancel gets CancelScanRejected.
                 if (ScanThread == null || !ScanThread.IsAlive || SavapiBridge.CancelScanCmdReceived)
                 {
-                    StaticSocket.SrvTcpWriteMsg(new Dto(SvCmd.CancelScanRejected), ctx);
+                    StaticSocket.SrvTcpWriteMsg(new Dto(SvCmd.NothingToCancel), ctx);
                     return;
                 }
                 // Only sets a flag. The bridge is expected to notice it during scanning and report
                 // back through OnScanCancelCmdHandled, which sets the message logged when the scan
                 // finishes.
                 SavapiBridge.CancelScanCmdReceived = true;
-                StaticSocket.SrvTcpWriteMsg(new Dto(SvCmd.CancelScanAccepted), ctx);
+                StaticSocket.SrvTcpWriteMsg(new Dto(SvCmd.CancelConfirmation), ctx);
             }
             catch (Exception e)
             {
@@ -380,7 +380,7 @@ namespace ServiceManagers.API
                                 MyLogManager.MyLoggers.AvLog2Error_delegate,
                                 SvcLoggers.SingleScanLogError_delegate
                             });
-                            TcpWriteMsg(new Dto(SvCmd.ScanError,
+                            TcpWriteMsg(new Dto(SvCmd.Error,
                                 Localizer.Res("IDS_SC_CouldNotReadActiveProcessesList:Could not read Active Processes list")));
                             return;
                         }
@@ -474,10 +474,10 @@ namespace ServiceManagers.API
         public static class Exclusions
         {
             private static List<string> ExcludedPathsOD =
-                BuildExcludedPathsList(ConfigApi.GetValue(ConfigKeys.ODExcludedPaths, ""));
+                BuildExcludedPathsList(ConfigApi.GetValue(ConfigKeys.FoldersExcludedFromScan, ""));
             
             private static List<string> ExcludedPathsOA =
-                BuildExcludedPathsList(ConfigApi.GetValue(ConfigKeys.OAExcludedPaths, ""));
+                BuildExcludedPathsList(ConfigApi.GetValue(ConfigKeys.UpdateWhitelist, ""));
 
             private static string[] ExcludedExtensions =
                 BuildExcludedExtensionsList(ConfigApi.GetValue(ConfigKeys.ExcludedExtensions, ""));
@@ -786,7 +786,7 @@ namespace ServiceManagers.API
 
                 switch (scheduledScanIntervalType)
                 {
-                    case ScheduledScanIntervalType.Daily:
+                    case ScheduledScanIntervalType.None:
                         // The current second is carried into the scheduled time. This keeps "now"
                         // and a target at the same hour and minute from differing only by seconds,
                         // so a matching hour and minute is not pushed out by a day.
@@ -859,11 +859,11 @@ namespace ServiceManagers.API
                 // scheduled scan. A missing or unparsable value falls back to ReportOnly.
                 ODActionOnDetection scheduledActionOnDetection =
                     ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, "")
-                        .SafeConvertEnum(ODActionOnDetection.ReportOnly);
+                        .SafeConvertEnum(ODActionOnDetection.ProvideFeedback);
 
                 string errMsg;
                 //-- Attempt to launch right now
-                var ret = TrySilentScan(scheduledScanType, SavapiActionInitiator.ScheduledScan,
+                var ret = TrySilentScan(scheduledScanType, SavapiActionInitiator.Scheduler,
                     scheduledActionOnDetection, out errMsg, true, scheduledScanCustomPath);
 
                 // After a launch succeeds, the next scan is computed from the stored interval.

@@ -2,8 +2,7 @@ using Avira.SavapiNET;
 using DormeNix.Managers;
 using GlobalStuff;
 using GlobalStuff.ComBasic;
-using GlobalStuff.Enums;
-using GlobalStuff.PipeBasic;
+using static GlobalStuff.Enums;
 using ICoreAntiVirusGw;
 using MyLogManager;
 using Newtonsoft.Json;
@@ -36,6 +35,8 @@ namespace ServiceManagers.API
 
         private static string crtSavapiFolder = Variables.SavapiFolder;
         private static string secondarySavapiFolder = Variables.SavapiFolder2;
+        // The "not OK" start value of the engine reload result (an SDK Status, so it lives on this side, not in GlobalStuff.Variables).
+        private static readonly Status KrnlModeSavapiVersionClassError = Status.InternalError;
 
         private static bool newVersionFound = false;
 
@@ -180,7 +181,7 @@ namespace ServiceManagers.API
                     Thread.CurrentThread.IsBackground = true;
                     MyLoggers.AvLog2("scheduledUpdateTimer fired");
                     string errMsg;
-                    if (SavapiBridge.TryEnterSavapiSemaphore(SavapiActionCategory.User, SavapiAction.UpUpdate, SavapiActionInitiator.SheduledTaskAttempt, null, out errMsg) == ApiResult.OK)       // if it takes long, we'll update next time
+                    if (SavapiBridge.TryEnterSavapiSemaphore(SavapiActionCategory.User, SavapiAction.UpUpdate, SavapiActionInitiator.Scheduler, null, out errMsg) == ApiResult.Success)       // if it takes long, we'll update next time
                     {
                         DoUpdate();
                     }
@@ -321,7 +322,7 @@ namespace ServiceManagers.API
 
             if (UpdateSocketConnected)
             {
-                TcpWriteMsg(OffuscationManager.DtoEncrypt(new Dto(SvCmd.UIReportStatus, msg)));
+                TcpWriteMsg(OffuscationManager.DtoEncrypt(new Dto(SvCmd.ExecuteUpdateStatus, msg)));
             }
         }
 
@@ -338,9 +339,9 @@ namespace ServiceManagers.API
         {
             string lastUpdate = ConfigApi.GetValue(ConfigKeys.LastUpdate);
             string productVersion = appVersion;
-            string savapiVersion = ConfigApi.GetValue(ConfigKeys.VdfVersion);
-            string engineVersion = ConfigApi.GetValue(ConfigKeys.EngineVersion);
-            string vdfVersion = ConfigApi.GetValue(ConfigKeys.AveVersion);
+            string savapiVersion = ConfigApi.GetValue(ConfigKeys.Spv);
+            string engineVersion = ConfigApi.GetValue(ConfigKeys.Eng);
+            string vdfVersion = ConfigApi.GetValue(ConfigKeys.Vdf);
 
             AddFile(lastUpdate, productVersion, savapiVersion, engineVersion, vdfVersion);
         }
@@ -377,7 +378,7 @@ namespace ServiceManagers.API
                 // Note: in case the UpdateSecondaryFolder updated the engine itself, UpdateSecondaryFolder() will fail due to files in use 
                 //          but in Savapi.ReloadEngine( new folder ) all the modules will be refreshed; so the next time UpdateSecondaryFolder() runs, it will find 
                 //          nothing new to do there to update.
-                var r = GlobalStuff.Variables.KrnlModeSavapiVersionClassError;
+                var r = KrnlModeSavapiVersionClassError;
                 for (int i = 0; i < 4; i++)                // if engine version and vidus definition version are not matching each other we can try again to synchronize them.
                 {
                     r = ReloadEngine(secondarySavapiFolder, ref errMsg);
@@ -720,13 +721,13 @@ namespace ServiceManagers.API
                 StatManager.IncStat(StatManager.IDs.FunctionalErrors);
                 ReportStatus("Update feature not enabled");
                 ReportStatus("FINISHED");
-                return ApiResult.LoggedOut;
+                return ApiResult.FeatureNotEnabled;
             }
 
             ApiResult r;
             string errMsg;
             r = SavapiBridge.TryEnterSavapiSemaphore(SavapiActionCategory.User, SavapiAction.UpUpdate, actionInitiator, null, out errMsg);
-            if (r != ApiResult.OK)
+            if (r != ApiResult.Success)
             {
                 ReportStatus(errMsg);
                 ReportStatus("FINISHED");
@@ -738,12 +739,12 @@ namespace ServiceManagers.API
                 ReportStatus("Update procedure initiated");
                 Util.TaskRun("UpdateAPI-DoUpdate", new Action(DoUpdate));
                 ScheduleNextUpdate(GetUpdateIntervalHr() * 1000 * 3600);
-                return ApiResult.OK;
+                return ApiResult.Success;
             } catch (Exception e)
             {
                 MyLoggers.AvLog2Error("StartUpdateNow()", e);
                 SavapiBridge.ExitSavapiSemaphore();
-                return ApiResult.UnknwonResult;
+                return ApiResult.InternalError;
             }
         }
 
@@ -755,7 +756,7 @@ namespace ServiceManagers.API
                 GlobalStuff.Variables.UpdateInProgress = true;
                 bool tempIcon = !UpdateSocketConnected;   // create a temporary icon if not linked to UI
                 if (tempIcon)
-                    Variables.SetLandeFenTrayEvent(Variables.TrayEvent.Updating);
+                    Variables.SetLandeFenTrayEvent(Variables.TrayEvent.ScheduledUpdateStarted);
                 BaseServiceRoutine.TriggerLicenseRecheck();
 
                 // check for app updates first; the engine update is skipped when a new app version is going to be installed
@@ -808,7 +809,7 @@ namespace ServiceManagers.API
                 }
 
                 if (tempIcon)
-                    Variables.SetLandeFenTrayEvent(Variables.TrayEvent.UpdateSucceeded);
+                    Variables.SetLandeFenTrayEvent(Variables.TrayEvent.ResetTooltip);
             }
             finally
             {

@@ -13,7 +13,6 @@ using Quarantine;
 using MyLogManager;
 
 using GlobalStuff;
-using GlobalStuff.DataCollection;
 using static GlobalStuff.Enums;
 using static GlobalStuff.Variables;
 
@@ -21,6 +20,7 @@ using ServiceManagers.ServiceRoutine;
 using ServiceManagers.API;
 
 using DormeNix.Managers;
+using ErrorEventArgs = Avira.SavapiNET.ErrorEventArgs;
 
 namespace ServiceManagers.AviraBridge
 {
@@ -146,13 +146,13 @@ namespace ServiceManagers.AviraBridge
         static AutoResetEvent oaQueueThreadWakeupEvent = new AutoResetEvent(false);
         static bool threadExitCmdReceived = false;
 
-        private static OAActionOnDetection crtActionOnDetection = ConfigApi.GetValue(ConfigKeys.OAAutomaticAction, "").SafeConvertEnum(OAActionOnDetection.Move2Quarantine);
+        private static OAActionOnDetection crtActionOnDetection = ConfigApi.GetValue(ConfigKeys.OAAutomaticAction, "").SafeConvertEnum(OAActionOnDetection.MoveToQuarantine);
 
         private static OAExtensions oaExtensions;
         
         private static string ScanModeStr(OAExtensions oaExt)
         {
-            if (oaExt != OAExtensions.All)
+            if (oaExt != OAExtensions.AllFiles)
                 return "SMART";
             else
                 return "ALL";
@@ -243,7 +243,7 @@ namespace ServiceManagers.AviraBridge
                             SvcLoggers.OALog($"<DETECTION> <{msg}> <{malwareDescription}> <{malwareName}> <{malwareType}>");
                             SvcLoggers.AlertsOnAccessLog($"<DETECTION> <{msg}> <{malwareName}> <{malwareType}>");
 
-                            if (oaEvent.Value.actionOnDetection == OAActionOnDetection.Move2Quarantine)
+                            if (oaEvent.Value.actionOnDetection == OAActionOnDetection.MoveToQuarantine)
                             {   MoveToQuarantine(msg, malwareName, malwareType);
                             }
                             else
@@ -263,7 +263,7 @@ namespace ServiceManagers.AviraBridge
                             else    // unlikely, very long LandeFen localization?!
                                 msgToBeDisplayedInTrayBaloon = bfr.SafeTruncate(253) + "...";
 
-                            Variables.SetLandeFenTrayEvent(Variables.TrayEvent.tray_state_realtime_threat_detected);
+                            Variables.SetLandeFenTrayEvent(Variables.TrayEvent.ShowMsgFromService);
 
                             #region  Report some OA detections @ VS AI
 
@@ -345,7 +345,7 @@ namespace ServiceManagers.AviraBridge
                 // The action and extension settings are read again from config on every start, so
                 // changes made while scanning was stopped take effect.
                 oaExtensions = ConfigApi.GetValue(ConfigKeys.OAExtensions, OAExtensions.Smart);
-                crtActionOnDetection = ConfigApi.GetValue(ConfigKeys.OAAutomaticAction, OAActionOnDetection.Move2Quarantine);
+                crtActionOnDetection = ConfigApi.GetValue(ConfigKeys.OAAutomaticAction, OAActionOnDetection.MoveToQuarantine);
 
                 // The scanners are created, and their options set, only once per load.
                 // OnAccessUnload clears this flag so the next start creates them again.
@@ -394,8 +394,8 @@ namespace ServiceManagers.AviraBridge
                 MyLoggers.AvLog("OnAccess started scan");
 
                 WSC.SendMsg("enable");
-                Variables.SetLandeFenTrayEvent(Variables.TrayEvent.tray_state_normal);
-                Variables.SetLandeFenGuiEvent(Variables.GuiEvent.MainWindowMonitorUpdate);
+                Variables.SetLandeFenTrayEvent(Variables.TrayEvent.UpdateOnAccessStatus);
+                Variables.SetLandeFenGuiEvent(Variables.GuiEvent.UpdateOnAccessStatus);
             }
             catch (Exception ex)
             {   MyLoggers.AvLog2Error("OnAccess OnAccessStartScan()", ex);
@@ -435,8 +435,8 @@ namespace ServiceManagers.AviraBridge
                 {   OnAccessEnabled = false;
                     if (sendNotifications)
                     {   WSC.SendMsg("snooze");
-                        Variables.SetLandeFenTrayEvent(Variables.TrayEvent.tray_state_normal);
-                        Variables.SetLandeFenGuiEvent(Variables.GuiEvent.MainWindowMonitorUpdate);
+                        Variables.SetLandeFenTrayEvent(Variables.TrayEvent.UpdateOnAccessStatus);
+                        Variables.SetLandeFenGuiEvent(Variables.GuiEvent.UpdateOnAccessStatus);
                     }
                     Savapi.OnAccessStopScan();
                     MyLoggers.AvLog("OnAccess stopped scan");
@@ -609,7 +609,7 @@ namespace ServiceManagers.AviraBridge
                 if (scanner.userData.malwareFound)
                 {   args.OnAccessScanAction = crtActionOnDetection.TranslateEnum(OnAccessScanAction.Deny,   // Move = Deny (we move the file ourselves)
                                 new Enum[] { OAActionOnDetection.Ignore,   OnAccessScanAction.Allow,
-                                             OAActionOnDetection.Delete,   OnAccessScanAction.Delete,
+                                             OAActionOnDetection.DeleteFile,   OnAccessScanAction.Delete,
                                              OAActionOnDetection.Undefined, OnAccessScanAction.None
                                 });
                 }
@@ -642,7 +642,7 @@ namespace ServiceManagers.AviraBridge
         /// </summary>
         public static void OnOaAutomaticActionChanged(string newActionStr)
         {
-            crtActionOnDetection = Util.SafeConvertEnum(newActionStr, OAActionOnDetection.Move2Quarantine);
+            crtActionOnDetection = Util.SafeConvertEnum(newActionStr, OAActionOnDetection.MoveToQuarantine);
         }
 
         public static void OnOaExtensionsChanged(string newOaExtensions)
@@ -733,13 +733,13 @@ namespace ServiceManagers.AviraBridge
         {
             if (Avira.SavapiNET.Savapi.IsInitialized) {
                 string savapiVersion = Variables.SavapiVersion = Avira.SavapiNET.Savapi.Version.ToString();
-                ConfigApi.SetValue(ConfigKeys.SavapiSDKVersion, savapiVersion);
+                ConfigApi.SetValue(ConfigKeys.Spv, savapiVersion);
 
                 return  UseSavapiScanner((Scanner scanner) => {
                         string savapiEngineVersion = Variables.EngineVersion = scanner.Options.SavapiEngineVersion.ToString();
                         string vdfVersion = Variables.VDFVersion = scanner.Options.VdfVersion.ToString();
-                        ConfigApi.SetValue(ConfigKeys.SavapiEngineVersion, savapiEngineVersion);
-                        ConfigApi.SetValue(ConfigKeys.VDFVersion, vdfVersion);
+                        ConfigApi.SetValue(ConfigKeys.Eng, savapiEngineVersion);
+                        ConfigApi.SetValue(ConfigKeys.Vdf, vdfVersion);
                         MyLoggers.AvLog2($"WriteSavapiVersionsToConfig({callerName}) => {savapiVersion}, {savapiEngineVersion}, {vdfVersion}");
                         return true;
                     }

@@ -1,5 +1,5 @@
 using GlobalStuff.ComBasic;
-using GlobalStuff.Enums;
+using static GlobalStuff.Enums;
 using Avira.SavapiNET;
 using System;
 using System.Collections.Generic;
@@ -87,7 +87,7 @@ namespace ServiceManagers.AviraBridge
         /// </summary>
         public static bool CrtItemNeedsProcessing = false;
 
-        private static ODActionOnDetection odActionOnDetection = ODActionOnDetection.Disinfect;
+        private static ODActionOnDetection odActionOnDetection = ODActionOnDetection.Delete;
 
 
         public class TSavapiCallbacksTimers
@@ -219,7 +219,7 @@ namespace ServiceManagers.AviraBridge
 
         public static string GetLogFileContentODScan(SvCmd comType, string file, string text, string malwareName = "")
         {
-            if (comType == SvCmd.ScanError)
+            if (comType == SvCmd.Error)
             {
                 return "<ERROR> <" + file + "> <" + text + ">";
             }
@@ -371,7 +371,7 @@ namespace ServiceManagers.AviraBridge
 
                 MyLoggers.AvLog2Error(args.ErrorData.FileDetails.Name + exception);
 
-                SvcLoggers.SingleScanLog(GetLogFileContentODScan(SvCmd.ScanError, args.ErrorData.FileDetails.Name, exception,"" ));
+                SvcLoggers.SingleScanLog(GetLogFileContentODScan(SvCmd.Error, args.ErrorData.FileDetails.Name, exception,"" ));
             }
             catch (Exception)
             {
@@ -631,7 +631,7 @@ namespace ServiceManagers.AviraBridge
                 // keep being logged, so the last values of a scan may never be sent from here.
                 if (statisticStopwatch.ElapsedMilliseconds > 300)
                 {
-                    TcpWriteMsg(new Dto(SvCmd.ScanStatsUpdate, new ulong[] {
+                    TcpWriteMsg(new Dto(SvCmd.ScanStatistics, new ulong[] {
                         ScannedFiles, ScannedItems, DetectedFiles, DetectedItems,NrOfErrors
                     }));
                     statisticStopwatch.Restart();

@@ -10,16 +10,17 @@ using GlobalStuff.ComBasic;
 using MyLogManager;
 
 using GlobalStuff;
-using GlobalStuff.Enums;
+using static GlobalStuff.Enums;
 
 using ServiceManagers.API;
 using ServiceManagers.TCP;
 
 using DormeNix.Managers;
-using Managers = DormeNix.Managers;
 
 namespace ServiceManagers.AviraBridge
 {
+    // Declared inside the namespace: at file level the alias is shadowed by the namespace ServiceManagers.Managers.
+    using Managers = DormeNix.Managers;
     using Avira.SavapiNET;
     using ICoreAntiVirusGw;
     using Quarantine;
@@ -111,7 +112,7 @@ namespace ServiceManagers.AviraBridge
                             "IDS_SC_AnUpdateIsInProgress:An update is in progress" :
                             "IDS_UP_AnUpdateIsAlreadyInProgress::Starting an update is not possible because another update is already in progress");
 
-                        return ApiResult.SavapiScanningEngine_Updating;
+                        return ApiResult.UpdateInProgress;
                     }
                     else if (Variables.ScanInProgress)
                     {
@@ -119,7 +120,7 @@ namespace ServiceManagers.AviraBridge
                             "IDS_SC_AScanIsAlreadyInProgress:Starting a scan is not possible because another scan is already in progress" :
                             "IDS_UP_AScanIsInProgress:A scan is in progress");
 
-                        return ApiResult.SavapiScanningEngine_Busy;
+                        return ApiResult.ScanInProgress;
                     }
 
                     MyLoggers.OnInternalError("TryEnterSavapiSemaphore() Failed for an unknown reason");
@@ -275,7 +276,7 @@ namespace ServiceManagers.AviraBridge
             {
                 // Any exception from the engine is reported to the GUI as LoadAvDll_Failed,
                 // whatever the cause.
-                TcpWriteMsg(new Dto(SvCmd.LoadAvDll_Failed, ex.Message));
+                TcpWriteMsg(new Dto(SvCmd.SavapiErrorNoBlocking, ex.Message));
 
                 MyLoggers.AvLog2Error("scanner.ScanFile(" + file + ")", ex);
                 return;
@@ -347,7 +348,7 @@ namespace ServiceManagers.AviraBridge
                 {
                     MyLoggers.AvLog2Error("ScanFileOrFolderList().CreateFileScanner() Failed");
                     Managers.SvcLoggers.SingleScanLogError("Could not initialize scanning engine");
-                    TcpWriteMsg(new Dto(SvCmd.ScanStop_InternalError, Localizer.Res("IDS_SC_CouldNotInitializeScanningEngine:Could not initialize scanning engine")));
+                    TcpWriteMsg(new Dto(SvCmd.Error, Localizer.Res("IDS_SC_CouldNotInitializeScanningEngine:Could not initialize scanning engine")));
                     return;
                 }
 
@@ -356,11 +357,11 @@ namespace ServiceManagers.AviraBridge
                 Managers.SvcLoggers.SingleScanLog("VDF version: " + scanner.Options.VdfVersion.ToString());
                 Managers.SvcLoggers.SingleScanLog("Enable False Positive Control: " + scanner.Options.Fpc.ToString());
                 Managers.SvcLoggers.SingleScanLog("Enable Real-time Cloud Control: " + Savapi.IsApcInitialized.ToString());
-                Managers.SvcLoggers.SingleScanLog("Detect Possibly Fraudulent Software: " + ConfigApi.GetBoolValue(ConfigKeys.BoolFPS_PossiblyFraudulent) .ToString());
-                Managers.SvcLoggers.SingleScanLog("Detect Potentially Unwanted Programs: " + ConfigApi.GetBoolValue(ConfigKeys.BoolFPS_UnwantedPrograms).ToString());
-                Managers.SvcLoggers.SingleScanLog("Scan Archives: " + ConfigApi.GetBoolValue(ConfigKeys.BoolArchives).ToString());
-                Managers.SvcLoggers.SingleScanLog("Emails: " + ConfigApi.GetBoolValue(ConfigKeys.BoolOD_Emails).ToString());
-                Managers.SvcLoggers.SingleScanLog("Exceptions: " + ConfigApi.GetValue(ConfigKeys.ExceptionsList));
+                Managers.SvcLoggers.SingleScanLog("Detect Possibly Fraudulent Software: " + ConfigApi.GetBoolValue(ConfigKeys.OdAdware) .ToString());
+                Managers.SvcLoggers.SingleScanLog("Detect Potentially Unwanted Programs: " + ConfigApi.GetBoolValue(ConfigKeys.OdPua).ToString());
+                Managers.SvcLoggers.SingleScanLog("Scan Archives: " + ConfigApi.GetBoolValue(ConfigKeys.OdScanInsideCompressedFiles).ToString());
+                Managers.SvcLoggers.SingleScanLog("Emails: " + ConfigApi.GetBoolValue(ConfigKeys.OdScanMimAttachSeparately).ToString());
+                Managers.SvcLoggers.SingleScanLog("Exceptions: " + ConfigApi.GetValue(ConfigKeys.FoldersExcludedFromScan));
                 Managers.SvcLoggers.SingleScanLog("Action on detection: " + actionOnDetection.ToString());
 
                 CrtScanStage = ScanStage.Scanning;
@@ -407,9 +408,9 @@ namespace ServiceManagers.AviraBridge
                                     BridgeOnDemand.NrOfErrors };
                 // The order in results is fixed: files scanned, items scanned, detected files,
                 // detected items, errors. Index 4 is overwritten below.
-                TcpWriteMsg(new Dto(SvCmd.ReportScanStats, results));
+                TcpWriteMsg(new Dto(SvCmd.ScanStatistics, results));
 
-                TcpWriteMsg(new Dto(SvCmd.ScanPostgressStop));
+                TcpWriteMsg(new Dto(SvCmd.ScanStage_ScanFinished));
 
 
                 //Apply selected actions
@@ -427,7 +428,7 @@ namespace ServiceManagers.AviraBridge
                             // Action failures are added to the scan errors and the stats are sent
                             // again. For example, 2 scan errors plus 3 failed quarantines gives 5.
                             results[4] = BridgeOnDemand.NrOfErrors + BridgeOnDemand.ErrorsDuringApplyingActions;
-                            TcpWriteMsg(new Dto(SvCmd.ReportScanStats, results));
+                            TcpWriteMsg(new Dto(SvCmd.ScanStatistics, results));
                             Managers.SvcLoggers.SingleScanLog($"Number of errors or warnings: {BridgeOnDemand.NrOfErrors + BridgeOnDemand.ErrorsDuringApplyingActions }");
                         }
 
@@ -436,7 +437,7 @@ namespace ServiceManagers.AviraBridge
                 }
 
                 CrtScanStage = ScanStage.Finished;
-                TcpWriteMsg(new Dto(SvCmd.ReportAllScanCompleted));
+                TcpWriteMsg(new Dto(SvCmd.ScanStage_ActionOnDetectionFinished));
 
                 // cool-down / delay between two scans
                 Thread.Sleep(700);
@@ -466,13 +467,13 @@ namespace ServiceManagers.AviraBridge
             var sendDtoTimer = Stopwatch.StartNew();
 
             bool quarantineDll = false;
-            TcpWriteMsg(new Dto(SvCmd.InfectedFilesStart, BridgeOnDemand.InfectedFiles.Count));
+            TcpWriteMsg(new Dto(SvCmd.ScanStage_ActionOnDetectionStarted, BridgeOnDemand.InfectedFiles.Count));
 
             // The quarantine store is switched to OD mode for this loop and switched back to TDD
             // at the end. An exception inside the loop would skip the switch back.
             if (actionOnDetection == ODActionOnDetection.Quarantine)
             {
-                QuarantineXmlConnector.SetMode(QuarantineXmlConnector.Mode.OD);
+                QuarantineXmlConnector.SetMode(QuarantineXmlConnector.Mode.InMemory);
                 quarantineDll = true;
             }
 
@@ -508,14 +509,14 @@ namespace ServiceManagers.AviraBridge
                 //notify front-end - meaning that a detected file has been processed
                 if (sendDtoTimer.ElapsedMilliseconds > 300)
                 {
-                    TcpWriteMsg(new Dto(SvCmd.InfectedFilesDone, poz));
+                    TcpWriteMsg(new Dto(SvCmd.ScanStage_ActionOnDetectionStatistics, poz));
                     sendDtoTimer.Restart();
                 }
             }
 
             if (quarantineDll)
             {
-                QuarantineXmlConnector.SetMode(QuarantineXmlConnector.Mode.TDD);
+                QuarantineXmlConnector.SetMode(QuarantineXmlConnector.Mode.OnDisk);
             }
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Configuration;
 using GlobalStuff;
-using GlobalStuff.Enums;
+using static GlobalStuff.Enums;
 using Avira.SavapiNET;
 
 namespace ServiceManagers.AviraBridge

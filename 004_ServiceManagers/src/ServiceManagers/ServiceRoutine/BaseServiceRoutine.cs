@@ -1,4 +1,3 @@
-using GlobalStuff.ConfigManager;
 using GlobalStuff;
 using ServiceManagers.API;
 using MyLogManager;
@@ -9,7 +8,6 @@ using System.Threading;
 using Avira.SavapiNET;
 using DormeNix.Managers;
 using ServiceManagers.AviraBridge;
-using ServiceManagers.Quarantine.ProgramQuarantine;
 
 
 namespace ServiceManagers.ServiceRoutine
@@ -164,7 +162,7 @@ namespace ServiceManagers.ServiceRoutine
                 }
                 Thread.Sleep(1000);
             }
-            return Variables.SetLandeFenTrayEvent(Variables.TrayEvent.EV_COREAVTRAY_LICENSE_RECHECK);
+            return Variables.SetLandeFenTrayEvent(Variables.TrayEvent.VerifyLicenseActivation);
         }
     }
 }

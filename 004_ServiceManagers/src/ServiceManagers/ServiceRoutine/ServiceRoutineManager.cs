@@ -3,7 +3,6 @@ using Avira.SavapiNET;
 using GlobalStuff;
 using ServiceManagers.API;
 using ServiceManagers.ServiceRoutine.Toogle;
-using GlobalStuff.ConfigManager;
 using MyLogManager;
 
 namespace ServiceManagers.ServiceRoutine
@@ -41,9 +40,9 @@ namespace ServiceManagers.ServiceRoutine
             if (Variables.UpdateInProgress)
             {
                 MyLoggers.AvLog2("Savapi State - Update in progress");
-                return Enums.ServiceState.SERVICE_STATE_PAUSED;
+                return Enums.ServiceState.UpdateInProgress;
             }
-            return Enums.ServiceState.SERVICE_STATE_RESUMING;
+            return Enums.ServiceState.SavapiFree;
         }
 
     }

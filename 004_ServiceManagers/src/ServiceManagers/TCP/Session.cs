@@ -1,6 +1,6 @@
 using GlobalStuff;
 using GlobalStuff.ComBasic;
-using GlobalStuff.Enums;
+using static GlobalStuff.Enums;
 using ICoreAntiVirusGw;
 using ICoreAntiVirusGw.Entities;
 using Newtonsoft.Json;
@@ -8,7 +8,7 @@ using Quarantine;
 using ServiceManagers.API;
 using ServiceManagers.AviraBridge;
 using ServiceManagers.ServiceRoutine;
-using static StaticSocket;
+using static ServiceManagers.TCP.StaticSocket;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -84,7 +84,7 @@ namespace ServiceManagers.TCP
 
         private string BuildResponseStr(bool succeeded, string additionalInfo = null)
         {
-            return MkApiResponseStr(succeeded ? ApiResult.Succeeded : ApiResult.Failed, additionalInfo);
+            return MkApiResponseStr(succeeded ? ApiResult.Success : ApiResult.Error, additionalInfo);
         }
 
         private string BuildResponseStr<T2>(ApiResult enumVal1, T2 enumVal2, string additionalInfo = null) where T2 : Enum, IConvertible
@@ -169,7 +169,7 @@ namespace ServiceManagers.TCP
 
             #region we give a new chance
 
-            var sendDto = new Dto(SvCmd.GetSavapiBridgeState, ServiceRoutineManager.Service_SavapiBridgeState());
+            var sendDto = new Dto(SvCmd.SavapiStatus, ServiceRoutineManager.Service_SavapiBridgeState());
             TcpWriteMsg(sendDto);
 
             #endregion
@@ -197,25 +197,25 @@ namespace ServiceManagers.TCP
             {
                 switch (recvDto?.Type)
                 {
-                case SvCmd.GetSavapiBridgeState:
+                case SvCmd.SavapiStatus:
 
                     var savapiBridgeState = ServiceRoutineManager.Service_SavapiBridgeState();
-                    TcpWriteApiResponse(new Dto(SvCmd.GetSavapiBridgeState, savapiBridgeState));
+                    TcpWriteApiResponse(new Dto(SvCmd.SavapiStatus, savapiBridgeState));
                     break;
 
 
-                case SvCmd.ToogleSavapi:
+                case SvCmd.SavapiApiToogle:
 
                     SavapiApi.ToogleSavapi(ctx, Util.SafeConvertBool(recvDto.Data));
                     break;
 
-                case SvCmd.ToogleOnAccess:
+                case SvCmd.SavapiOnAccessToogle:
 
                     var state = SavapiApi.ToogleOnAccess(Util.SafeConvertBool(recvDto.Data));
-                    TcpWriteApiResponse(new Dto(SvCmd.ToogleOnAccessResult, state));
+                    TcpWriteApiResponse(new Dto(SvCmd.SavapiApiAnswer, state));
                     break;
 
-                case SvCmd.Socket_CloseItself:
+                case SvCmd.DoNotExpectMore:
                     MyLogManager.MyLoggers.AvLog2Warn("Socket will close itself from SERVICE because we CAN NOT proceed ");
                     ctx.socket.Shutdown(SocketShutdown.Both);
                     return;
@@ -224,7 +224,7 @@ namespace ServiceManagers.TCP
                 {
                     CacheGlobalScanVariables();
 
-                    ScanApi.FullScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.DefaultActionOnDetection, string.Empty), ODActionOnDetection.RepairOrDeleteFile), out _);
+                    ScanApi.FullScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), out _);
                     break;
                 }
 
@@ -232,7 +232,7 @@ namespace ServiceManagers.TCP
                 {
                     CacheGlobalScanVariables();
 
-                    ScanApi.CustomScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.DefaultActionOnDetection, string.Empty), ODActionOnDetection.RepairOrDeleteFile), recvDto.DataStr, out _);
+                    ScanApi.CustomScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), recvDto.DataStr, out _);
                     break;
                 }
 
@@ -240,7 +240,7 @@ namespace ServiceManagers.TCP
                 {
                     CacheGlobalScanVariables();
 
-                    ScanApi.QuickScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.DefaultActionOnDetection, string.Empty), ODActionOnDetection.RepairOrDeleteFile), out _);
+                    ScanApi.QuickScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), out _);
                     break;
                 }
                                     
@@ -249,16 +249,16 @@ namespace ServiceManagers.TCP
                 {
                     CacheGlobalScanVariables();
 
-                    ScanApi.Rescan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.DefaultActionOnDetection, string.Empty), ODActionOnDetection.RepairOrDeleteFile), out _, recvDto.DataStr);
+                    ScanApi.Rescan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), out _, recvDto.DataStr);
                     break;
                 }
 
-                case SvCmd.CancelScan:
+                case SvCmd.CancelReqest:
                     ScanApi.CancelScan_Async(ctx);
                     break;
                                     
 
-                case SvCmd.Update:
+                case SvCmd.ExecuteUpdate:
                 {
                     UpdateApi.UpdateCtx = this.ctx;
                     UpdateApi.StartUpdateNow(SavapiActionInitiator.Gui);
@@ -270,49 +270,49 @@ namespace ServiceManagers.TCP
                 {
                     MyLogManager.MyLoggers.AvLog2("[RA] (or GUI or [avremediation]) StartSilentUpdate");
 
-                    var silentUpdateRet= UpdateApi.StartUpdateNow(SavapiActionInitiator.PrivoLixAutomation);
+                    var silentUpdateRet= UpdateApi.StartUpdateNow(SavapiActionInitiator.RemoteAdmin);
 
                     TcpWriteApiResponse(new Dto(SvCmd.SilentUpdate, MkApiResponseStr(silentUpdateRet, (string)null)));
                     break;
                 }
 
-                case SvCmd.GetOverviewViewSettings:
+                case SvCmd.GetOverviewWindowParams:
                 {
                     // get OverviewView settings
                     var items = ConfigApi.GetOverviewViewSettings();
                     var strItems = Util.SafeStrJoin(items);
-                    TcpWriteMsg(new Dto(SvCmd.GetOverviewViewSettings, strItems));
+                    TcpWriteMsg(new Dto(SvCmd.GetOverviewWindowParams, strItems));
                     break;
                 }
-                case SvCmd.GetUpdateHistory:
+                case SvCmd.GetUpdateWindowParams:
                 {
                     // get Update History
                     var itemsAsJson = UpdateHistoryConnector.GetAllData();
-                    TcpWriteMsg(new Dto(SvCmd.GetUpdateHistory, Newtonsoft.Json.JsonConvert.SerializeObject(itemsAsJson)));
+                    TcpWriteMsg(new Dto(SvCmd.GetUpdateWindowParams, Newtonsoft.Json.JsonConvert.SerializeObject(itemsAsJson)));
                     break;
                 }
-                case SvCmd.GetAboutViewSettings:
+                case SvCmd.GetAboutWindowParams:
                 {
                     // get AboutView settings
                     var items = ConfigApi.GetAboutViewSettings();
                     var strItems = Util.SafeStrJoin(items);
-                    TcpWriteMsg(new Dto(SvCmd.GetAboutViewSettings, strItems));
+                    TcpWriteMsg(new Dto(SvCmd.GetAboutWindowParams, strItems));
                     break;
                 }
-                case SvCmd.GetScanViewSettings:
+                case SvCmd.GetScanWindowParams:
                 {
                     // get ScanView settings
                     var items = ConfigApi.GetScanViewSettings();
                     var strItems = Util.SafeStrJoin(items);
-                    TcpWriteMsg(new Dto(SvCmd.GetScanViewSettings, strItems));
+                    TcpWriteMsg(new Dto(SvCmd.GetScanWindowParams, strItems));
                     break;
                 }
-                case SvCmd.GetConfigViewSettings:
+                case SvCmd.GetConfigWindowParams:
                 {
                     // get ConfigView settings
                     var items = ConfigApi.GetConfigViewSettings();
                     var strItems = Util.SafeStrJoin(items, Constants.ConfigViewSettingsCategorySplitter);
-                    TcpWriteMsg(new Dto(SvCmd.GetConfigViewSettings, strItems));
+                    TcpWriteMsg(new Dto(SvCmd.GetConfigWindowParams, strItems));
                     break;
                 }
                 case SvCmd.GetRealtimeViewSettings:
@@ -365,17 +365,17 @@ namespace ServiceManagers.TCP
                 }
                                         
 
-                case SvCmd.RestoreQuarantinedItems:
+                case SvCmd.RestoreQuarantinedFiles:
                 {
                     try
                     {
                         var files = Util.SafeStrSplit(recvDto.DataStr);
                         bool restoreResult = QuarantineApi.RestoreFiles(files);
-                        TcpWriteApiResponse(new Dto(SvCmd.RestoreQuarantinedItems, BuildResponseStr(restoreResult)));
+                        TcpWriteApiResponse(new Dto(SvCmd.RestoreQuarantinedFiles, BuildResponseStr(restoreResult)));
                     }
                     catch (Exception e)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RestoreQuarantinedItems, MkApiResponseStr(ApiResult.Exception, e.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.RestoreQuarantinedFiles, MkApiResponseStr(ApiResult.InternalError, e.Message)));
                     }
                     break;
                 }
@@ -391,13 +391,13 @@ namespace ServiceManagers.TCP
                     }
                     catch (Exception e)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RaRestoreQuarantinedItemsById, MkApiResponseStr(ApiResult.Exception, e.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.RaRestoreQuarantinedItemsById, MkApiResponseStr(ApiResult.InternalError, e.Message)));
                     }
                     break;
                 }
                                         
 
-                case SvCmd.RaDeleteQuarantinedItemsById:
+                case SvCmd.DeleteQuarantinedFiles:
                 {
                     try
                     {
@@ -405,11 +405,11 @@ namespace ServiceManagers.TCP
                         List<string> ids = JsonConvert.DeserializeObject<List<string>>(jsonIds);
                         bool result = QuarantineApi.DeleteFiles(ids);
 
-                        TcpWriteApiResponse(new Dto(SvCmd.RaDeleteQuarantinedItemsById, BuildResponseStr(result)));
+                        TcpWriteApiResponse(new Dto(SvCmd.DeleteQuarantinedFiles, BuildResponseStr(result)));
                     }
                     catch (Exception e)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RaDeleteQuarantinedItemsById, MkApiResponseStr(ApiResult.Exception, e.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.DeleteQuarantinedFiles, MkApiResponseStr(ApiResult.InternalError, e.Message)));
                     }
 
                     break;
@@ -425,7 +425,7 @@ namespace ServiceManagers.TCP
                     }
                     catch (Exception e)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RaDeleteQuarantinedItemsById2, MkApiResponseStr(ApiResult.Exception, e.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.RaDeleteQuarantinedItemsById2, MkApiResponseStr(ApiResult.InternalError, e.Message)));
                     }
                     break;
                 }
@@ -452,16 +452,16 @@ namespace ServiceManagers.TCP
                         }
                         if (errCount == 0)
                         {
-                            TcpWriteApiResponse(new Dto(SvCmd.DeleteItemsFromOS, MkApiResponseStr(ApiResult.Succeeded)));
+                            TcpWriteApiResponse(new Dto(SvCmd.DeleteItemsFromOS, MkApiResponseStr(ApiResult.Success)));
                         }
                         else
                         {
-                            TcpWriteApiResponse(new Dto(SvCmd.DeleteItemsFromOS, MkApiResponseStr(ApiResult.Failed, string.Format(Localizer.Res("IDS_RE_ItemsWereDeleted:{0} items out of {1} items were deleted, last error message: {2}"), totalCount - errCount, totalCount, lastError))));
+                            TcpWriteApiResponse(new Dto(SvCmd.DeleteItemsFromOS, MkApiResponseStr(ApiResult.Error, string.Format(Localizer.Res("IDS_RE_ItemsWereDeleted:{0} items out of {1} items were deleted, last error message: {2}"), totalCount - errCount, totalCount, lastError))));
                         }
                     }
                     catch (Exception e)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.DeleteItemsFromOS, MkApiResponseStr(ApiResult.Exception, e.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.DeleteItemsFromOS, MkApiResponseStr(ApiResult.InternalError, e.Message)));
                     }
                     break;
                 }
@@ -487,14 +487,14 @@ namespace ServiceManagers.TCP
                             MyLogManager.MyLoggers.AvLog2Error("Reading config value " + strCfgKey + " / " + cfgDefaultValue, ex);
                         }
 
-                        TcpWriteApiResponse(new Dto(SvCmd.GetConfigValue, MkApiResponseStr(ApiResult.Succeeded, resStr)));
+                        TcpWriteApiResponse(new Dto(SvCmd.GetConfigValue, MkApiResponseStr(ApiResult.Success, resStr)));
                         break;
                     }
 
                     var errorStr = "Session.GetConfigValue received wrong no of strings";
                     MyLogManager.MyLoggers.OnInternalError(errorStr);
 
-                    TcpWriteApiResponse(new Dto(SvCmd.GetConfigValue, MkApiResponseStr(ApiResult.Failed, errorStr)));
+                    TcpWriteApiResponse(new Dto(SvCmd.GetConfigValue, MkApiResponseStr(ApiResult.Error, errorStr)));
                     break;
                 }
 
@@ -506,7 +506,7 @@ namespace ServiceManagers.TCP
                     {
                         var errorStr = $"SetConfigValue({strCfgKeyValue}) received null or empty param";
                         MyLogManager.MyLoggers.OnInternalError(errorStr);
-                        TcpWriteApiResponse(new Dto(SvCmd.SetConfigValue, MkApiResponseStr(ApiResult.InvalidArgument, errorStr)));
+                        TcpWriteApiResponse(new Dto(SvCmd.SetConfigValue, MkApiResponseStr(ApiResult.WrongParameter, errorStr)));
                         break;
                     }
 
@@ -521,18 +521,18 @@ namespace ServiceManagers.TCP
                             var cfgKey = (ConfigKeys)Enum.Parse(typeof(ConfigKeys), strCfgKey);
 
                             ConfigApi.SetValue(cfgKey, cfgValue);
-                            TcpWriteApiResponse(new Dto(SvCmd.SetConfigValue, MkApiResponseStr(ApiResult.Succeeded)));
+                            TcpWriteApiResponse(new Dto(SvCmd.SetConfigValue, MkApiResponseStr(ApiResult.Success)));
                             break;
                         }
                         catch (Exception ex)
                         {
                             MyLogManager.MyLoggers.OnInternalError("Session.SetConfigValue(" + strCfgKey + ", " + cfgValue + ")", ex);
-                            TcpWriteApiResponse(new Dto(SvCmd.SetConfigValue, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                            TcpWriteApiResponse(new Dto(SvCmd.SetConfigValue, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                             break;
                         }
                     }
                     MyLogManager.MyLoggers.OnInternalError("Session.SetConfigValue(" + strCfgKeyValue + ") ERROR: Wrong format");
-                    TcpWriteApiResponse(new Dto(SvCmd.SetConfigValue, MkApiResponseStr(ApiResult.InvalidArgument, strCfgKeyValue)));
+                    TcpWriteApiResponse(new Dto(SvCmd.SetConfigValue, MkApiResponseStr(ApiResult.WrongParameter, strCfgKeyValue)));
                     break;
                 }
 
@@ -542,7 +542,7 @@ namespace ServiceManagers.TCP
                     try
                     {
                         var multiValues = ((string)recvDto.Data).Split(Constants.FileSplitterArr);
-                        var retValues = new StringBuilder(MkApiResponseStr(ApiResult.Succeeded));
+                        var retValues = new StringBuilder(MkApiResponseStr(ApiResult.Success));
                         for (var idx = 0; idx < multiValues.Length; idx += 2)
                         {
                             var result = string.Empty;
@@ -565,12 +565,12 @@ namespace ServiceManagers.TCP
                             }
                             retValues.Append(result);
                         }
-                        TcpWriteApiResponse(new Dto(SvCmd.GetConfigValues, MkApiResponseStr(ApiResult.Succeeded, retValues.ToString())));
+                        TcpWriteApiResponse(new Dto(SvCmd.GetConfigValues, MkApiResponseStr(ApiResult.Success, retValues.ToString())));
                     }
                     catch (Exception ex)
                     {
                         MyLogManager.MyLoggers.OnInternalError("Session.GetConfigValues(" + recvDto.DataStr + ")", ex);
-                        TcpWriteApiResponse(new Dto(SvCmd.GetConfigValues, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.GetConfigValues, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                     }
                     #endregion
                     break;
@@ -581,7 +581,7 @@ namespace ServiceManagers.TCP
                     TcpWriteApiResponse(new Dto(SvCmd.RaGetOnAccessActualStatus, Variables.StoppingService ? null : (BridgeOnAccess.OnAccessEnabled ? "1" : "0")));
                     break;
                 }
-                case SvCmd.RaSetOnAccessStatus:
+                case SvCmd.OnAccessSvc:
                 {
                     MyLogManager.MyLoggers.AvLog2("[RA] (or GUI or [avremediation]) SetOnAccessActualStatus: " + (recvDto.Data as string).SafeTruncate());
 
@@ -590,12 +590,12 @@ namespace ServiceManagers.TCP
                         var enableOnAccess = Util.SafeConvertBool(recvDto.Data);
                         var toggled = SavapiApi.ToogleOnAccess(enableOnAccess);
 
-                        TcpWriteApiResponse(new Dto(SvCmd.RaSetOnAccessStatus, toggled == SavapiState.onaccess_running ? MkApiResponseStr(ApiResult.Succeeded) :
-                            toggled == SavapiState.busy ? BuildResponseStr(ApiResult.InvalidParam, SvInternalRetCode.OnAccess_Shutting_down) : BuildResponseStr(ApiResult.Failed, SvInternalRetCode.OnAccess_Could_not_disable, toggled)));
+                        TcpWriteApiResponse(new Dto(SvCmd.OnAccessSvc, toggled == SavapiState.SAVAPI_OK ? MkApiResponseStr(ApiResult.Success) :
+                            toggled == SavapiState.SAVAPI_BUSY ? BuildResponseStr(ApiResult.WrongParameter, SvInternalRetCode.OnAccess_Shutting_down) : BuildResponseStr(ApiResult.Error, SvInternalRetCode.OnAccess_Could_not_disable, toggled)));
                     }
                     catch (Exception ex)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RaSetOnAccessStatus, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.OnAccessSvc, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                     }
                     break;
                 }
@@ -617,8 +617,8 @@ namespace ServiceManagers.TCP
                                 if (licenseOK)
                                 {
                                     result = "1";
-                                    Variables.SetLandeFenTrayEvent(Variables.TrayEvent.LicenseChanged);
-                                    Variables.SetLandeFenGuiEvent(Variables.GuiEvent.ActivationPerformed);
+                                    Variables.SetLandeFenTrayEvent(Variables.TrayEvent.ReloadLicenseInfoFile);
+                                    Variables.SetLandeFenGuiEvent(Variables.GuiEvent.ReloadLicenseInfoFile);
                                     
                                     UpdateApi.ScheduleNextUpdate(-1); // Use updaterPeriodHours as defined in "Config.Main.ini" because the license key just changed
                                     ScanApi.InitScanScheduler();
@@ -655,24 +655,24 @@ namespace ServiceManagers.TCP
                     {
                         var s = new TxtSerializer();
 
-                        s.Add(ConfigApi.GetValue(ConfigKeys.FreqInHoursUpdateCmd, "2"));
-                        s.Add(((int)Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ScheduledScanIntervalType, string.Empty), ScheduledScanIntervalType.OncePerWeek)).ToString());
-                        s.Add(((int)Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ScheduledScanDayOfTheWeek, string.Empty), DayOfWeek.Wednesday)).ToString());
-                        s.Add(ConfigApi.GetValue(ConfigKeys.ScheduledScanDayOfTheMounth, "15"));
-                        s.Add(ConfigApi.GetValue(ConfigKeys.ScheduledScanHour, "10"));
-                        s.Add(ConfigApi.GetValue(ConfigKeys.ScheduledScanMinute, "0"));
-                        s.Add(((int)Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ScheduledScanType, string.Empty), GlobalStuff.Enums.ScanType.QuickScan)).ToString());
-                        s.Add(ConfigApi.GetValue(ConfigKeys.ScheduleScanCustomPath, string.Empty));
+                        s.Add(ConfigApi.GetValue(ConfigKeys.UpdateIntervalHour, "2"));
+                        s.Add(((int)Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.AutomaticScanIntervalType, string.Empty), ScheduledScanIntervalType.Weekly)).ToString());
+                        s.Add(((int)Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.AutomaticScanDayInWeek, string.Empty), DayOfWeek.Wednesday)).ToString());
+                        s.Add(ConfigApi.GetValue(ConfigKeys.AutomaticScanDayInMonth, "15"));
+                        s.Add(ConfigApi.GetValue(ConfigKeys.AutomaticScanHour, "10"));
+                        s.Add(ConfigApi.GetValue(ConfigKeys.AutomaticScanMinutes, "0"));
+                        s.Add(((int)Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.AutomaticScanType, string.Empty), GlobalStuff.Enums.ScanType.Quick)).ToString());
+                        s.Add(ConfigApi.GetValue(ConfigKeys.AutomaticScanCustomPath, string.Empty));
 
                         s.Add(ConfigApi.GetValue(ConfigKeys.FoldersExcludedFromScan, string.Empty));
-                        s.Add(ConfigApi.GetValue(ConfigKeys.ExtensionsExcluded, string.Empty));
-                        s.Add(ConfigApi.GetValue(ConfigKeys.ProcessesExcludedFromOnAccess, string.Empty));
+                        s.Add(ConfigApi.GetValue(ConfigKeys.ExcludedExtensions, string.Empty));
+                        s.Add(ConfigApi.GetValue(ConfigKeys.ExcludedProcessesList, string.Empty));
 
                         TcpWriteApiResponse(new Dto(SvCmd.GetConfig, s.ToString()));
                     }
                     catch (Exception ex)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.GetConfig, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.GetConfig, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                     }
                     break;
                 }
@@ -703,11 +703,11 @@ namespace ServiceManagers.TCP
                         {
                             var errMsg = "Could not deserialize RaSetConfig parameters - Exception: " + ex.Message;
                             MyLogManager.MyLoggers.AvLog2("RaSetConfig - " + errMsg);
-                            TcpWriteApiResponse(new Dto(SvCmd.RaSetConfig, MkApiResponseStr(ApiResult.InvalidParam, errMsg)));
+                            TcpWriteApiResponse(new Dto(SvCmd.RaSetConfig, MkApiResponseStr(ApiResult.WrongParameter, errMsg)));
                             break;
                         }
 
-                        if (cfg.ScheduledScanParameters.IntervalType == ScheduledScanParams.ScanIntervalType.OncePerWeek)
+                        if (cfg.ScheduledScanParameters.IntervalType == ScheduledScanParams.ScanIntervalType.Week)
                         {
                             // in this case, the day of the month param is not present
                             cfg.ScheduledScanParameters.DayOfTheMonth = 15;
@@ -722,15 +722,15 @@ namespace ServiceManagers.TCP
                         try
                         {
                             var scheduledScanIntervalType =
-                                cfg.ScheduledScanParameters.IntervalType == ScheduledScanParams.ScanIntervalType.Daily ? ScheduledScanIntervalType.EveryDay :
-                                cfg.ScheduledScanParameters.IntervalType == ScheduledScanParams.ScanIntervalType.OncePerWeek ? ScheduledScanIntervalType.OncePerWeek :
-                                cfg.ScheduledScanParameters.IntervalType == ScheduledScanParams.ScanIntervalType.OncePerMonth ? ScheduledScanIntervalType.OncePerMonth :
+                                cfg.ScheduledScanParameters.IntervalType == ScheduledScanParams.ScanIntervalType.Day ? ScheduledScanIntervalType.None :
+                                cfg.ScheduledScanParameters.IntervalType == ScheduledScanParams.ScanIntervalType.Week ? ScheduledScanIntervalType.Weekly :
+                                cfg.ScheduledScanParameters.IntervalType == ScheduledScanParams.ScanIntervalType.Month ? ScheduledScanIntervalType.Monthly :
                                 throw new Exception("Invalid IntervalType: " + cfg.ScheduledScanParameters.IntervalType);
 
                             var scanType =
-                                cfg.ScheduledScanParameters.ScanType == ICoreAntiVirusGw.ScanType.FullScan ? GlobalStuff.Enums.ScanType.FullScan :
-                                cfg.ScheduledScanParameters.ScanType == ICoreAntiVirusGw.ScanType.QuickScan ? GlobalStuff.Enums.ScanType.QuickScan :
-                                cfg.ScheduledScanParameters.ScanType == ICoreAntiVirusGw.ScanType.CustomScan ? GlobalStuff.Enums.ScanType.CustomScan :
+                                cfg.ScheduledScanParameters.ScanType == ICoreAntiVirusGw.ScanType.FullScan ? GlobalStuff.Enums.ScanType.Full :
+                                cfg.ScheduledScanParameters.ScanType == ICoreAntiVirusGw.ScanType.QuickScan ? GlobalStuff.Enums.ScanType.Quick :
+                                cfg.ScheduledScanParameters.ScanType == ICoreAntiVirusGw.ScanType.CustomScan ? GlobalStuff.Enums.ScanType.Custom :
                                 throw new Exception("Invalid ScanType: " + cfg.ScheduledScanParameters.ScanType);
 
                             ScanApi.SetScheduledScanParams(scheduledScanIntervalType, cfg.ScheduledScanParameters.DayOfTheMonth, (DayOfWeek)cfg.ScheduledScanParameters.DayOfTheWeek, cfg.ScheduledScanParameters.Hour, cfg.ScheduledScanParameters.Minute, scanType, cfg.ScheduledScanParameters.CustomPath);
@@ -738,23 +738,23 @@ namespace ServiceManagers.TCP
                         catch (Exception ex)
                         {
                             MyLogManager.MyLoggers.AvLog2("RaSetConfig - " + ex.Message);
-                            TcpWriteApiResponse(new Dto(SvCmd.RaSetConfig, MkApiResponseStr(ApiResult.InvalidParam, ex.Message)));
+                            TcpWriteApiResponse(new Dto(SvCmd.RaSetConfig, MkApiResponseStr(ApiResult.WrongParameter, ex.Message)));
                             break;
                         }
 
                         var folderExclusions = string.Join("|", cfg.ExcludedPathsFromScan);
                         ConfigApi.SetValue(ConfigKeys.FoldersExcludedFromScan, folderExclusions);
-                        ConfigApi.SetValue(ConfigKeys.FoldersExcludedFromOnAccess, folderExclusions);
+                        ConfigApi.SetValue(ConfigKeys.UpdateWhitelist, folderExclusions);
 
                         ScanApi.Exclusions.SetExcludedExtensions(string.Join("|", cfg.ExcludedFileExtensions));
                         BridgeOnAccess.SetExcludedProcessesList(string.Join("|", cfg.ExcludedProcesses));
 
                         MyLogManager.MyLoggers.AvLog2("RaSetConfig succeeded");
-                        TcpWriteApiResponse(new Dto(SvCmd.RaSetConfig, ApiResult.Succeeded));
+                        TcpWriteApiResponse(new Dto(SvCmd.RaSetConfig, ApiResult.Success));
                     }
                     catch (Exception ex)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RaSetConfig, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.RaSetConfig, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                     }
                     break;
                 }
@@ -858,7 +858,7 @@ namespace ServiceManagers.TCP
                                     ThreatCategory = category,
                                     ThreatCategoryString = threatCategory,
                                     ThreatSeverity = ThreatSeverity.Severe, // Avira does not deal with severities
-                                    ThreatType = ThreatType.Undefined
+                                    ThreatType = ThreatType.Unknown
                                 };
                                 detectionDetailsList.Add(detectionDetails);
 
@@ -896,9 +896,9 @@ namespace ServiceManagers.TCP
                         var s = new TxtSerializer();
 
                         s.Add(LicensingManager.ActivationType);
-                        s.Add(DateTime.Now.Subtract(Util.SafeConvertStringToDatetime(ConfigApi.GetCachedConfigValue(ConfigKeys.LastUpdateExecRes, ref Variables.LastUpdate, string.Empty))).TotalHours < 12D);
-                        s.Add(ConfigApi.GetCachedConfigValue(ConfigKeys.ActualVdfVersion, ref Variables.VDFVersion, string.Empty));
-                        s.Add(ConfigApi.GetCachedConfigValue(ConfigKeys.ActualSavapiEngineVersion, ref Variables.EngineVersion, string.Empty));
+                        s.Add(DateTime.Now.Subtract(Util.SafeConvertStringToDatetime(ConfigApi.GetCachedConfigValue(ConfigKeys.LastUpdate, ref Variables.LastUpdate, string.Empty))).TotalHours < 12D);
+                        s.Add(ConfigApi.GetCachedConfigValue(ConfigKeys.Vdf, ref Variables.VDFVersion, string.Empty));
+                        s.Add(ConfigApi.GetCachedConfigValue(ConfigKeys.Eng, ref Variables.EngineVersion, string.Empty));
                         s.Add(LicensingManager.ExpirationDate);
                         s.Add("1.0.181.0");
 
@@ -926,7 +926,7 @@ namespace ServiceManagers.TCP
                     }
                     catch (Exception ex)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.GetHealthStatus, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.GetHealthStatus, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                     }
                     break;
                 }
@@ -943,7 +943,7 @@ namespace ServiceManagers.TCP
                     }
                     catch (Exception ex)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RaGetStatistics, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.RaGetStatistics, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                     }
                     break;
                 }
@@ -954,16 +954,16 @@ namespace ServiceManagers.TCP
                     {
                         if (StatManager.ResetAllStats())
                         {
-                            TcpWriteApiResponse(new Dto(SvCmd.RaResetStatistics, ApiResult.Succeeded));
+                            TcpWriteApiResponse(new Dto(SvCmd.RaResetStatistics, ApiResult.Success));
                         }
                         else
                         {
-                            TcpWriteApiResponse(new Dto(SvCmd.RaResetStatistics, MkApiResponseStr(ApiResult.Failed, SvInternalRetCode.SqlQuery_Execute_Error)));
+                            TcpWriteApiResponse(new Dto(SvCmd.RaResetStatistics, MkApiResponseStr(ApiResult.Error, SvInternalRetCode.SqlQuery_Execute_Error)));
                         }
                     }
                     catch (Exception ex)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RaResetStatistics, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.RaResetStatistics, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                     }
                     break;
                 }
@@ -988,7 +988,7 @@ namespace ServiceManagers.TCP
                     }
                     catch (Exception ex)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RaGetStatisticsHistory, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.RaGetStatisticsHistory, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                     }
                     break;
                 }
@@ -1004,30 +1004,30 @@ namespace ServiceManagers.TCP
                         {
                             if (parts.Any(p => p.Any(c => char.IsWhiteSpace(c) || c == '"')))
                             {
-                                resToSend = MkApiResponseStr(ApiResult.InvalidParam, "Invalid parameter");
+                                resToSend = MkApiResponseStr(ApiResult.WrongParameter, "Invalid parameter");
                             }
                             else
                             {
                                 var exitCode = Util.SvcStartGuiProcess(Variables.GuiExeFullPath + " " + parts[0] + " " + parts[1], true);
                                 if (exitCode == 0)
                                 {
-                                    resToSend = MkApiResponseStr(ApiResult.Succeeded);
+                                    resToSend = MkApiResponseStr(ApiResult.Success);
                                 }
                                 else
                                 {
-                                    resToSend = MkApiResponseStr(ApiResult.Failed, exitCode.ToString());
+                                    resToSend = MkApiResponseStr(ApiResult.Error, exitCode.ToString());
                                 }
                             }
                         }
                         else
                         {
-                            resToSend = MkApiResponseStr(ApiResult.InvalidParam, "Wrong parameter count");
+                            resToSend = MkApiResponseStr(ApiResult.WrongParameter, "Wrong parameter count");
                         }
                         TcpWriteApiResponse(new Dto(SvCmd.RaSetLicenseKey, resToSend));
                     }
                     catch (Exception ex)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RaSetLicenseKey, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.RaSetLicenseKey, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                     }
                     break;
                 }
@@ -1040,16 +1040,16 @@ namespace ServiceManagers.TCP
                         var exitCode = Util.SvcStartGuiProcess(Variables.GuiExeFullPath + " FF", false);
                         if (exitCode == 0)
                         {
-                            TcpWriteApiResponse(new Dto(SvCmd.RaRevokeLicenseKey, MkApiResponseStr(ApiResult.Succeeded)));
+                            TcpWriteApiResponse(new Dto(SvCmd.RaRevokeLicenseKey, MkApiResponseStr(ApiResult.Success)));
                         }
                         else
                         {
-                            TcpWriteApiResponse(new Dto(SvCmd.RaRevokeLicenseKey, MkApiResponseStr(ApiResult.Failed, exitCode.ToString())));
+                            TcpWriteApiResponse(new Dto(SvCmd.RaRevokeLicenseKey, MkApiResponseStr(ApiResult.Error, exitCode.ToString())));
                         }
                     }
                     catch (Exception ex)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RaRevokeLicenseKey, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.RaRevokeLicenseKey, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                     }
                     break;
                 }
@@ -1066,26 +1066,26 @@ namespace ServiceManagers.TCP
                         }
 
                         var idxScanType = Util.SafeConvertEnum(arr[0], ICoreAntiVirusGw.ScanType.QuickScan);
-                        var scanType = idxScanType == ICoreAntiVirusGw.ScanType.FullScan ? GlobalStuff.Enums.ScanType.FullScan :
-                                       idxScanType == ICoreAntiVirusGw.ScanType.QuickScan ? GlobalStuff.Enums.ScanType.QuickScan :
-                                       idxScanType == ICoreAntiVirusGw.ScanType.CustomScan ? GlobalStuff.Enums.ScanType.CustomScan :
+                        var scanType = idxScanType == ICoreAntiVirusGw.ScanType.FullScan ? GlobalStuff.Enums.ScanType.Full :
+                                       idxScanType == ICoreAntiVirusGw.ScanType.QuickScan ? GlobalStuff.Enums.ScanType.Quick :
+                                       idxScanType == ICoreAntiVirusGw.ScanType.CustomScan ? GlobalStuff.Enums.ScanType.Custom :
                                        throw new Exception("Invalid ScanType: " + idxScanType);
 
-                        var idxActionOnDetection = Util.SafeConvertEnum(arr[1], ICoreAntiVirusGw.ActionOnDetection.RepairOrDeleteFile);
-                        var actionOnDetection = idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.ReportOnly ? ODActionOnDetection.ReportOnly :
-                                                idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.MoveToQuarantine ? ODActionOnDetection.MoveToQuarantine :
-                                                idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.RepairOrDeleteFile ? ODActionOnDetection.RepairOrDeleteFile :
-                                                idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.DenyAccessOrQuarantineFile ? ODActionOnDetection.ScanEvenInArchives :
+                        var idxActionOnDetection = Util.SafeConvertEnum(arr[1], ICoreAntiVirusGw.ActionOnDetection.Delete);
+                        var actionOnDetection = idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.Ignore ? ODActionOnDetection.ProvideFeedback :
+                                                idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.MoveToQuarantine ? ODActionOnDetection.Quarantine :
+                                                idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.Delete ? ODActionOnDetection.Delete :
+                                                idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.DenyAccess ? ODActionOnDetection.ScanEvenInArchives :
                                                 throw new Exception("Invalid ActionOnDetection: " + arr[1]);
 
                         var customPath = arr[2];
-                        var apiResult = ScanApi.TrySilentScan(scanType, SavapiActionInitiator.PrivoLixAutomation, actionOnDetection, out var scanDetails, true, customPath);
+                        var apiResult = ScanApi.TrySilentScan(scanType, SavapiActionInitiator.RemoteAdmin, actionOnDetection, out var scanDetails, true, customPath);
 
                         TcpWriteApiResponse(new Dto(SvCmd.RaStartScan, MkApiResponseStr(apiResult, scanDetails)));
                     }
                     catch (Exception ex)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RaStartScan, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.RaStartScan, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                     }
                     break;
                 }
@@ -1131,7 +1131,7 @@ namespace ServiceManagers.TCP
                                 BuildReportList("CustomScan??????????????.log");
                                 break;
                             }
-                            case ICoreAntiVirusGw.ScanType.OnAccessLog:
+                            case ICoreAntiVirusGw.ScanType.OnAccess:
                             {
                                 if (File.Exists(Variables.OnAccessAlertsLogFileName))
                                 {
@@ -1151,25 +1151,25 @@ namespace ServiceManagers.TCP
                     }
                     catch (Exception ex)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.RaGetReportFiles, MkApiResponseStr(ApiResult.Exception, ex.Message)));
+                        TcpWriteApiResponse(new Dto(SvCmd.RaGetReportFiles, MkApiResponseStr(ApiResult.InternalError, ex.Message)));
                     }
                     break;
                 }
 
-                case SvCmd.AnalyticsTrackEvent:
+                case SvCmd.TrackTelemetryEvent:
                 {
                     var diagRaw = (string)recvDto.Data;
 
                     if (string.IsNullOrEmpty(diagRaw))
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.AnalyticsTrackEvent, MkApiResponseStr(ApiResult.Exception, SvInternalRetCode.AnalyticsTrackEvent_Empty)));
+                        TcpWriteApiResponse(new Dto(SvCmd.TrackTelemetryEvent, MkApiResponseStr(ApiResult.InternalError, SvInternalRetCode.AnalyticsTrackEvent_Empty)));
                         break;
                     }
 
                     var idx = diagRaw.IndexOf(Constants.LogLineSplitter);
                     if (idx == -1)
                     {
-                        TcpWriteApiResponse(new Dto(SvCmd.AnalyticsTrackEvent, MkApiResponseStr(ApiResult.Exception, SvInternalRetCode.AnalyticsTrackEvent_InvalidParam)));
+                        TcpWriteApiResponse(new Dto(SvCmd.TrackTelemetryEvent, MkApiResponseStr(ApiResult.InternalError, SvInternalRetCode.AnalyticsTrackEvent_InvalidParam)));
                         break;
                     }
 
@@ -1177,7 +1177,7 @@ namespace ServiceManagers.TCP
                     var eventParams = JsonConvert.DeserializeObject<IDictionary<string, string>>(diagRaw.Substring(idx + 1));
 
                     MyLogManager.MyLoggers.AnalyticsTrackEvent(eventName, eventParams);
-                    TcpWriteApiResponse(new Dto(SvCmd.AnalyticsTrackEvent, MkApiResponseStr(ApiResult.Succeeded)));
+                    TcpWriteApiResponse(new Dto(SvCmd.TrackTelemetryEvent, MkApiResponseStr(ApiResult.Success)));
                     break;
                 }
 
@@ -1212,7 +1212,7 @@ namespace ServiceManagers.TCP
         {
             if (error != null && ScanApi.ScanCtx != null)
             {
-                TcpWriteApiResponse(new Dto(SvCmd.GenericErrMessage, error));
+                TcpWriteApiResponse(new Dto(SvCmd.Error, error));
                 ScanApi.ScanCtx = null;
             }
 
@@ -1228,11 +1228,11 @@ namespace ServiceManagers.TCP
         {
             return Util.TranslateEnum(act, ThreatAction.Unknown, new Enum[]
             {
-                OAActionOnDetection.ScanEvenInArchives, ThreatAction.Quarantined,
-                OAActionOnDetection.DenyAccessOrQuarantineFile, ThreatAction.DeniedAccess,
-                OAActionOnDetection.RepairOrDeleteFile, ThreatAction.RepairSuccess,
-                OAActionOnDetection.MoveToQuarantine, ThreatAction.Cleaned,
-                OAActionOnDetection.ReportOnly, ThreatAction.ReportOnly
+                OAActionOnDetection.RenameFile, ThreatAction.Rename,
+                OAActionOnDetection.DenyAccess, ThreatAction.Blocked,
+                OAActionOnDetection.DeleteFile, ThreatAction.Delete,
+                OAActionOnDetection.MoveToQuarantine, ThreatAction.Quarantine,
+                OAActionOnDetection.Ignore, ThreatAction.Allowed
             });
         }
 

@@ -3,7 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using GlobalStuff.Enums;
+using static GlobalStuff.Enums;
 
 namespace GlobalStuff.ComBasic
 {
@@ -19,10 +19,10 @@ namespace GlobalStuff.ComBasic
                     case SvCmd.SavapiStatus:
                     case SvCmd.CustomScan:
                     case SvCmd.Rescan:
-                    case SvCmd.StartSilentUpdate:
+                    case SvCmd.SilentUpdate:
                     case SvCmd.ExecuteUpdateStatus:
-                    case SvCmd.Infected:
-                    case SvCmd.NotInfected:
+                    case SvCmd.ScanDetection:
+                    case SvCmd.ScanClean:
                     case SvCmd.ScanCantOpenFile:
                     case SvCmd.Error:
                     case SvCmd.SavapiErrorNoBlocking:
@@ -34,21 +34,21 @@ namespace GlobalStuff.ComBasic
                     case SvCmd.GetAboutWindowParams:
                     case SvCmd.GetScanWindowParams:
                     case SvCmd.GetConfigWindowParams:
-                    case SvCmd.GetRealtimeWindowParams:
-                    case SvCmd.GetServiceBaloonMsg:
-                    case SvCmd.DeleteFiles:
+                    case SvCmd.GetRealtimeViewSettings:
+                    case SvCmd.GetTrayBaloonMessageToBeDisplayed:
+                    case SvCmd.DeleteItemsFromOS:
                     case SvCmd.SavapiApiAnswer:
                     case SvCmd.ScanStage_TransferScanResults:
-                    case SvCmd.UpdateLicenseInfoAndFile:
-                    case SvCmd.GetOnAccessActualStatus:
-                    case SvCmd.SetOnAccessActualStatus:
+                    case SvCmd.SetLicenseInfo:
+                    case SvCmd.RaGetOnAccessActualStatus:
+                    case SvCmd.OnAccessSvc:
                     case SvCmd.GetQuarantinedFileList:
                     case SvCmd.RestoreQuarantinedFiles:
                     case SvCmd.DeleteQuarantinedFiles:
-                    case SvCmd.RestoreQuarantinedFilesById:
-                    case SvCmd.DeleteQuarantinedFilesById:
+                    case SvCmd.RaRestoreQuarantinedItemsById:
+                    case SvCmd.RaDeleteQuarantinedItemsById2:
                     case SvCmd.RaSetConfig:
-                    case SvCmd.RaGetHealthStatus:
+                    case SvCmd.GetHealthStatus:
                     case SvCmd.RaSetLicenseKey:
                     case SvCmd.RaRevokeLicenseKey:
                     case SvCmd.RaStartScan:
@@ -57,7 +57,7 @@ namespace GlobalStuff.ComBasic
                     case SvCmd.RaGetStatistics:
                     case SvCmd.RaResetStatistics:
                     case SvCmd.RaGetStatisticsHistory:
-                    case SvCmd.RaGetConfig:
+                    case SvCmd.GetConfig:
                         if (dto.Data != null)
                         {
                             try
@@ -161,10 +161,10 @@ namespace GlobalStuff.ComBasic
                     case SvCmd.SavapiStatus:
                     case SvCmd.CustomScan:
                     case SvCmd.Rescan:
-                    case SvCmd.StartSilentUpdate:
+                    case SvCmd.SilentUpdate:
                     case SvCmd.ExecuteUpdateStatus:
-                    case SvCmd.Infected:
-                    case SvCmd.NotInfected:
+                    case SvCmd.ScanDetection:
+                    case SvCmd.ScanClean:
                     case SvCmd.ScanCantOpenFile:
                     case SvCmd.Error:
                     case SvCmd.SavapiErrorNoBlocking:
@@ -179,23 +179,23 @@ namespace GlobalStuff.ComBasic
                     case SvCmd.GetAboutWindowParams:
                     case SvCmd.GetScanWindowParams:
                     case SvCmd.GetConfigWindowParams:
-                    case SvCmd.GetRealtimeWindowParams:
-                    case SvCmd.GetServiceBaloonMsg:
-                    case SvCmd.DeleteFiles:
+                    case SvCmd.GetRealtimeViewSettings:
+                    case SvCmd.GetTrayBaloonMessageToBeDisplayed:
+                    case SvCmd.DeleteItemsFromOS:
                     case SvCmd.SavapiApiAnswer:
                     case SvCmd.ScanStage_ActionOnDetectionStarted:
                     case SvCmd.ScanStage_ActionOnDetectionStatistics:
                     case SvCmd.ScanStage_TransferScanResults:
-                    case SvCmd.UpdateLicenseInfoAndFile:
-                    case SvCmd.GetOnAccessActualStatus:
-                    case SvCmd.SetOnAccessActualStatus:
+                    case SvCmd.SetLicenseInfo:
+                    case SvCmd.RaGetOnAccessActualStatus:
+                    case SvCmd.OnAccessSvc:
                     case SvCmd.GetQuarantinedFileList:
                     case SvCmd.RestoreQuarantinedFiles:
                     case SvCmd.DeleteQuarantinedFiles:
-                    case SvCmd.RestoreQuarantinedFilesById:
-                    case SvCmd.DeleteQuarantinedFilesById:
+                    case SvCmd.RaRestoreQuarantinedItemsById:
+                    case SvCmd.RaDeleteQuarantinedItemsById2:
                     case SvCmd.RaSetConfig:
-                    case SvCmd.RaGetHealthStatus:
+                    case SvCmd.GetHealthStatus:
                     case SvCmd.RaSetLicenseKey:
                     case SvCmd.RaRevokeLicenseKey:
                     case SvCmd.RaStartScan:
@@ -204,7 +204,7 @@ namespace GlobalStuff.ComBasic
                     case SvCmd.RaGetStatistics:
                     case SvCmd.RaResetStatistics:
                     case SvCmd.RaGetStatisticsHistory:
-                    case SvCmd.RaGetConfig:
+                    case SvCmd.GetConfig:
                         return new Dto(cmd, receivedStr.SafeSubstring(2));
 
                     case SvCmd.CancelReqest:

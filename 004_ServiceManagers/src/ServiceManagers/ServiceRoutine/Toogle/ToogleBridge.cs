@@ -1,7 +1,6 @@
 using Avira.SavapiNET;
 using DormeNix.Managers;
 using GlobalStuff;
-using GlobalStuff.ConfigManager;
 using MyLogManager;
 using ServiceManagers.API;
 using ServiceManagers.AviraBridge;
@@ -53,7 +52,7 @@ namespace ServiceManagers.ServiceRoutine.Toogle
                 {
                     // A locked feature still yields SAVAPI_OK; only a failed start is reported as
                     // an error.
-                    if (LicensingManager.IsFeatureEnabled(LicensingManager.Feature.ONACCESS))
+                    if (LicensingManager.IsFeatureEnabled(LicensingManager.Feature.OnAccess))
                     {
                         if (!BridgeOnAccess.OnAccessStartScan())
                         {
@@ -129,7 +128,7 @@ namespace ServiceManagers.ServiceRoutine.Toogle
                     Util.RetryUntil(() =>
                      (savapiScanState =
                       ServiceRoutineManager.Service_SavapiBridgeState()) ==
-                     Enums.ServiceState.SERVICE_STATE_RESUMING
+                     Enums.ServiceState.SavapiFree
                     , /* TIMEOUT = 2 AntiVirusDaemonPing Retries */(2 * 15000), 250))
                 {
                     MyLoggers.AvLog2("SavapiScanState = " + savapiScanState.ToString());

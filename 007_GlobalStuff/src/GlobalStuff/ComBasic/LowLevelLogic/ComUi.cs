@@ -235,8 +235,8 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
 
                     case Enums.SvCmd.ScanStage_TransferScanResults:
                     case Enums.SvCmd.ScanCantOpenFile:
-                    case Enums.SvCmd.Infected:
-                    case Enums.SvCmd.NotInfected:
+                    case Enums.SvCmd.ScanDetection:
+                    case Enums.SvCmd.ScanClean:
                     case Enums.SvCmd.SavapiErrorNoBlocking:
                         ui(dtoReceived.DataStr, dtoReceived.Type);
                         break;

@@ -31,7 +31,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
                 {
                     switch (resp.Value)
                     {
-                        case Enums.ServiceState.SavapiOff:
+                        case Enums.ServiceState.SERVICE_STATE_UNKNOWN:
                         case Enums.ServiceState.SavapiFree:
                             // The connection is left open on purpose; this branch returns before
                             // the cleanup below, so ScanAndCloseCom must close it.
@@ -41,7 +41,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
                             });
                             return true;
 
-                        case Enums.ServiceState.ScanInProgress:
+                        case Enums.ServiceState.SERVICE_STATE_RUNNING:
                             ui(Localizer.Res("IDS_SC_AScanIsAlreadyInProgress:Starting a scan is not possible because another scan is already in progress"), Enums.SvCmd.Error);
                             break;
 
@@ -49,7 +49,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
                             ui(Localizer.Res("IDS_SC_AnUpdateIsInProgress:An update is in progress"), Enums.SvCmd.Error);
                             break;
 
-                        // SavapiLoading, ChallengeMismatch and any other state land here, so a
+                        // SERVICE_STATE_PENDING, ChallengeMismatch and any other state land here, so a
                         // scan is not started while the service is loading.
                         default:
                             MyLogManager.MyLoggers.AvLog2Error($"StartScan - Unhandled status {resp}");
@@ -124,13 +124,13 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
                 if (comObj != null && resp != null)
                 {
                     Util.MultiLog($"SAVAPI Status: {resp}", Dbg.DbgLog_delegate, MyLogManager.MyLoggers.AvLog2_delegate, (msg) => ui(msg));
-                    // Unlike StartScan, SavapiLoading is accepted here. States with no case
-                    // (ScanInProgress, Error and others) show nothing further and go straight to
+                    // Unlike StartScan, SERVICE_STATE_PENDING is accepted here. States with no case
+                    // (SERVICE_STATE_RUNNING, Error and others) show nothing further and go straight to
                     // cleanup and "FINISHED".
                     switch (resp.Value)
                     {
-                        case Enums.ServiceState.SavapiOff:
-                        case Enums.ServiceState.SavapiLoading:
+                        case Enums.ServiceState.SERVICE_STATE_UNKNOWN:
+                        case Enums.ServiceState.SERVICE_STATE_PENDING:
                         case Enums.ServiceState.SavapiFree:
                             Util.TaskRun("StaticComUi-StartUpdate", () => { comObj.ExecuteUpdate(ui); });
                             return true;
