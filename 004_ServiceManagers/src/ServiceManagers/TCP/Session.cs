@@ -1037,7 +1037,7 @@ namespace ServiceManagers.TCP
                     MyLogManager.MyLoggers.AvLog2("[RA] RevokeLicenseKey");
                     try
                     {
-                        var exitCode = Util.SvcStartGuiProcess(Variables.GuiExeFullPath + " FF", false);
+                        var exitCode = Util.SvcStartGuiProcess(Variables.GuiExeFullPath + " FF", true);
                         if (exitCode == 0)
                         {
                             TcpWriteApiResponse(new Dto(SvCmd.RaRevokeLicenseKey, MkApiResponseStr(ApiResult.Success)));
