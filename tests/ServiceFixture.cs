@@ -17,6 +17,8 @@ namespace Security.Tests
     {
         private static readonly object sync = new object();
         private static bool started;
+        // Kept referenced: a collected service object's finalizer (Dispose) would raise the stop signal.
+        private static Host host;
 
         public ServiceFixture()
         {
@@ -43,7 +45,7 @@ namespace Security.Tests
                 Localizer.Init();
                 BridgeOnAccess.Init();
                 DormeNix.Managers.StatManager.Init();
-                new Host().Start();
+                (host = new Host()).Start();
             }
         }
 
@@ -55,6 +57,20 @@ namespace Security.Tests
         {
             Start();
             return Util.RetryUntil(() => ServiceRoutineManager.Service_SavapiBridgeState() == Enums.ServiceState.SavapiFree, ms, 250);
+        }
+
+        /// <summary>
+        /// The gated features (scan, on-access, update, configuration) need a running trial: starts the
+        /// installation's one trial through LicensingManager when none is running.
+        /// </summary>
+        public static void EnsureTrial()
+        {
+            Start();
+            LicensingManager.ReloadLicenseInfoFile();
+            if (!LicensingManager.ProductIsUnlocked)
+            {
+                Assert.True(LicensingManager.StartTrial_Sync("tester@example.com", out string error), error);
+            }
         }
 
         private class Host : LandeFenService.LandeFenService

@@ -110,9 +110,12 @@ namespace Quarantine
                 try
                 {
                     // The record is removed first because it is the only way to learn the
-                    // fingerprint for this id; if the id is unknown the name stays empty and the
-                    // delete targets just "_enc".
-                    QuarantineXmlConnector.DeleteFile(quarantineFileId, out string quarantineFileName);
+                    // fingerprint for this id; an unknown id fails the batch and deletes nothing.
+                    if (!QuarantineXmlConnector.DeleteFile(quarantineFileId, out string quarantineFileName))
+                    {
+                        ret = false;
+                        continue;
+                    }
                     File.Delete(Variables.QuarantineFolder + quarantineFileName + "_enc");
                 }
                 catch (Exception ex)

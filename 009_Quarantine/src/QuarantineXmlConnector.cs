@@ -200,7 +200,7 @@ namespace Quarantine
                     if (item != null)
                     {
                         // Create entry
-                        ret = new QuarantineFileRaw(quarantineFileName, item.Name, item["path"].Value,
+                        ret = new QuarantineFileRaw(quarantineFileName, item.Value, item["path"].Value,
                                     item["malwareName"].Value.Split('%').Where(x => !String.IsNullOrWhiteSpace(x)).ToList(),
                                     item["info"].Value.Split('%').Where(x => !String.IsNullOrWhiteSpace(x)).ToList(),
                                     item["malwareType"].Value.Split('%').Where(x => !String.IsNullOrWhiteSpace(x)).ToList(),
@@ -247,7 +247,7 @@ namespace Quarantine
                     if (item != null)
                     {
                         // Create entry
-                        ret = new QuarantineFileRaw(item.Name, item.Name, item["path"].Value,
+                        ret = new QuarantineFileRaw(item.Name, item.Value, item["path"].Value,
                                     item["malwareName"].Value.Split('%').Where(x => !String.IsNullOrWhiteSpace(x)).ToList(),
                                     item["info"].Value.Split('%').Where(x => !String.IsNullOrWhiteSpace(x)).ToList(),
                                     item["malwareType"].Value.Split('%').Where(x => !String.IsNullOrWhiteSpace(x)).ToList(),

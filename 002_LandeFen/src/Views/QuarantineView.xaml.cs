@@ -312,9 +312,9 @@ namespace LandeFen.Views
             try
             {
                 var txt = new TxtDeserializer(response.DataStr, 2);
-                // Record layout: count, then for each file: timestamp, file name, directory,
-                // detection count, that many triples of script, malware name and tag, then hash
-                // and quarantine file name.
+                // Record layout: count, then for each file: id, file name, directory, detection
+                // count, that many triples of malware name, info and type, then timestamp and
+                // quarantine file name (read below as ts, scriptNames/malwareNames/tags, hash).
                 var qparamsCount = txt.GetNextInt();
                 lstRaw = new List<QuarantineFileRaw>(qparamsCount);
                 for (var i = 0; i < qparamsCount; i++)

@@ -339,6 +339,11 @@ namespace LandeFen.Windows
 				else if (dtoType == GlobalStuff.Enums.SvCmd.StopScan)
 				{
 				}
+				else if (dtoType == GlobalStuff.Enums.SvCmd.SavapiStatus || dtoType == GlobalStuff.Enums.SvCmd.SavapiErrorNoBlocking || dtoType == GlobalStuff.Enums.SvCmd.ScanCantOpenFile)
+				{
+					// The other texts StaticComUi and ComUi relay: the service state at start and per-file engine errors.
+					ScanTextBox.AppendText(Environment.NewLine + dtoStr);
+				}
 				else
 					MyLoggers.OnInternalError($"{nameof(HandleServiceResponse)}({dtoType}, {dtoStr}) received unhandled comType");
 			});

@@ -230,7 +230,8 @@ namespace GlobalStuff
         public static DateTime SafeConvertStringToDatetime(string s)
         {
             if (string.IsNullOrWhiteSpace(s)) return DateTime.MinValue;
-            if (DateTime.TryParseExact(s.Trim(), DateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime r)) return r;
+            // Also the 14-digit scan stamp (yyyyMMddHHmmss) that ScanApi stores as LastScanTime.
+            if (DateTime.TryParseExact(s.Trim(), new[] { DateTimeFormat, "yyyyMMddHHmmss" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime r)) return r;
             return DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out r) ? r : DateTime.MinValue;
         }
 
@@ -270,11 +271,11 @@ namespace GlobalStuff
         #region Files / folders
 
         /// <summary>
-        /// "" on success, otherwise the error message.
+        /// "" on success, otherwise the error message (a missing file is one: nothing was deleted).
         /// </summary>
         public static string DeleteFile(string path)
         {
-            try { File.Delete(path); return ""; }
+            try { if (!File.Exists(path)) return "File not found: " + path; File.Delete(path); return ""; }
             catch (Exception ex) { return ex.Message; }
         }
 
@@ -497,7 +498,9 @@ namespace GlobalStuff
         /// <summary>
         /// Starts a program of the user's session from the service. Here (no interactive-session
         /// API) the process is started directly: its exit code when waitForExit, otherwise 0 once
-        /// started; -1 when it could not be started. The command line is "exe args".
+        /// started (its exit code when it ends within a second: a program that fails at once, like
+        /// the WPF tray under Mono, did not start); -1 when it could not be started. The command
+        /// line is "exe args".
         /// </summary>
         public static int SvcStartGuiProcess(string commandLine, bool waitForExit = false)
         {
@@ -508,7 +511,7 @@ namespace GlobalStuff
                 if (end > 3) { args = exe.Substring(end).Trim(); exe = exe.Substring(0, end); }
                 using (var p = Process.Start(new ProcessStartInfo(exe.Trim('"'), args) { UseShellExecute = false }))
                 {
-                    if (!waitForExit) return 0;
+                    if (!waitForExit) return p.WaitForExit(1000) ? p.ExitCode : 0;
                     p.WaitForExit();
                     return p.ExitCode;
                 }

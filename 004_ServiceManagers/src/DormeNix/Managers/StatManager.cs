@@ -68,6 +68,8 @@ namespace DormeNix.Managers
          {
             try
             {
+               // The config folder may not exist yet at the first start.
+               System.IO.Directory.CreateDirectory(Variables.ConfigFolder);
                System.IO.File.AppendAllText(Variables.StatsFile, $"{Util.SafeConvertDatetimeToString2()}: {AllStatsAsStr()}\n");
                // Cleared only after the append succeeds, so a failed write is retried on the next
                // Save.

@@ -14,7 +14,7 @@ namespace DormeNix.Managers
       public static void InitOnDemandScanLogFiles(string scanType, string timestamp)
       {
          SingleScanLogger = new Logger(scanType + timestamp, false);
-         AlertsOnDemandLogger = new Logger("Alerts" + scanType + timestamp, false);
+         AlertsOnDemandLogger = new Logger("alerts" + scanType + timestamp, false);
       }
 
       static readonly Logger SavapiLogger = new Logger("Savapi", false);
@@ -137,7 +137,7 @@ namespace DormeNix.Managers
       /*
          --------------------------------------- */
 
-      static Logger AlertsOnAccessLogger = new Logger("AlertsOnAccess", false);
+      static Logger AlertsOnAccessLogger = new Logger("alertsOnAccess", false);
 
       /// <summary>
       /// Each on-access alert counts one detected item and one detected file; save is false, so the

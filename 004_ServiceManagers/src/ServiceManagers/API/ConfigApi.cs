@@ -347,7 +347,8 @@ namespace ServiceManagers.API
     }
 
     /// <summary>
-    /// Positional list read by index in the scan screen; keep order in step with it.
+    /// Positional list read by index in the scan screen; keep order in step with it. An unset
+    /// schedule shows the scheduler's own defaults (ScanApi.ScanScheduler.LoadParam).
     /// </summary>
     public static List<string> GetScanViewSettings()
     {
@@ -358,9 +359,9 @@ namespace ServiceManagers.API
         ConfigApi.GetValue(ConfigKeys.OdScanMimAttachSeparately),
         ConfigApi.GetValue(ConfigKeys.AutomaticScanIntervalType),
         ConfigApi.GetValue(ConfigKeys.AutomaticScanDayInWeek),
-        ConfigApi.GetValue(ConfigKeys.AutomaticScanDayInMonth),
-        ConfigApi.GetValue(ConfigKeys.AutomaticScanHour),
-        ConfigApi.GetValue(ConfigKeys.AutomaticScanMinutes)
+        ConfigApi.GetValue(ConfigKeys.AutomaticScanDayInMonth, "1"),
+        ConfigApi.GetValue(ConfigKeys.AutomaticScanHour, "10"),
+        ConfigApi.GetValue(ConfigKeys.AutomaticScanMinutes, "0")
       };
     }
 

@@ -345,6 +345,8 @@ namespace ServiceManagers.API
                                 MyLogManager.MyLoggers.AvLog2Error_delegate,
                                 SvcLoggers.SingleScanLogError_delegate
                             });
+                            TcpWriteMsg(new Dto(SvCmd.Error,
+                                Localizer.Res("IDS_SC_CouldNotReadActiveProcessesList:Could not read Active Processes list")));
                             return;
                         }
 
@@ -506,7 +508,7 @@ namespace ServiceManagers.API
                         // The trailing backslash is removed so the separator check in
                         // IsFileExcludedFromScan works. An invalid entry is logged and skipped
                         // without dropping the rest.
-                        string fullPath = Path.GetFullPath(path.TrimEnd('\\'));
+                        string fullPath = Path.GetFullPath(path.TrimEnd('\\')).Replace('/', '\\');
                         excludedPathsList.Add(fullPath);
                         MyLogManager.MyLoggers.AvLog2($"BuildExcludedPathsList('{excludedPaths}') Added '{fullPath}'");
                         
@@ -644,11 +646,17 @@ namespace ServiceManagers.API
         public static Thread ScanThread = null;
 
         /// <summary>
-        /// Holds the automatic scan schedule. Its fields start at their default values until
-        /// UpdateParam or SetParams fills them.
+        /// Holds the automatic scan schedule. Init loads every field from config; UpdateParam and
+        /// SetParams refresh them.
         /// </summary>
         private class ScanScheduler
         {
+            private static readonly ConfigKeys[] ScheduleKeys =
+            {
+                ConfigKeys.AutomaticScanIntervalType, ConfigKeys.AutomaticScanDayInMonth, ConfigKeys.AutomaticScanDayInWeek,
+                ConfigKeys.AutomaticScanHour, ConfigKeys.AutomaticScanMinutes, ConfigKeys.AutomaticScanType, ConfigKeys.AutomaticScanCustomPath
+            };
+
             private ScheduledScanIntervalType scheduledScanIntervalType;
             private int scheduledScanDayOfTheMonth;
             private DayOfWeek scheduledScanDayOfTheWeek;
@@ -663,6 +671,12 @@ namespace ServiceManagers.API
             /// one with an unlisted key, reschedules the next scan.
             /// </summary>
             public void UpdateParam(ConfigKeys key, string value)
+            {
+                LoadParam(key);
+                ScheduleNextScan();
+            }
+
+            private void LoadParam(ConfigKeys key)
             {
                 switch (key)
                 {
@@ -695,8 +709,6 @@ namespace ServiceManagers.API
                             ConfigApi.GetValue(ConfigKeys.AutomaticScanCustomPath, "");
                         break;
                 }
-
-                ScheduleNextScan();
             }
 
             /// <summary>
@@ -741,6 +753,11 @@ namespace ServiceManagers.API
                         // right after, which switches the timer to one-shot mode.
                         scheduledScanTimer = new Timer(arg => DoScheduledScan(), null, 0x02932E00, 0x05265C00);
                     }
+                    // The stored schedule, not the fields' defaults, decides the first scan.
+                    foreach (ConfigKeys key in ScheduleKeys)
+                    {
+                        LoadParam(key);
+                    }
                     ScheduleNextScan();
                 }
                 else
@@ -778,6 +795,14 @@ namespace ServiceManagers.API
                 NextScanScheduledTime = DateTime.Now.AddMilliseconds(ms);
             }
 
+            /// <summary>
+            /// The configured day of the month (the GUI offers 0..31) within 1..days of that month.
+            /// </summary>
+            private int DayOfTheMonthIn(int year, int month)
+            {
+                return Math.Max(1, Math.Min(scheduledScanDayOfTheMonth, DateTime.DaysInMonth(year, month)));
+            }
+
             private void ScheduleNextScan()
             {
                 DateTime now = DateTime.Now;
@@ -801,12 +826,11 @@ namespace ServiceManagers.API
                         break;
                         
                     case ScheduledScanIntervalType.Monthly:
-                        scanScheduledTime = Util.SafeCreateDateTime(now.Year, now.Month, scheduledScanDayOfTheMonth,
+                        scanScheduledTime = Util.SafeCreateDateTime(now.Year, now.Month, DayOfTheMonthIn(now.Year, now.Month),
                             scheduledScanHour, scheduledScanMinute, currentSecond);
-                        // SafeCreateDateTime is treated as returning DateTime.MinValue for a
-                        // combination that cannot form a date, such as day 31 in a short month.
-                        // The scan is then retried seven minutes from now instead of being
-                        // scheduled.
+                        // The day is kept within the month (day 31 in a short month runs on its
+                        // last day), so only an invalid hour or minute gives DateTime.MinValue; the
+                        // scan is then retried seven minutes from now.
                         if (scanScheduledTime == DateTime.MinValue)
                             scanScheduledTime = now + new TimeSpan(0, 7, 0);
                         else if (scanScheduledTime < now)
@@ -816,11 +840,8 @@ namespace ServiceManagers.API
                             // 6.
                             int month = (now.Month % 12) + 1;
                             int year = (month == 1) ? now.Year + 1 : now.Year;
-                            scanScheduledTime = Util.SafeCreateDateTime(year, month, scheduledScanDayOfTheMonth,
+                            scanScheduledTime = Util.SafeCreateDateTime(year, month, DayOfTheMonthIn(year, month),
                                 scheduledScanHour, scheduledScanMinute, currentSecond);
-                            // The configured day may not exist in the next month either (for
-                            // example 31 in a 30-day month); in that case fall back to retrying in
-                            // seven minutes.
                             if (scanScheduledTime == DateTime.MinValue)
                                 scanScheduledTime = now + new TimeSpan(0, 7, 0);
                         }

@@ -24,9 +24,10 @@ namespace ServiceManagers.API
 {
     public static class UpdateApi
     {
-        public static string UpdateUrlBase = ConfigApi.GetValue(ConfigKeys.UpdateIdxUrl, "https://update.vendor.example/").AddTrailingCharIfMissing('/');
-        public static string AppUpdateIdxUrl = UpdateUrlBase + @"idx/landefen-product.idx";
-        public static string AppUpdateInstallerUrl = UpdateUrlBase + @"package/" + AppUpdateInstallerFilename;
+        // read where used, so a changed UpdateIdxUrl takes effect without a restart
+        public static string UpdateUrlBase => ConfigApi.GetValue(ConfigKeys.UpdateIdxUrl, "https://update.vendor.example/").AddTrailingCharIfMissing('/');
+        public static string AppUpdateIdxUrl => UpdateUrlBase + @"idx/landefen-product.idx";
+        public static string AppUpdateInstallerUrl => UpdateUrlBase + @"package/" + AppUpdateInstallerFilename;
         public static string AppUpdateIdxLastCheckedHash = Variables.CProgramData + @"idx";            // this file is used to track the number of times (repeated) an idx file appears, in order to trigger alerts/breaks loops
 
         public const string AppUpdateInstallerFilename = "CORE-Antivirus-update.exe";
@@ -76,14 +77,6 @@ namespace ServiceManagers.API
         {
             try
             {
-                if (UpdateUrlBase.Length > 0)
-                {
-                    if (UpdateUrlBase[UpdateUrlBase.Length - 1] != '/')
-                    {
-                        UpdateUrlBase += '/';
-                    }
-                }
-
                 ScheduleNextUpdate();
 
                 vdfAgeCheckTimer = new Timer(new TimerCallback((arg) =>

@@ -63,6 +63,7 @@ namespace ServiceManagers.AviraBridge
                     CancelScanCmdReceivedAndProcessed = true;
                     Managers.SvcLoggers.SingleScanLog("--------- Scan canceled ---------");
                     ScanApi.OnScanCancelCmdHandled(CrtScanStage);
+                    TcpWriteMsg(new Dto(SvCmd.CancelConfirmation)); // from the scan thread, the only writer of the scan stream
                 }
                 return true;
             }
@@ -537,7 +538,7 @@ namespace ServiceManagers.AviraBridge
                 string fPath = qFile.FilePath;
                 List<string> malwareName = qFile.MalwareName;
                 List<string> malwareinfo = qFile.Info;
-                List<string> malwareTypeLst = qFile.MalwareName;
+                List<string> malwareTypeLst = qFile.MalwareType;
 
                 //Delete this file from the quarantine fromder
                 QuarantineXmlConnector.DeleteFile(qFile.QuarantineFileName);
@@ -627,13 +628,20 @@ namespace ServiceManagers.AviraBridge
 
         #region What action was triggered...
 
+        // The action is written under its on-access name, the one GetHealthStatus searches the scan log for.
+        private static OAActionOnDetection LogName(ODActionOnDetection action)
+        {
+            return action.TranslateEnum(OAActionOnDetection.Undefined, ODActionOnDetection.ProvideFeedback, OAActionOnDetection.Ignore,
+                ODActionOnDetection.Quarantine, OAActionOnDetection.MoveToQuarantine, ODActionOnDetection.Delete, OAActionOnDetection.DeleteFile,
+                ODActionOnDetection.Rename, OAActionOnDetection.RenameFile);
+        }
         private static void LogSucceededAction(ODActionOnDetection action, string file, string malwareName, string malwareType)
         {
-            Managers.SvcLoggers.SingleScanLog($"<{action}> <{file}> <{malwareName}> <{malwareType}>");
+            Managers.SvcLoggers.SingleScanLog($"<{LogName(action)}> <{file}> <{malwareName}> <{malwareType}>");
         }
         private static void LogFailedAction(ODActionOnDetection action, string file, string malwareName, string malwareType, string errMsg)
         {
-            Managers.SvcLoggers.SingleScanLog($"<{action} Failed> <{file}> <{malwareName}> <{malwareType}> <{errMsg}>");
+            Managers.SvcLoggers.SingleScanLog($"<{LogName(action)} Failed> <{file}> <{malwareName}> <{malwareType}> <{errMsg}>");
         }
         #endregion What action was triggered...
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 
 namespace ServiceManagers.Managers
 {
@@ -17,8 +18,9 @@ namespace ServiceManagers.Managers
             {
                StartInfo = new ProcessStartInfo
                {
-                  FileName = "cmd.exe",
-                  Arguments = "/c \"" + command + "\"",
+                  // Mono off Windows has no cmd.exe: the command (a managed helper beside the service) is run by mono.
+                  FileName = Path.DirectorySeparatorChar == '\\' ? "cmd.exe" : "mono",
+                  Arguments = Path.DirectorySeparatorChar == '\\' ? "/c \"" + command + "\"" : command,
                   UseShellExecute = false,
                   RedirectStandardOutput = true,
                   RedirectStandardError = true,

@@ -224,7 +224,8 @@ namespace ServiceManagers.TCP
                 {
                     CacheGlobalScanVariables();
 
-                    ScanApi.FullScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), out _);
+                    if (ScanApi.FullScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), out var errMsg) != ApiResult.Success)
+                        TcpWriteApiResponse(new Dto(SvCmd.Error, errMsg)); // the start failure reaches the GUI
                     break;
                 }
 
@@ -232,7 +233,8 @@ namespace ServiceManagers.TCP
                 {
                     CacheGlobalScanVariables();
 
-                    ScanApi.CustomScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), recvDto.DataStr, out _);
+                    if (ScanApi.CustomScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), recvDto.DataStr, out var errMsg) != ApiResult.Success)
+                        TcpWriteApiResponse(new Dto(SvCmd.Error, errMsg));
                     break;
                 }
 
@@ -240,7 +242,8 @@ namespace ServiceManagers.TCP
                 {
                     CacheGlobalScanVariables();
 
-                    ScanApi.QuickScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), out _);
+                    if (ScanApi.QuickScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), out var errMsg) != ApiResult.Success)
+                        TcpWriteApiResponse(new Dto(SvCmd.Error, errMsg));
                     break;
                 }
                                     
@@ -542,7 +545,8 @@ namespace ServiceManagers.TCP
                     try
                     {
                         var multiValues = ((string)recvDto.Data).Split(Constants.FileSplitterArr);
-                        var retValues = new StringBuilder(MkApiResponseStr(ApiResult.Success));
+                        // The status prefix is added once, below; the values alone are joined with '|'.
+                        var retValues = new StringBuilder();
                         for (var idx = 0; idx < multiValues.Length; idx += 2)
                         {
                             var result = string.Empty;
@@ -559,7 +563,7 @@ namespace ServiceManagers.TCP
                                 result = cfgDefaultValue;
                                 MyLogManager.MyLoggers.AvLog2Error("Reading config value_ " + configKey + " / " + cfgDefaultValue, ex);
                             }
-                            if (retValues.Length > 0)
+                            if (idx > 0)
                             {
                                 retValues.Append(Constants.FileSplitter);
                             }
@@ -590,7 +594,8 @@ namespace ServiceManagers.TCP
                         var enableOnAccess = Util.SafeConvertBool(recvDto.Data);
                         var toggled = SavapiApi.ToogleOnAccess(enableOnAccess);
 
-                        TcpWriteApiResponse(new Dto(SvCmd.OnAccessSvc, toggled == SavapiState.SAVAPI_OK ? MkApiResponseStr(ApiResult.Success) :
+                        // Asking for the state it already has is skipped, not failed.
+                        TcpWriteApiResponse(new Dto(SvCmd.OnAccessSvc, toggled == SavapiState.SAVAPI_OK || toggled == SavapiState.ToogleSkippedSameState ? MkApiResponseStr(ApiResult.Success) :
                             toggled == SavapiState.SAVAPI_BUSY ? BuildResponseStr(ApiResult.WrongParameter, SvInternalRetCode.OnAccess_Shutting_down) : BuildResponseStr(ApiResult.Error, SvInternalRetCode.OnAccess_Could_not_disable, toggled)));
                     }
                     catch (Exception ex)
@@ -1076,6 +1081,7 @@ namespace ServiceManagers.TCP
                                                 idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.MoveToQuarantine ? ODActionOnDetection.Quarantine :
                                                 idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.Delete ? ODActionOnDetection.Delete :
                                                 idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.DenyAccess ? ODActionOnDetection.ScanEvenInArchives :
+                                                idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.Rename ? ODActionOnDetection.Rename :
                                                 throw new Exception("Invalid ActionOnDetection: " + arr[1]);
 
                         var customPath = arr[2];
@@ -1123,7 +1129,7 @@ namespace ServiceManagers.TCP
                             }
                             case ICoreAntiVirusGw.ScanType.FullScan:
                             {
-                                BuildReportList("Fullscan??????????????.log");
+                                BuildReportList("FullScan??????????????.log");
                                 break;
                             }
                             case ICoreAntiVirusGw.ScanType.CustomScan:

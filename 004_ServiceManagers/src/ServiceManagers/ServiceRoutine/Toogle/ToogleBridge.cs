@@ -166,12 +166,13 @@ namespace ServiceManagers.ServiceRoutine.Toogle
             Avira.SavapiNET.Savapi.OnLoggerMessage += (sender, eventArgs) => SvcLoggers.SavapiLog(eventArgs.LogMessage);
             Avira.SavapiNET.Savapi.EngineReloaded += (sender, args) => SvcLoggers.SavapiLog(args?.ToString());
 
-            // Retries every 750 ms for up to 180000 ms (3 minutes). The result is ignored, so
-            // initialization finishes even if on-access never starts.
+            // Retries every 750 ms for up to 180000 ms (3 minutes), also while the licence is
+            // still loading. The result is ignored, so initialization finishes even if on-access
+            // never starts.
             Util.RetryUntil(() =>
                 {
                     //This works if the licenes is valid (archived status it doesn't but is running)
-                    return BridgeOnAccess.OnAccessStartScan();
+                    return LicensingManager.IsFeatureEnabled(LicensingManager.Feature.OnAccess) && BridgeOnAccess.OnAccessStartScan();
                 },
                 3 * 60 * /* 3 minutes */1000, 750);
 
