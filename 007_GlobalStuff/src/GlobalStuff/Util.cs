@@ -329,9 +329,17 @@ namespace GlobalStuff
                 }
                 if (files != null)
                     foreach (var f in files) yield return f;
+                // a linked folder (e.g. /proc/<pid>/root -> /) is not followed, so the walk cannot loop
                 if (subDirs != null)
-                    for (int i = subDirs.Length - 1; i >= 0; i--) pending.Push(subDirs[i]);
+                    for (int i = subDirs.Length - 1; i >= 0; i--)
+                        if (!IsLinkedFolder(subDirs[i])) pending.Push(subDirs[i]);
             }
+        }
+
+        private static bool IsLinkedFolder(string dir)
+        {
+            try { return (File.GetAttributes(dir) & FileAttributes.ReparsePoint) != 0; }
+            catch (Exception) { return true; }
         }
 
         /// <summary>

@@ -224,7 +224,7 @@ namespace ServiceManagers.TCP
                 {
                     CacheGlobalScanVariables();
 
-                    if (ScanApi.FullScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), out var errMsg) != ApiResult.Success)
+                    if (ScanApi.FullScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Quarantine), out var errMsg) != ApiResult.Success)
                         TcpWriteApiResponse(new Dto(SvCmd.Error, errMsg)); // the start failure reaches the GUI
                     break;
                 }
@@ -233,7 +233,7 @@ namespace ServiceManagers.TCP
                 {
                     CacheGlobalScanVariables();
 
-                    if (ScanApi.CustomScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), recvDto.DataStr, out var errMsg) != ApiResult.Success)
+                    if (ScanApi.CustomScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Quarantine), recvDto.DataStr, out var errMsg) != ApiResult.Success)
                         TcpWriteApiResponse(new Dto(SvCmd.Error, errMsg));
                     break;
                 }
@@ -242,7 +242,7 @@ namespace ServiceManagers.TCP
                 {
                     CacheGlobalScanVariables();
 
-                    if (ScanApi.QuickScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), out var errMsg) != ApiResult.Success)
+                    if (ScanApi.QuickScan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Quarantine), out var errMsg) != ApiResult.Success)
                         TcpWriteApiResponse(new Dto(SvCmd.Error, errMsg));
                     break;
                 }
@@ -252,7 +252,7 @@ namespace ServiceManagers.TCP
                 {
                     CacheGlobalScanVariables();
 
-                    ScanApi.Rescan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Delete), out _, recvDto.DataStr);
+                    ScanApi.Rescan_Async(SavapiActionInitiator.Gui, Util.SafeConvertEnum(ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, string.Empty), ODActionOnDetection.Quarantine), out _, recvDto.DataStr);
                     break;
                 }
 
