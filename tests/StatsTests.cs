@@ -115,12 +115,6 @@ namespace Security.Tests
       Assert.Contains(hist, h => h.Stats.FunctionalErrors == errors);
     }
 
-    // the service's scan loggers (internal to its assembly)
-    static void SvcLog(string method, params object[] args)
-    {
-      typeof(StatManager).Assembly.GetType("DormeNix.Managers.SvcLoggers").GetMethod(method, args.Select(a => typeof(string)).ToArray()).Invoke(null, args);
-    }
-
     [Fact]
     public void ReportFiles_NewestReportAndAlertsOfEachType()
     {
@@ -135,9 +129,9 @@ namespace Security.Tests
           for (int i = 0; i < 2; i++)
           {
             string ts = DateTime.Now.AddDays(-1 - i).ToString("yyyyMMddHHmmss");
-            SvcLog("InitOnDemandScanLogFiles", t.ToString(), ts);
-            SvcLog("SingleScanLog", "StatsTests report");
-            SvcLog("AlertsLog", "StatsTests alert");
+            SvcLoggers.InitOnDemandScanLogFiles(t.ToString(), ts);
+            SvcLoggers.SingleScanLog("StatsTests report");
+            SvcLoggers.AlertsLog("StatsTests alert");
             made.Add(report = Variables.LogFolder + t + ts + ".log");
             made.Add(alerts = Variables.LogFolder + "alerts" + t + ts + ".log");
             Assert.True(Util.RetryUntil(() => File.Exists(report) && File.Exists(alerts), 5000, 50));
@@ -146,7 +140,7 @@ namespace Security.Tests
           Assert.Equal(new[] { report, alerts }, Reports(t));
         }
         // the on-access alerts log stays (its logger keeps it open)
-        SvcLog("AlertsOnAccessLog", "StatsTests on-access alert");
+        SvcLoggers.AlertsOnAccessLog("StatsTests on-access alert");
         Assert.True(Util.RetryUntil(() => File.Exists(Variables.OnAccessAlertsLogFileName), 5000, 50));
         Assert.Equal(new[] { Variables.OnAccessAlertsLogFileName }, Reports(ScanType.OnAccess));
       }
