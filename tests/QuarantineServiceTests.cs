@@ -17,21 +17,12 @@ namespace Security.Tests
   [Collection("Service")]
   public class QuarantineServiceTests
   {
-    static readonly byte[] Eicar = System.Text.Encoding.ASCII.GetBytes("X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+    static readonly byte[] Eicar = QuarantineTests.Plain;
 
     // Quarantines a new file in the service process as the bridges do; returns its path and fingerprint
-    static string Quarantine(out string fp, string name = "eicar.com")
-    {
-      string path = Path.Combine(Path.GetTempPath(), "qs_" + Guid.NewGuid().ToString("N"), name);
-      Directory.CreateDirectory(Path.GetDirectoryName(path));
-      File.WriteAllBytes(path, Eicar);
-      fp = Util.CreateQuarantineFileName(path);
-      QuarantineManager.Init();
-      Assert.True(QuarantineManager.QuarantineFile(path, fp, "EICAR-Test%", "Infected%", "virus%", "1", out string err), err);
-      return path;
-    }
+    static string Quarantine(out string fp, string name = "eicar.com") { return QuarantineTests.Quarantine(out fp, name); }
 
-    static string Enc(string fp) { return Variables.QuarantineFolder + fp + "_enc"; }
+    static string Enc(string fp) { return QuarantineTests.Enc(fp); }
 
     static List<QuarantineFile> GwList()
     {

@@ -11,12 +11,12 @@ namespace Security.Tests
   /// <summary>Quarantine (009) through its public API, on files the test makes.</summary>
   public class QuarantineTests
   {
-    static readonly byte[] Plain = System.Text.Encoding.ASCII.GetBytes("X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+    internal static readonly byte[] Plain = System.Text.Encoding.ASCII.GetBytes("X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
 
     // Quarantines a new file as the bridges do; returns its path and fingerprint
-    static string Quarantine(out string fp)
+    internal static string Quarantine(out string fp, string name = "eicar.com")
     {
-      string path = Path.Combine(Path.GetTempPath(), "qt_" + Guid.NewGuid().ToString("N"), "eicar.com");
+      string path = Path.Combine(Path.GetTempPath(), "qt_" + Guid.NewGuid().ToString("N"), name);
       Directory.CreateDirectory(Path.GetDirectoryName(path));
       File.WriteAllBytes(path, Plain);
       fp = Util.CreateQuarantineFileName(path);
@@ -25,7 +25,7 @@ namespace Security.Tests
       return path;
     }
 
-    static string Enc(string fp) { return Variables.QuarantineFolder + fp + "_enc"; }
+    internal static string Enc(string fp) { return Variables.QuarantineFolder + fp + "_enc"; }
 
     static QuarantineFileRaw Record(string fp)
     {
