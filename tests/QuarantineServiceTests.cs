@@ -35,6 +35,9 @@ namespace Security.Tests
       return GwList().SingleOrDefault(x => x.FilePath.Replace('\\', '/') == path);
     }
 
+    // what a client reads: the service sends UTF-8, the clients decode ASCII, so each non-ASCII byte reads as '?'
+    static string Wire(string s) { return System.Text.Encoding.ASCII.GetString(System.Text.Encoding.UTF8.GetBytes(s)); }
+
     static void Cleanup(params string[] paths)
     {
       foreach (var p in paths)
@@ -42,10 +45,10 @@ namespace Security.Tests
     }
 
     [Fact]
-    public void List_ShowsEachFileWithPathAndDetection()
+    public void List_ShowsEachFileWithPathAndDetection_ANonAsciiNameLosesNoItem()
     {
       ServiceFixture.Start();
-      string a = Quarantine(out string fpA), b = Quarantine(out string fpB, "other.exe");
+      string a = Quarantine(out string fpA), b = Quarantine(out string fpB, "Zoë.com");
       try
       {
         // GUI: the reply of GetQuarantinedFileList, read as QuarantineView reads it
@@ -69,11 +72,11 @@ namespace Security.Tests
           if (q == fpA || q == fpB)
             names.Add($"{dir}/{file}:{string.Join(",", det)}");
         }
-        Assert.Equal(new[] { a + ":EICAR-Test", b + ":EICAR-Test" }.OrderBy(x => x), names.OrderBy(x => x));
+        Assert.Equal(new[] { a + ":EICAR-Test", Wire(b) + ":EICAR-Test" }.OrderBy(x => x), names.OrderBy(x => x));
 
         // gateway: ids, paths and detections
-        QuarantineFile ga = GwItem(a), gb = GwItem(b);
-        Assert.Equal("other.exe", gb.FileName);
+        QuarantineFile ga = GwItem(a), gb = GwItem(Wire(b));
+        Assert.Equal("Zo??.com", gb.FileName);
         Assert.NotEqual(ga.Id, gb.Id);
         var md = Assert.Single(ga.MalwareArray);
         Assert.Equal(("EICAR-Test", "Infected", "virus"), (md.Name, md.Info, md.Type));

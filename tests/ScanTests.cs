@@ -95,6 +95,29 @@ namespace Security.Tests
     }
 
     [Fact]
+    public void CustomScan_OfAFolderWithALinkToAFifo_EndsWithoutOpeningIt()
+    {
+      string dir = Folder(), fifo = dir + ".fifo";
+      try
+      {
+        // nothing writes to the FIFO: a scan that opens it blocks, and GuiScan's wait runs out
+        System.Diagnostics.Process.Start("mkfifo", fifo).WaitForExit();
+        System.Diagnostics.Process.Start("ln", $"-s {fifo} {dir}/fd3").WaitForExit();
+        Assert.True((File.GetAttributes(dir + "/fd3") & FileAttributes.ReparsePoint) != 0);
+        WithAction(Enums.ODActionOnDetection.ProvideFeedback, () =>
+        {
+          var msgs = GuiScan(Cmd.CustomScan, dir);
+          Assert.Equal("3;3;1;1;0", Data(msgs, Cmd.ScanStatistics).Last());
+        });
+      }
+      finally
+      {
+        Directory.Delete(dir, true);
+        File.Delete(fifo);
+      }
+    }
+
+    [Fact]
     public void CustomScan_WithQuarantineAction_MovesTheInfectedFileToQuarantine_Listed()
     {
       string dir = Folder(), eicar = Path.Combine(dir, "eicar.com");

@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Linq;
 using GlobalStuff;
 using GlobalStuff.ComBasic.LowLevelLogic;
 using ICoreAntiVirusGw;
@@ -26,6 +29,20 @@ namespace Security.Tests
             var com = new ComUi();
             Assert.Equal(Enums.ServiceState.ChallengeMismatch, com.Init(LicensingManager.LicenseKeyForEncryption() + "x"));
             com.CloseCom();
+        }
+
+        [Fact]
+        public void OneShotCommands_LeaveNoServerSocketOpen()
+        {
+            // connections to the service's port that the client closed and the server did not (CLOSE_WAIT)
+            string port = ":" + Variables.TcpServerPort.ToString("X4");
+            Func<int> closeWait = () => File.ReadAllLines("/proc/net/tcp").Skip(1).Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Count(f => f[1].EndsWith(port) && f[3] == "08");
+            int before = closeWait();
+            for (int i = 0; i < 10; i++)
+            {
+                Assert.Equal(ApiResult.Success, new CoreAntiVirusGateway.CoreAntiVirusGateway().GetStatistics(out _));
+            }
+            Assert.True(Util.RetryUntil(() => closeWait() <= before, 5000, 100), $"{closeWait()} left, {before} before");
         }
 
         [Fact]

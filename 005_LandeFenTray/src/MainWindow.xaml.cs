@@ -371,6 +371,8 @@ namespace LandeFenTray
                             UpdateTrayIcon(onAccessEnabled);                            
                             break;
 
+                        case Variables.TrayEvent.ScheduledUpdateStarted:
+                        case Variables.TrayEvent.ScheduledScanStarted:
                         case Variables.TrayEvent.ResetTooltip:
                             ShowBaloon_Async(tooltipText);
                             break;

@@ -42,7 +42,7 @@ namespace LandeFen.Views
             }
 
             ViewModel = new ObservableCollection<QuarantineViewModel>(quarantineItems);
-            QuarantineDataGrid.ItemsSource = ViewModel.Reverse(); // show newest items at top
+            QuarantineDataGrid.ItemsSource = ViewModel.Reverse().ToList(); // show newest items at top
             UpdateButtonsAppearance();
         }
 
@@ -112,7 +112,7 @@ namespace LandeFen.Views
             ).ToList();
             ViewModel = new ObservableCollection<QuarantineViewModel>(quarantineItems);
             QuarantineDataGrid.ItemsSource = null;
-            QuarantineDataGrid.ItemsSource = ViewModel.Reverse(); // show newest items at top
+            QuarantineDataGrid.ItemsSource = ViewModel.Reverse().ToList(); // show newest items at top
             UpdateButtonsAppearance();
 
         }
@@ -127,7 +127,7 @@ namespace LandeFen.Views
                 {
                     try
                     {
-                        foreach (var item in QuarantineDataGrid.ItemsSource)
+                        foreach (var item in ViewModel)
                         {
                             var quarantineVm = (QuarantineViewModel) item;
                             // The Restore flag is the row's selection mark for Rescan, Restore and
@@ -189,7 +189,7 @@ namespace LandeFen.Views
                     try
                     {
                         var sb = new StringBuilder();
-                        foreach (var item in QuarantineDataGrid.ItemsSource)
+                        foreach (var item in ViewModel)
                         {
                             var quarantineVm = (QuarantineViewModel) item;
                             if (!quarantineVm.Restore)
@@ -240,7 +240,7 @@ namespace LandeFen.Views
                     try
                     {
                         var deleteTheseItems = new List<string>();
-                        foreach (var item in QuarantineDataGrid.ItemsSource)
+                        foreach (var item in ViewModel)
                         {
                             var quarantineVm = (QuarantineViewModel) item;
                             if (!quarantineVm.Restore)

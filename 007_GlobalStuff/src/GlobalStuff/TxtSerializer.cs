@@ -36,8 +36,8 @@ namespace GlobalStuff
         public void Add(string str)
         {
             if (str == null) str = string.Empty;
-            // The prefix counts chars, as TxtDeserializer.GetNextString reads them: "abc" becomes "3:abc".
-            AddPrefix(str.Length);
+            // The prefix counts UTF-8 bytes, not UTF-16 chars. For ASCII, "abc" becomes "3:abc".
+            AddPrefix(Encoding.UTF8.GetByteCount(str));
             Buffer.Append(str);
         }
         public void Add(DateTime dt) { Add(Util.SafeConvertDatetimeToString(dt)); }

@@ -327,18 +327,20 @@ namespace GlobalStuff
                 {
                     onError?.Invoke($"EnumerateFilesRecursive_Safe('{dir}') {ex.Message}");
                 }
+                // a link is not followed: a linked folder (e.g. /proc/<pid>/root -> /) would loop the walk, and a
+                // linked file (e.g. /proc/<pid>/fd/<n>) may be another program's pipe, socket or terminal
                 if (files != null)
-                    foreach (var f in files) yield return f;
-                // a linked folder (e.g. /proc/<pid>/root -> /) is not followed, so the walk cannot loop
+                    foreach (var f in files)
+                        if (!IsLink(f)) yield return f;
                 if (subDirs != null)
                     for (int i = subDirs.Length - 1; i >= 0; i--)
-                        if (!IsLinkedFolder(subDirs[i])) pending.Push(subDirs[i]);
+                        if (!IsLink(subDirs[i])) pending.Push(subDirs[i]);
             }
         }
 
-        private static bool IsLinkedFolder(string dir)
+        private static bool IsLink(string path)
         {
-            try { return (File.GetAttributes(dir) & FileAttributes.ReparsePoint) != 0; }
+            try { return (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0; }
             catch (Exception) { return true; }
         }
 

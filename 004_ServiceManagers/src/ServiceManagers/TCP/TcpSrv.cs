@@ -9,8 +9,8 @@ namespace ServiceManagers.TCP
     /// <summary>
     /// The service's TCP server on 127.0.0.1:Variables.TcpServerPort. Start returns at once; every
     /// accepted socket gets a Session whose EstablishConnection runs on its own thread. The socket is
-    /// not closed when EstablishConnection returns: scans and updates keep streaming on it
-    /// (ScanApi.ScanCtx, UpdateApi.UpdateCtx), and ScanApi.ClearScanContext shuts it.
+    /// closed when EstablishConnection returns, unless a scan or update took it over to keep streaming
+    /// on it (ScanApi.ScanCtx, UpdateApi.UpdateCtx); ScanApi.ClearScanContext shuts that one.
     /// </summary>
     public class TcpSrv
     {
@@ -70,6 +70,10 @@ namespace ServiceManagers.TCP
             catch (Exception ex)
             {
                 ExceptionRaised?.Invoke(this, ex);
+            }
+            if (API.ScanApi.ScanCtx?.socket != socket && API.UpdateApi.UpdateCtx?.socket != socket)
+            {
+                socket.Close();
             }
         }
 
