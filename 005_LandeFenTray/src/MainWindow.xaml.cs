@@ -172,11 +172,14 @@ namespace LandeFenTray
                     // Seeds the last value so the first timer tick, one minute later, does not
                     // repeat the startup state as a change.
                     var onAccessEnabledMW = lastOA_processedVal = ReadOnAccessStatusFromSvc();
-                    // update tray icon and tooltip
-                    SetTooltip(DefaultTooltip(onAccessEnabledMW));
-                    // May run before the resource is found, in which case the icon update is
-                    // skipped and waits for the next change.
-                    UpdateTrayIcon(onAccessEnabledMW);
+                    // Queued on the UI thread, so it runs only after the constructor has found the
+                    // icon resource and neither update is dropped.
+                    Dispatcher.BeginInvoke((Action)(() =>
+                    {
+                        // update tray icon and tooltip
+                        SetTooltip(DefaultTooltip(onAccessEnabledMW));
+                        UpdateTrayIcon(onAccessEnabledMW);
+                    }));
 
                     //start license check thread
                     LicenseVerificationTimer = new Timer(arg =>
@@ -189,8 +192,8 @@ namespace LandeFenTray
                         1000 * 60 * 90); /* period - delay between consecutive executions */
                 });
 
-                // Runs while the background task may still be working, so the icon may be null
-                // when the first status update arrives.
+                // Runs while the background task may still be working; its first status update
+                // waits on the dispatcher until the icon is found.
                 InitializeComponent();
 
                 taskbarIcon = (TaskbarIcon)TryFindResource("LandeFenTrayIcon"); //taskbarIcon
@@ -281,8 +284,10 @@ namespace LandeFenTray
                 {
                     try
                     {
-                        //update icon
+                        //update icon, then free the one it replaces
+                        var oldIcon = taskbarIcon.Icon;
                         taskbarIcon.Icon = new Icon(Variables.CProgramFiles + (onAccessEnabled == true ? "On 001.ico" : "Off 001.ico"));
+                        oldIcon?.Dispose();
                     }
                     catch (Exception ex)
                     {
@@ -340,81 +345,88 @@ namespace LandeFenTray
                         continue;
                     }
 
-                    // reset the timer to fire during the next 1 minutes, to avoid doubling the sending of the prev evt request
-                    ckSvcStatusTimer?.Change(60 * 1000, 60 * 1000);
-
-                    //default text        
-                    var tooltipText = TrayEventTooltips[evIdx];
-
-                    // tooltipText may be left as empty for those events that were handled in the switch
-                    if (String.IsNullOrEmpty(tooltipText))
-                        tooltipText = DefaultTooltip(lastOA_processedVal);
-
-                    // The event index from WaitAny is used as the enum value, so TrayEventIDs must
-                    // keep the enum order.
-                    switch (CrtEvent)
+                    try
                     {
-                        case Variables.TrayEvent.UpdateOnAccessStatus:
-                            var onAccessEnabled = ReadOnAccessStatusFromSvc();
+                        // reset the timer to fire during the next 1 minutes, to avoid doubling the sending of the prev evt request
+                        ckSvcStatusTimer?.Change(60 * 1000, 60 * 1000);
 
-                            // Uses the fresh status, not the stored one, so the tooltip is right
-                            // even when no balloon is shown.
-                            tooltipText = DefaultTooltip(onAccessEnabled);
+                        //default text        
+                        var tooltipText = TrayEventTooltips[evIdx];
 
-                            //show baloon only if OA status changed
-                            if (onAccessEnabled != lastOA_processedVal)
-                            {
+                        // tooltipText may be left as empty for those events that were handled in the switch
+                        if (String.IsNullOrEmpty(tooltipText))
+                            tooltipText = DefaultTooltip(lastOA_processedVal);
+
+                        // The event index from WaitAny is used as the enum value, so TrayEventIDs must
+                        // keep the enum order.
+                        switch (CrtEvent)
+                        {
+                            case Variables.TrayEvent.UpdateOnAccessStatus:
+                                var onAccessEnabled = ReadOnAccessStatusFromSvc();
+
+                                // Uses the fresh status, not the stored one, so the tooltip is right
+                                // even when no balloon is shown.
+                                tooltipText = DefaultTooltip(onAccessEnabled);
+
+                                //show baloon only if OA status changed
+                                if (onAccessEnabled != lastOA_processedVal)
+                                {
+                                    ShowBaloon_Async(tooltipText);
+                                    lastOA_processedVal = onAccessEnabled;
+                                }
+
+                                UpdateTrayIcon(onAccessEnabled);                            
+                                break;
+
+                            case Variables.TrayEvent.ScheduledUpdateStarted:
+                            case Variables.TrayEvent.ScheduledScanStarted:
+                            case Variables.TrayEvent.ResetTooltip:
                                 ShowBaloon_Async(tooltipText);
-                                lastOA_processedVal = onAccessEnabled;
-                            }
+                                break;
 
-                            UpdateTrayIcon(onAccessEnabled);                            
-                            break;
+                            case Variables.TrayEvent.ShowMsgFromService:
+                                var dtoBM = StaticComUi.ServiceQuery(SvCmd.GetTrayBaloonMessageToBeDisplayed, string.Empty, 3000);
+                                if (dtoBM != null && dtoBM.Type == SvCmd.GetTrayBaloonMessageToBeDisplayed)
+                                {
+                                    var dtoBmStr = dtoBM.DataStr;
+                                    // An empty message skips the balloon, but the tooltip is still set
+                                    // after the switch.
+                                    if (string.IsNullOrEmpty(dtoBmStr)) break;
 
-                        case Variables.TrayEvent.ScheduledUpdateStarted:
-                        case Variables.TrayEvent.ScheduledScanStarted:
-                        case Variables.TrayEvent.ResetTooltip:
-                            ShowBaloon_Async(tooltipText);
-                            break;
+                                    ShowBaloon_Async(dtoBmStr, 5000);
+                                }
+                                else
+                                {
+                                    MyLogManager.MyLoggers.OnInternalError($@"GetServiceBaloonMsg ServiceQuery received undexpected DTO {dtoBM?.Type}/{dtoBM?.DataStr}");
+                                }
+                                break;
 
-                        case Variables.TrayEvent.ShowMsgFromService:
-                            var dtoBM = StaticComUi.ServiceQuery(SvCmd.GetTrayBaloonMessageToBeDisplayed, string.Empty, 3000);
-                            if (dtoBM != null && dtoBM.Type == SvCmd.GetTrayBaloonMessageToBeDisplayed)
-                            {
-                                var dtoBmStr = dtoBM.DataStr;
-                                // An empty message skips the balloon, but the tooltip is still set
-                                // after the switch.
-                                if (string.IsNullOrEmpty(dtoBmStr)) break;
+                            case Variables.TrayEvent.ReloadLicenseInfoFile:
+                                LicensingManager.ReloadLicenseInfoFile();
+                                break;
 
-                                ShowBaloon_Async(dtoBmStr, 5000);
-                            }
-                            else
-                            {
-                                MyLogManager.MyLoggers.OnInternalError($@"GetServiceBaloonMsg ServiceQuery received undexpected DTO {dtoBM?.Type}/{dtoBM?.DataStr}");
-                            }
-                            break;
+                            case Variables.TrayEvent.VerifyLicenseActivation:
+                                // Pushes the next periodic check 90 minutes out, so it does not run
+                                // again right after this immediate check.
+                                LicenseVerificationTimer?.Change(1000 * 60 * 90, 1000 * 60 * 90);
+                                VerifyLicenseActivation(true);
+                                break;
 
-                        case Variables.TrayEvent.ReloadLicenseInfoFile:
-                            LicensingManager.ReloadLicenseInfoFile();
-                            break;
+                            // Exits at the loop condition because the exit flag is already set.
+                            case Variables.TrayEvent.TrayClosed: //end loop thread
+                                break;
 
-                        case Variables.TrayEvent.VerifyLicenseActivation:
-                            // Pushes the next periodic check 90 minutes out, so it does not run
-                            // again right after this immediate check.
-                            LicenseVerificationTimer.Change(1000 * 60 * 90, 1000 * 60 * 90);
-                            VerifyLicenseActivation(true);
-                            break;
+                            default:
+                                MyLogManager.MyLoggers.OnInternalError("Unhandled case in TrayEventsProcessor_Thread(): " + evIdx);
+                                break;
+                        }
 
-                        // Exits at the loop condition because the exit flag is already set.
-                        case Variables.TrayEvent.TrayClosed: //end loop thread
-                            break;
-
-                        default:
-                            MyLogManager.MyLoggers.OnInternalError("Unhandled case in TrayEventsProcessor_Thread(): " + evIdx);
-                            break;
+                        SetTooltip(tooltipText);
                     }
-
-                    SetTooltip(tooltipText);
+                    catch (Exception ex)
+                    {
+                        MyLogManager.MyLoggers.AvLog2Error("TrayEventsProcessor_Thread " + CrtEvent, ex);
+                    }
                 }
 
                 // --exit loop thread and end

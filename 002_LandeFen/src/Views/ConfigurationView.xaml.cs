@@ -36,7 +36,7 @@ namespace LandeFen.Views {
             CrtObject = this;
         }
 
-        ~ConfigurationView() { CrtObject = null; }
+        ~ConfigurationView() { if (CrtObject == this) CrtObject = null; }
 
         public static void OnGuiClosing() {
             if (CrtObject is not null) {

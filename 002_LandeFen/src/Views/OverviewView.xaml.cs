@@ -32,7 +32,8 @@ namespace LandeFen.Views
 
         ~OverviewView()
         {
-            CrtObject = null;
+            if (CrtObject == this)
+                CrtObject = null;
         }
 
         #region Events methods
@@ -47,6 +48,7 @@ namespace LandeFen.Views
             OverviewToggleButton.Circle.Margin = OverviewToggleButton.LeftSide;
 
             Dto dto = null;
+            var received = false;
             // Retries until TimeoutServiceResponse has elapsed. Each query may wait up to 3000 ms,
             // so the last attempt can run past the limit.
             while( st.Elapsed < GlobalStuff.Variables.TimeoutServiceResponse )
@@ -68,6 +70,7 @@ namespace LandeFen.Views
                         LastUpdate.Content = GlobalStuff.Localizer.DtStrOrNa(args[5]);
                         NextUpdate.Content = GlobalStuff.Localizer.DtStrOrNa(args[6]);
                         NextScan.Content = GlobalStuff.Localizer.DtStrOrNa(args[7]);
+                        received = true;
                         break;
                     }
                     MyLogManager.MyLoggers.AvLog2Error($"ServiceQuery(GetOverviewWindowParams) received wrong response: {dto.DataStr}");
@@ -79,9 +82,9 @@ namespace LandeFen.Views
 
             Mouse.OverrideCursor = defaultCursor;
 
-            // Runs only when the final attempt returned nothing. Protection then shows as off and
+            // Runs when no attempt returned a valid reply. Protection then shows as off and
             // every statistic shows the localized N/A.
-            if (dto == null)
+            if (!received)
             {
                 UpdateOaStatus(false);
                 var na = GlobalStuff.Localizer.Res("IDS__NotAvail:N/A");
@@ -92,7 +95,7 @@ namespace LandeFen.Views
                 LastUpdate.Content = na;
                 NextUpdate.Content = na;
                 NextScan.Content = na;
-                MyLogManager.MyLoggers.OnInternalError("GetOverviewWindowParams ServiceQuery received no response");
+                MyLogManager.MyLoggers.OnInternalError("GetOverviewWindowParams ServiceQuery received no valid response");
                 // The message box is queued on the dispatcher so that it does not block the
                 // constructor.
                 var dsp = Dispatcher;
@@ -154,6 +157,8 @@ namespace LandeFen.Views
 
             OverviewToggleButton.Visibility = Visibility.Hidden;
             ProtectionOnImage.Visibility = Visibility.Visible;
+            OnTip.Visibility = Visibility.Visible;
+            OnTip2.Visibility = Visibility.Visible;
             ProtectionStatusLabel.Content = GlobalStuff.Localizer.Res("IDS_OV_SystemIsProtected:Your system is protected");
             ProtectionStatusLabel.Foreground = new SolidColorBrush(Color.FromRgb(41, 171, 226));
             HideLabel1.Visibility = Visibility.Hidden;

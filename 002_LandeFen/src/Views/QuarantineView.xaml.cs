@@ -375,7 +375,7 @@ namespace LandeFen.Views
             }
 
             ViewModel = new ObservableCollection<QuarantineViewModel>(quarantineItems);
-            QuarantineDataGrid.ItemsSource = ViewModel;
+            QuarantineDataGrid.ItemsSource = ViewModel.Reverse().ToList(); // show newest items at top
             UpdateButtonsAppearance();
         }
 

@@ -42,7 +42,7 @@ namespace LandeFen.Views
             CrtObject = this;
         }
         /// <summary> Деструктор </summary>
-        ~RealtimeView() { CrtObject = null; }
+        ~RealtimeView() { if (CrtObject == this) CrtObject = null; }
         private void InitializeFromConfig() {
             // A valid response has exactly three '|'-separated fields: the on-access enabled flag,
             // the action on detection, and the extensions mode.

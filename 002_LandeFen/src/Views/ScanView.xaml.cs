@@ -195,7 +195,7 @@ namespace LandeFen.Views
                 // This is an ordinal, case-sensitive substring test on the whole selected path.
                 if (selectedFileOrFolder.Contains(Core.Variables.CProgramData))
                 {
-                    System.Windows.MessageBox.Show(string.Format(Core.Localizer.Res("IDS_SC_CannotScanSubfolder:You cannot scan folders from '{0}' subfolder"), Core.Variables.AvConfigFile), "Core Antivirus");
+                    System.Windows.MessageBox.Show(string.Format(Core.Localizer.Res("IDS_SC_CannotScanSubfolder:You cannot scan folders from '{0}' subfolder"), Core.Variables.CProgramData), "Core Antivirus");
                     return;
                 }
                 OpenScanWindow(Core.Enums.ScanType.Custom, selectedFileOrFolder);

@@ -242,8 +242,10 @@ namespace LandeFen.Windows
 				else if (dtoType == GlobalStuff.Enums.SvCmd.Error)
 				{
 					// This must be set before Close, because Window_Closing cancels while a scan
-					// is running. It also ends the first phase of the progress loop.
+					// is running. With QuarantiningIsFinished it also ends both phases of the
+					// progress loop.
 					Variables.ScanIsFinished = true;
+					QuarantiningIsFinished = true;
 					MessageBox.Show(dtoStr, "Core Antivirus");
 					try{ 
 						Close(); 
