@@ -45,6 +45,8 @@ namespace Security.Tests
       Assert.NotNull(rec);
       Assert.Equal(path, rec.FilePath);
       Assert.Equal("eicar.com", rec.FileName);
+      Assert.Equal("eicar.com", QuarantineXmlConnector.GetQuarantinedFileData(fp).FileName);
+      Assert.Equal("eicar.com", QuarantineXmlConnector.GetQuarantinedFileData(rec.Id).FileName);
       Assert.Equal(new[] { "EICAR-Test" }, rec.MalwareName);
       Assert.Equal(new[] { "Infected" }, rec.Info);
       Assert.Equal(new[] { "virus" }, rec.MalwareType);

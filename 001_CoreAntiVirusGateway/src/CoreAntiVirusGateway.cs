@@ -482,7 +482,7 @@ namespace CoreAntiVirusGateway
                         virDetails.Add(new QuarantineFile.MalwareDetails(cat, dtctType, engvirName));
                     }
                     
-                    // the time of quarantine + date of quarantine
+                    // the time of quarantine (date and time) + the quarantine file name
                     string tim = d.GetNextString(), dat = d.GetNextString();
 
                     quarantineInfos.Add(

@@ -61,12 +61,13 @@ namespace Quarantine
             try
             {
                 // The stored copy is always the fingerprint plus "_enc" inside the quarantine
-                // folder; a failed delete is only logged and the record is still removed.
+                // folder; a failed delete is logged and the record is kept.
                 File.Delete(Variables.QuarantineFolder + quarantineFileName + "_enc");
             }
             catch (Exception ex)
             {
                 MyLoggers.AvLog2Error("QuarantineApi.DeleteFile(" + quarantineFileName + ")", ex);
+                return GetAllQuarantineData();
             }
 
             QuarantineXmlConnector.DeleteFile(quarantineFileName);
@@ -84,14 +85,15 @@ namespace Quarantine
                 // Delete file
                 try
                 {
-                    // A failed file delete marks the batch as failed but the record below is still
-                    // dropped for that name.
+                    // A failed file delete marks the batch as failed and keeps the record for that
+                    // name.
                     File.Delete(Variables.QuarantineFolder + quarantineFileName + "_enc");
                 }
                 catch (Exception ex)
                 {
                     MyLoggers.AvLog2Error($"QuarantineApi.DeleteFiles({quarantineFileName})", ex);
                     ret = false;
+                    continue;
                 }
 
                 QuarantineXmlConnector.DeleteFile(quarantineFileName);

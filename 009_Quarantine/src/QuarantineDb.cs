@@ -63,8 +63,12 @@ namespace Quarantine
                     // record never points to a missing file from this path.
                     if (File.Exists(Variables.QuarantineFolder + quarantineFileName + "_enc"))
                     {
-                        QuarantineXmlConnector.AddFile(detectedFilenameWithPath, quarantineFileName, malwareType,
-                                        info, malwareName, nrOfMalwareInFile);
+                        if (!QuarantineXmlConnector.AddFile(detectedFilenameWithPath, quarantineFileName, malwareType,
+                                        info, malwareName, nrOfMalwareInFile))
+                        {
+                            errMsg = $"File '{detectedFilenameWithPath}' could not be recorded in quarantine";
+                            return false;
+                        }
                     }
                     else
                     {

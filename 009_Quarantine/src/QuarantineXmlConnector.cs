@@ -383,9 +383,10 @@ namespace Quarantine
         }
 
         // Add file FINGERPRINT to DB
-        public static void AddFile(string detectedFilenameWithPath, string quarantineFileName,
+        public static bool AddFile(string detectedFilenameWithPath, string quarantineFileName,
             string result, string info, string type, string nrOfMalwareInFile)
         {
+            bool ret = true;
             lock (QuarantineLock)
             {
                 if (xmlConfig == null)
@@ -443,6 +444,7 @@ namespace Quarantine
                 catch (Exception ex)
                 {
                     MyLoggers.AvLog2Error("QuarantineXmlConnector.AddFile(" + detectedFilenameWithPath + ")", ex);
+                    ret = false;
                 }
 
                 // Save to disk
@@ -454,6 +456,7 @@ namespace Quarantine
             }
 
             MyLoggers.AvLog2("Quarantine State | Added FINGERPRINT : " + quarantineFileName + "' and PATH : '" + detectedFilenameWithPath + "'");
+            return ret;
         }
 
         // Get original file path
@@ -478,11 +481,13 @@ namespace Quarantine
                     {
                         entry.Remove();
                         MyLoggers.AvLog2Error("Quarantine OriginalFilePath(" + quarantineFileName + ") - ITEM NOT FOUND");
-                        return string.Empty;
+                        originalFilePath = string.Empty;
                     }
-
-                    // A missing entry makes this throw; the error is logged and null is returned.
-                    originalFilePath = entry["path"].Value;
+                    else
+                    {
+                        // A missing entry makes this throw; the error is logged and null is returned.
+                        originalFilePath = entry["path"].Value;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -519,18 +524,19 @@ namespace Quarantine
                     ConfigSetting item = xmlConfig.Settings.Children()
                         .Where(x => x["id"].Value == id.ToString()).FirstOrDefault();
 
-                    // A blank entry is removed as broken and empty is returned; the record is not
-                    // disposed on this early return.
+                    // A blank entry is removed as broken and empty is returned.
                     if (item != null && string.IsNullOrWhiteSpace(item.Value))
                     {
                         item.Remove();
                         MyLoggers.AvLog2Error($"OriginalFilePath({id}) - ITEM NOT FOUND");
-                        return string.Empty;
+                        originalFilePath = string.Empty;
                     }
-
-                    // An unknown id throws here, leaving the path null and the fingerprint empty.
-                    originalFilePath = item["path"].Value;
-                    quarantineFileName = item.Name;
+                    else
+                    {
+                        // An unknown id throws here, leaving the path null and the fingerprint empty.
+                        originalFilePath = item["path"].Value;
+                        quarantineFileName = item.Name;
+                    }
                 }
                 catch (Exception ex)
                 {
