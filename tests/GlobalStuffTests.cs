@@ -75,7 +75,8 @@ namespace Security.Tests
     public void TxtSerializer_EachFieldKind_IsReadBackInOrder()
     {
       var dt = new DateTime(2024, 3, 5, 14, 7, 9);
-      var s = new TxtSerializer("Uber");
+      // a non-ASCII string: the prefix counts its UTF-8 bytes, the reader takes the chars they make
+      var s = new TxtSerializer("Über");
       s.Add(true);
       s.Add(-42);
       s.Add(4000000000u);
@@ -83,10 +84,10 @@ namespace Security.Tests
       s.Add(dt);
       s.Add((string)null);
       var str = s.ToString();
-      Assert.StartsWith("004:Uber1:1", str);
+      Assert.StartsWith("005:Über1:1", str);
 
       var d = new TxtDeserializer(str, 2);
-      Assert.Equal("Uber", d.GetNextString());
+      Assert.Equal("Über", d.GetNextString());
       Assert.True(d.GetNextBool());
       Assert.Equal(-42, d.GetNextInt());
       Assert.Equal(4000000000u, d.GetNextUInt32());

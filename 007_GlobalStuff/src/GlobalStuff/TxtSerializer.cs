@@ -66,9 +66,10 @@ namespace GlobalStuff
         }
 
         /// <summary>
-        /// This reads decimal digits up to ':' and then takes len characters. For example,
-        /// "12:hello world!" returns "hello world!". Running past the end throws
-        /// IndexOutOfRangeException, or ArgumentOutOfRangeException from Substring.
+        /// This reads decimal digits up to ':' and then takes the characters that make up len UTF-8
+        /// bytes, as TxtSerializer.Add counts them. For example, "12:hello world!" returns
+        /// "hello world!" and "5:Über" returns "Über". Running past the end throws
+        /// IndexOutOfRangeException.
         /// </summary>
         public string GetNextString()
         {
@@ -84,8 +85,11 @@ namespace GlobalStuff
             // beyond it.
             if (!found) throw new Exception("Could not read len at offset " + Idx);
             if (ch != ':') throw new Exception("Invalid char at offset " + Idx);
-            var s = Buffer.Substring(Idx, len);
-            Idx += len;
+            int end = Idx;
+            for (int bytes = 0; bytes < len; ++end)
+                bytes += Buffer[end] < 0x80 ? 1 : Buffer[end] < 0x800 || char.IsSurrogate(Buffer[end]) ? 2 : 3;
+            var s = Buffer.Substring(Idx, end - Idx);
+            Idx = end;
             return s;
         }
 
