@@ -380,11 +380,13 @@ namespace GlobalStuff
         {
             // MaxQueueSize is used here as a timeout of 1000 ms. Holding the semaphore keeps a
             // write from happening during the read. Null is returned on timeout or read failure.
+            // The file is shared for writing, since SWriter keeps it open while the log is operational.
             if (this.streamWriterSemaphore.Wait(MaxQueueSize))
             {
                 try
                 {
-                    return File.ReadAllText(this.FullPath(this.LogName));
+                    using (var reader = new StreamReader(new FileStream(this.FullPath(this.LogName), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                        return reader.ReadToEnd();
                 }
                 catch (Exception)
                 {
@@ -460,10 +462,6 @@ namespace GlobalStuff
                 /* Close / free current StreamWriter */
                 SWriter.Dispose();
                 SWriter = null;
-                // Setting Initialized lets the next LogStr call reopen a fresh file under the
-                // original name through the CompareExchange path.
-                this.Status = (int)Logger.LoggerStatus.Initialized;
-                this.LogToFailover("RotateLog() -> Status = Initialized");
 
                 /* Rename current LOG as backup LOG */
                 try
@@ -476,6 +474,12 @@ namespace GlobalStuff
                 {
                     this.LogToFailover("RotateLog() - Move " + logName + " " + backupLog, x);
                 }
+
+                // Setting Initialized lets the next LogStr call reopen a fresh file under the
+                // original name through the CompareExchange path. It comes after the rename, so a
+                // call logging meanwhile only queues and cannot reopen the file being moved.
+                this.Status = (int)Logger.LoggerStatus.Initialized;
+                this.LogToFailover("RotateLog() -> Status = Initialized");
             }
             catch (Exception x)
             {
