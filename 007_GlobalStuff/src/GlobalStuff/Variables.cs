@@ -168,7 +168,7 @@ namespace GlobalStuff
       {
         EventWaitHandle eve;
         // Modify rights are enough to Set the event; the receiving side owns it and waits on it.
-        if (EventWaitHandle.TryOpenExisting(evtName, EventWaitHandleRights.Modify, out eve)) { eve.Set(); return true; }
+        if (EventWaitHandle.TryOpenExisting(evtName, EventWaitHandleRights.Modify, out eve)) { using (eve) eve.Set(); return true; }
         MyLogManager.MyLoggers.AvLog2Error($"SetLandeFenEvent() could not open evt");
       }
       catch (Exception)

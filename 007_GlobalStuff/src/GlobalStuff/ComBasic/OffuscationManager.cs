@@ -288,6 +288,7 @@ namespace GlobalStuff.ComBasic
             }
 
             MyLogManager.MyLoggers.AvLogError("TransferQuarantineFile('" + inputFile + "', '" + outputFile + "') Failed!!!");
+            fp_in?.Close(); fp_out?.Close();
             return false;
         }
         public static byte[] ComputeEncryptionKey(byte[] clnRandom, int clnIdx, byte[] srvRandom, int srvIdx, string licenseCode)

@@ -36,8 +36,8 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
             {
                 _server = new TcpClient("127.0.0.1", 7172);
                 _ns = _server.GetStream();
-                // This timeout applies to each blocking Read, and ClnTcpRead applies its own
-                // 30-second idle limit on top of it.
+                // This timeout applies to each blocking Read: 30 seconds with no incoming bytes
+                // fails ClnTcpRead.
                 _ns.ReadTimeout = 30000;
             }
             catch (Exception ex)
@@ -375,7 +375,6 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
                 bool isLenReady = false;
                 int msgLen = 0;
                 int msgLenStartIdx = 0;
-                Stopwatch stopWatch = Stopwatch.StartNew();
 
                 while (true)
                 {
@@ -485,18 +484,14 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
                         {
                             recvBytesOffset += recvLen;
                             hasReceivedSomething = true;
-                            // Any data resets both the error budget and the 30-second idle timer.
-                            // Only 30 seconds with no incoming bytes causes a timeout.
+                            // Any data resets the error budget.
                             reconnectionAttempts = 0;
-                            stopWatch.Restart();
                         }
                         else
                         {
-                            if (stopWatch.ElapsedMilliseconds >= 30000)
-                            {
-                                throw new Exception("ClnTcpRead() Timeout");
-                            }
-                            Thread.Sleep(50);
+                            // Zero bytes from the blocking read means the service closed the
+                            // connection: nothing more can arrive, so the read fails at once.
+                            throw new Exception("ClnTcpRead() connection closed");
                         }
                     }
                     catch (SocketException se)

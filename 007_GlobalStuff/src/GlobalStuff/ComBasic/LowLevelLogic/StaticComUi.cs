@@ -404,18 +404,19 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
                 status = comObj.Init(license);
                 // A mismatch triggers a fresh connection: one with recursion still allowed if the
                 // license changed, otherwise at most one more with recursion turned off. The
-                // mismatched object is never closed.
+                // mismatched object is closed first. The retries keep the caller's retryTimeoutMs.
                 if (status == Enums.ServiceState.ChallengeMismatch)
                 {
+                    comObj.CloseCom();
                     if (LicensingManager.ReloadLicenseIfChanged(license))
                     {
                         // Recursion ends only when the reloaded license stops reporting a change
                         // or the mismatch goes away.
-                        return NewCom(out status, 3000, true);
+                        return NewCom(out status, retryTimeoutMs, true);
                     }
                     if (allowRecursion)
                     {
-                        return NewCom(out status, 3000, false);
+                        return NewCom(out status, retryTimeoutMs, false);
                     }
                     MyLogManager.MyLoggers.AvLog2Error("NewCom mismatch");
                     return null;
