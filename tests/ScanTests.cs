@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using GlobalStuff;
 using GlobalStuff.ComBasic.LowLevelLogic;
 using ICoreAntiVirusGw;
 using ICoreAntiVirusGw.Entities;
+using ServiceManagers.Managers;
 using Xunit;
 using Cmd = GlobalStuff.Enums.SvCmd;
 
@@ -64,6 +66,17 @@ namespace Security.Tests
     static string[] Data(List<Tuple<Cmd, string>> msgs, Cmd cmd)
     {
       return msgs.Where(m => m.Item1 == cmd).Select(m => m.Item2).ToArray();
+    }
+
+    [Fact]
+    public void QuickScanHelperRunner_CommandFillingStandardErrorFirst_Returns()
+    {
+      // CmdManager runs the helper as the quick scan does (through mono here): Mono's C# shell writes 200000
+      // characters to standard error before its one line of standard output.
+      string shell = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "csharp.exe");
+      var run = Task.Run(() => new CmdManager($"\"{shell}\" -e \"System.Console.Error.Write(new string('x', 200000)); System.Console.WriteLine(42);\"").Return());
+      Assert.True(run.Wait(60000));
+      Assert.Equal(new[] { "42", new string('x', 200000) }, run.Result);
     }
 
     [Fact]

@@ -46,9 +46,6 @@ namespace LandeFenService
                 MyLogManager.MyLoggers.InitAppCenter_Async(ConfigApi.GetBoolValue(Enums.ConfigKeys.LogOperationStateToCloud));
             });
 
-            // Blocks until the service has stopped.
-            ServiceBase.Run(new ServiceBase[] { new LandeFenService() });
-
             AppDomain.CurrentDomain.FirstChanceException += MyLoggers.FirstChanceExceptionLogger;
             AppDomain.CurrentDomain.UnhandledException += (sender, eventArgs) => 
             MyLoggers.OnInternalError(
@@ -58,6 +55,9 @@ namespace LandeFenService
             MyLoggers.OnInternalError(
                 "Unobserved Task Exception: " + eventArgs.Exception.ToString()
                 );
+
+            // Blocks until the service has stopped.
+            ServiceBase.Run(new ServiceBase[] { new LandeFenService() });
         }
 
     }

@@ -45,21 +45,22 @@ namespace ServiceManagers.Managers
          _proc.Start();
          try
          {
-            // Standard output is read to the end before standard error; a process that fills the
-            // error pipe first can block both sides.
+            // Standard error is read in the background while standard output is read here, so a
+            // process that fills the error pipe first does not block both sides.
+            var errRead = _proc.StandardError.ReadToEndAsync();
             while(!_proc.StandardOutput.EndOfStream)
             {
-               string tData = _proc.StandardOutput.ReadLine().Trim().Replace("/n", "\r\n");
+               string tData = _proc.StandardOutput.ReadLine().Trim();
                if(!string.IsNullOrEmpty(tData))
                {
                   resultList.Add(tData);
                }
             }
 
-            string err = _proc.StandardError.ReadToEnd();
+            string err = errRead.Result;
             if(!string.IsNullOrEmpty(err))
             {
-               err = err.Trim().Replace("/n", "\r\n");
+               err = err.Trim();
                MyLogManager.MyLoggers.AvLog2Error("CMD: " + err);
                // Error text is also returned to the caller as the last list entry.
                resultList.Add(err);
@@ -70,6 +71,10 @@ namespace ServiceManagers.Managers
          catch(Exception ex)
          {
             MyLogManager.MyLoggers.AvLog2Error("CMD: " + ex);
+         }
+         finally
+         {
+            _proc.Dispose();
          }
 
          return (resultList);

@@ -187,9 +187,14 @@ namespace ServiceManagers.TCP
                 MyLoggers.AvLog2Warn("SrvTcpWriteMsg() on disconnected socket");
                 return;
             }
-            byte[] rawData = OffuscationManager.EncryptTcpMsg(ctx.ServerMsgCounter, ctx.TcpEncryptionKey, text);
-            byte[] msgData = OffuscationManager.BuildTcpMsg(rawData);
-            SrvTcpWrite(msgData, ctx);
+            // The counter is read under the writer's lock (SrvTcpWrite takes the same lock again),
+            // so concurrent senders each encrypt with their own value, in the order they are sent.
+            lock (ctx)
+            {
+                byte[] rawData = OffuscationManager.EncryptTcpMsg(ctx.ServerMsgCounter, ctx.TcpEncryptionKey, text);
+                byte[] msgData = OffuscationManager.BuildTcpMsg(rawData);
+                SrvTcpWrite(msgData, ctx);
+            }
         }
 
         public static void SrvTcpWriteMsg(Dto dto, TcpSessionContext ctx)
@@ -382,9 +387,9 @@ namespace ServiceManagers.TCP
                         }
                         else
                         {
-                            // A zero-byte read adds nothing to parse. Pause, then peek again
-                            // without resetting the error count.
-                            Thread.Sleep(50);
+                            // A zero-byte read means the peer closed the connection: the message
+                            // can never be completed, so the read ends as failed.
+                            throw new Exception("SrvTcpRead: connection closed by the peer");
                         }
 
                     }
