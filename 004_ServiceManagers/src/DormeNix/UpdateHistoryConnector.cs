@@ -23,14 +23,16 @@ namespace DormeNix
                     using (var sr = new StreamReader(GlobalStuff.Variables.UpdateHistoryDbFile))
                     {
                         var json = sr.ReadToEnd();
-                        // An unreadable or malformed file is swallowed here, so the history then
-                        // starts over with only the new entry and the old content is overwritten.
                         file = JsonConvert.DeserializeObject<List<UpdateHistoryFileRaw>>(json);
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // An unreadable or malformed file is left as it is: the new entry is dropped rather
+                // than the stored history overwritten.
+                MyLogManager.MyLoggers.AvLog2Error("Could not read UpdateHistoryDbFile", ex);
+                return;
             }
 
             // A file holding the JSON literal null deserializes to null, not to an empty list.

@@ -200,6 +200,15 @@ namespace DormeNix.Managers
             if(lineReader != null)
                lineReader.Seek(startingFileIdx, System.IO.SeekOrigin.Begin);
          }
+
+         public void Close()
+         {
+            if(lineReader != null)
+            {
+               lineReader.Close();
+               lineReader = null;
+            }
+         }
       }
 
       #endregion

@@ -47,6 +47,7 @@ namespace ServiceManagers.ServiceRoutine
         /// </summary>
         private static void WorkerThread()
         {
+            bool flagCleared = false;
             try
             {
                 string msgToSend = null;
@@ -59,7 +60,8 @@ namespace ServiceManagers.ServiceRoutine
                         case RegistrationStatus.Registered:
                             lock (lockObj)
                             {
-                                if (crtMsgToSend == null) { return; }        // break loop
+                                // The flag is cleared under the lock, so a SendMsg right after this starts a new worker.
+                                if (crtMsgToSend == null) { isThreadRunning = false; flagCleared = true; return; }        // break loop
                                 else
                                 {
                                     msgToSend = crtMsgToSend;
@@ -131,8 +133,8 @@ namespace ServiceManagers.ServiceRoutine
             }  // catch (Exception ex)
             finally
             {
-                // Cleared on every exit path, so the next SendMsg can start a new worker.
-                isThreadRunning = false;
+                // Cleared on every other exit path, so the next SendMsg can start a new worker.
+                if (!flagCleared) { isThreadRunning = false; }
             } // finally
         }
 

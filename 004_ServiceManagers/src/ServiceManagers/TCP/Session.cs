@@ -987,8 +987,9 @@ namespace ServiceManagers.TCP
                         {
                             MyLogManager.MyLoggers.AvLog2Error(string.Format("StatManager.HistoryIterator count mismatch ({0}/{1} != {2})", limit, hi.Count, actualCount));
                             hi.Restart();
-                            s = CreateHistorySerializer(hi, actualCount, out actualCount); // You might get even more rows than Count returned
+                            s = CreateHistorySerializer(hi, actualCount, out actualCount); // You might get fewer rows than Count returned
                         }
+                        hi.Close();
                         TcpWriteApiResponse(new Dto(SvCmd.RaGetStatisticsHistory, s.ToString()));
                     }
                     catch (Exception ex)
@@ -1216,7 +1217,8 @@ namespace ServiceManagers.TCP
 
         public void MyDisconnectSafe(string error = null)
         {
-            if (error != null && ScanApi.ScanCtx != null)
+            // Only this session's own scan context is dropped; another session's scan keeps its client.
+            if (error != null && ScanApi.ScanCtx == ctx)
             {
                 TcpWriteApiResponse(new Dto(SvCmd.Error, error));
                 ScanApi.ScanCtx = null;
@@ -1248,7 +1250,7 @@ namespace ServiceManagers.TCP
             s.Add(count);
             actualCount = 0;
             #pragma warning disable CS0642 // Possible mistaken empty statement
-            for (string ss; !string.IsNullOrEmpty(ss = hi.GetNext()); s.Add(ss), ++actualCount) ;
+            for (string ss; actualCount < count && !string.IsNullOrEmpty(ss = hi.GetNext()); s.Add(ss), ++actualCount) ;
             #pragma warning restore CS0642 // Possible mistaken empty statement
             return s;
         }

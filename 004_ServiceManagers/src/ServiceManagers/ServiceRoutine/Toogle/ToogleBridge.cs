@@ -102,6 +102,14 @@ namespace ServiceManagers.ServiceRoutine.Toogle
                 return Enums.SavapiState.SAVAPI_BUSY;
             }
 
+            // Another caller may have initialized it between the check above and claiming the flag.
+            if (Savapi.IsInitialized)
+            {
+                SavapiBusyFlag = 0;
+                MyLoggers.AvLog($"InitSavapi -> {Enums.SavapiState.SAVAPI_ON.ToString()}");
+                return Enums.SavapiState.SAVAPI_ON;
+            }
+
             try
             {
                 Enums.ServiceState savapiScanState;
@@ -161,10 +169,11 @@ namespace ServiceManagers.ServiceRoutine.Toogle
                                         ? LoggingLevel.INFO
                                         : LoggingLevel.DEBUG;
 
-            // The handlers are added on each successful initialization, so repeating init without
-            // a fresh process adds them again.
-            Avira.SavapiNET.Savapi.OnLoggerMessage += (sender, eventArgs) => SvcLoggers.SavapiLog(eventArgs.LogMessage);
-            Avira.SavapiNET.Savapi.EngineReloaded += (sender, args) => SvcLoggers.SavapiLog(args?.ToString());
+            // Removed before they are added, so repeating init in the same process keeps one of each.
+            Avira.SavapiNET.Savapi.OnLoggerMessage -= OnSavapiLoggerMessage;
+            Avira.SavapiNET.Savapi.OnLoggerMessage += OnSavapiLoggerMessage;
+            Avira.SavapiNET.Savapi.EngineReloaded -= OnSavapiEngineReloaded;
+            Avira.SavapiNET.Savapi.EngineReloaded += OnSavapiEngineReloaded;
 
             // Retries every 750 ms for up to 180000 ms (3 minutes), also while the licence is
             // still loading. The result is ignored, so initialization finishes even if on-access
@@ -180,6 +189,9 @@ namespace ServiceManagers.ServiceRoutine.Toogle
 
             ScanApi.Init();
         }
+
+        private static void OnSavapiLoggerMessage(object sender, LoggerMessageEventArgs eventArgs) => SvcLoggers.SavapiLog(eventArgs.LogMessage);
+        private static void OnSavapiEngineReloaded(object sender, EngineReloadedEventArgs args) => SvcLoggers.SavapiLog(args?.ToString());
 
         /// <summary>
         /// Does not take the busy flag and does not wait for scans.
