@@ -9,6 +9,7 @@ using ICoreAntiVirusGw;
 using ICoreAntiVirusGw.Entities;
 using Xunit;
 using Cmd = GlobalStuff.Enums.SvCmd;
+using Sv = Avira.SavapiNET;
 
 namespace Security.Tests
 {
@@ -212,6 +213,42 @@ namespace Security.Tests
         Assert.Equal(Cmd.ScanStage_ActionOnDetectionFinished, msgs.Last().Item1);
         Assert.True(Util.StringToUInt64Array(Data(msgs, Cmd.ScanStatistics).Last())[0] > 0);
       });
+    }
+
+    [Fact]
+    public void Archive_AnInfectedItemWithAnErrorThenACleanItem_IsOneDetectedFileWithItsDetection()
+    {
+      // this engine unpacks no archives: the callbacks an archive gets are raised on the bridge's scanner
+      Assert.True(ServiceFixture.WaitSavapiFree());
+      var scanner = ServiceManagers.AviraBridge.BridgeOnDemand.CreateFileScanner(Enums.ODActionOnDetection.ProvideFeedback);
+      void Raise<T>(string evt, T args) => ((EventHandler<T>)typeof(Sv.Scanner).GetField(evt, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(scanner))(scanner, args);
+      Sv.FileDetails zip = new Sv.FileDetails { Name = "/tmp/a.zip", Type = Sv.FileType.SCAN_TYPE_ARCHIVE },
+        bad = new Sv.FileDetails { Name = "bad.com", Level = 1, Type = Sv.FileType.SCAN_TYPE_ARCHIVE_INCLUDED_FILE },
+        ok = new Sv.FileDetails { Name = "ok.txt", Level = 1, Type = Sv.FileType.SCAN_TYPE_ARCHIVE_INCLUDED_FILE };
+      Sv.FileStatusEventArgs Status(Sv.FileDetails fd, Sv.ScanStatus st, string name = null) =>
+        new Sv.FileStatusEventArgs { FileStatusData = new Sv.FileStatusData { FileDetails = fd, ScanAnswer = st, MalwareInfo = new Sv.MalwareInfo { Name = name, Type = "virus" } } };
+      var d = ServiceManagers.AviraBridge.BridgeOnDemand.InfectedFiles;
+      try
+      {
+        ServiceManagers.AviraBridge.BridgeOnDemand.ResetScanCounters();
+        Raise("OnPreScan", new Sv.PreScanEventArgs { PreScanData = new Sv.PreScanData { FileDetails = zip } });
+        Raise("OnArchiveOpen", new Sv.OpenArchiveEventArgs { OpenArchiveData = new Sv.OpenArchiveData { FileDetails = zip } });
+        Raise("OnPreScan", new Sv.PreScanEventArgs { PreScanData = new Sv.PreScanData { FileDetails = bad } });
+        Raise("OnReportFileStatus", Status(bad, Sv.ScanStatus.SCAN_ST_MALWARE_FOUND, "Eicar-Test-Signature"));
+        Raise("OnReportError", new Sv.ErrorEventArgs { ErrorCode = "FileRead", ErrorData = new Sv.ErrorData { FileDetails = bad, Category = Sv.ErrorCategory.SCAN_ERR_FILE_READ } });
+        Raise("OnPreScan", new Sv.PreScanEventArgs { PreScanData = new Sv.PreScanData { FileDetails = ok } });
+        Raise("OnReportFileStatus", Status(ok, Sv.ScanStatus.SCAN_ST_DONE));
+        Raise("OnReportFileStatus", Status(zip, Sv.ScanStatus.SCAN_ST_DONE));
+
+        var f = Assert.Single(d);
+        Assert.Equal(("/tmp/a.zip", "Eicar-Test-Signature", 1), (f.Path, f.MalwareName, f.NrOfMalwareInFile));
+        Assert.Equal(1UL, ServiceManagers.AviraBridge.BridgeOnDemand.DetectedFiles);
+      }
+      finally
+      {
+        d.Clear();
+        scanner.Dispose();
+      }
     }
   }
 }

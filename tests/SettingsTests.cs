@@ -112,6 +112,22 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void SetValues_AnUnchangedFirstPairThenAChangedScheduleKey_TheChangeIsApplied()
+        {
+            ServiceFixture.EnsureTrial();
+            using (new KeepConfig(Enums.ConfigKeys.AutomaticScanIntervalType, Enums.ConfigKeys.AutomaticScanHour, Enums.ConfigKeys.AutomaticScanMinutes))
+            {
+                int hour = (DateTime.Now.Hour + 3) % 24;
+                Assert.True(StaticComUi.SetConfigValue(Enums.ConfigKeys.AutomaticScanIntervalType, Enums.ScheduledScanIntervalType.None));
+                Assert.True(StaticComUi.SetConfigValue(Enums.ConfigKeys.AutomaticScanHour, hour));
+                Assert.True(StaticComUi.SetConfigValue(Enums.ConfigKeys.AutomaticScanMinutes, 17));
+                ConfigApi.SetValues(Enums.ConfigKeys.AutomaticScanHour, hour, Enums.ConfigKeys.AutomaticScanMinutes, 43);
+                Assert.Equal(43, NextScan().Minute);
+            }
+            ScanApi.InitScanScheduler();
+        }
+
+        [Fact]
         public void Exclusion_SetThroughConfigurationKeys_IsSkippedByACustomScan_LastScanShowsOnOverview()
         {
             Assert.True(ServiceFixture.WaitSavapiFree());

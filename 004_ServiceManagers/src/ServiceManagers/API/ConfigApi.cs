@@ -125,7 +125,6 @@ namespace ServiceManagers.API
         MyLoggers.OnInternalError("SetValues() called with odd number of params");
         return;
       }
-      bool changed = false;
       for (int i = 0; i < args.Length; i += 2)
       {
         ConfigKeys key = (ConfigKeys)args[i];
@@ -136,16 +135,10 @@ namespace ServiceManagers.API
         }
         else
         {
-          changed = true;
+          // Each changed pair is announced with its new value, as SetValue does.
           ConfigManager.ConfigAPI.AddValue(key.ToString(), value);
+          ConfigApi.OnConfigValueChanged(key, value);
         }
-      }
-      if (changed)
-      {
-        // Only one change notification fires, and always for the first pair, even when only later
-        // pairs changed; keys handled by OnConfigValueChanged should be passed first or set with
-        // SetValue.
-        ConfigApi.OnConfigValueChanged((ConfigKeys)args[0], args[1].ToString());
       }
     }
 

@@ -175,7 +175,6 @@ namespace ServiceManagers.AviraBridge
             CrtFileMalwareName = string.Empty;
             CrtFileMalwareInfo = string.Empty;
             CrtFileMalwareType = string.Empty;
-            CrtFileMalwareCount = 0;
             LastDetectionInfo = string.Empty;
             LastDetectionName = string.Empty;
         }
@@ -197,6 +196,7 @@ namespace ServiceManagers.AviraBridge
             ScannedFiles++;
             crtLvlZeroFileName = filePath;
             crtLvlZeroFileIsClean = true;
+            CrtFileMalwareCount = 0;
             lastCallbackWas_onReportLevelZeroFileStatus_Finished = false;
         }
 
@@ -214,6 +214,8 @@ namespace ServiceManagers.AviraBridge
             {
                 PrepareNextItemScanContext(e.PreScanData.FileDetails.Name);
             }
+            CrtFileLevel = e.PreScanData.FileDetails.Level;
+            CrtFileType = e.PreScanData.FileDetails.Type;
         }
 
 
@@ -280,7 +282,7 @@ namespace ServiceManagers.AviraBridge
                         Status = SvCmd.ScanDetection,
                         MalwareType = !string.IsNullOrEmpty(CrtFileMalwareType) ? CrtFileMalwareType : LastValidFileMalwareType,
                         MalwareInfo = !string.IsNullOrEmpty(CrtFileMalwareInfo) ? CrtFileMalwareInfo : LastDetectionInfo,
-                        MalwareName = CrtFileMalwareName,
+                        MalwareName = !string.IsNullOrEmpty(CrtFileMalwareName) ? CrtFileMalwareName : LastDetectionName,
                         NrOfMalwareInFile = CrtFileMalwareCount
                     });
                     SvcLoggers.AlertsLog(GetLogFileContentODScan(SvCmd.ScanDetection, fileName, LastDetectionInfo, LastDetectionName));
@@ -347,6 +349,8 @@ namespace ServiceManagers.AviraBridge
                 if (args?.ErrorCode == "FileOpen" && args != null && args.ErrorData.Category == ErrorCategory.SCAN_ERR_FILE_OPEN)
                 {
                     PrepareNextFileScanContext(args?.ErrorData.FileDetails.Name);
+                    CrtFileLevel = args.ErrorData.FileDetails.Level;
+                    CrtFileType = args.ErrorData.FileDetails.Type;
                 }
 
                 if (args!=null && args.ErrorData.FileDetails.Level == 0)
@@ -384,7 +388,7 @@ namespace ServiceManagers.AviraBridge
 
         /// <summary>
         /// Only SCAN_ST_DONE logs an item. Detections just gather data into the Crt* fields, and
-        /// CrtFileMalwareCount counts one per detection within the current item.
+        /// CrtFileMalwareCount counts one per detection within the current level-zero file.
         /// </summary>
         private static void OnReportFileStatus(object sender, FileStatusEventArgs fileStatusEventArgs)
         {
@@ -473,8 +477,8 @@ namespace ServiceManagers.AviraBridge
 
         /// <summary>
         /// With event args, the name, type and level come from the event. Without them, at the
-        /// pre-scan catch-up, they come from CrtFileName, CrtFileType and CrtFileLevel. CrtFileType
-        /// and CrtFileLevel are never assigned here, so that path sees their default values.
+        /// pre-scan catch-up, they come from CrtFileName, CrtFileType and CrtFileLevel, which the
+        /// item's pre-scan (or its file-open error) set.
         /// </summary>
         public static void LogItemHealthStatus(FileStatusEventArgs fileStatusEventArgs = null)
         {
