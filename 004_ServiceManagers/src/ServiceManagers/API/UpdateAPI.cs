@@ -388,6 +388,7 @@ namespace ServiceManagers.API
                         try
                         {
                             Util.CopyFolderResilient(secondarySavapiFolder, crtSavapiFolder);
+                            errMsg = null;      // reloaded and copied: earlier failed attempts are not the outcome
                             break;
                         }
                         catch (Exception e)
@@ -406,6 +407,7 @@ namespace ServiceManagers.API
                     if (r != Status.OK)
                     {
                         MyLoggers.AvLogError("ReloadEngine failed 4 times - restarting service...");
+                        errMsg = "Reload Engine Failed";
                         Thread.Sleep(100);
                         Process.Start("CMD.exe", "/C net stop LANDEFEN &net start LANDEFEN");
                     }

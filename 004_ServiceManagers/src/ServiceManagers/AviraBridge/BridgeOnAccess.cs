@@ -202,9 +202,7 @@ namespace ServiceManagers.AviraBridge
         /// </summary>
         public static string PopMsgToBeDisplayedInTrayBaloon()
         {
-            string retVal = msgToBeDisplayedInTrayBaloon;
-            msgToBeDisplayedInTrayBaloon = null;
-            return retVal;
+            return Interlocked.Exchange(ref msgToBeDisplayedInTrayBaloon, null);
         }
 
         private static void OAEventsProcessorThread()
@@ -278,7 +276,7 @@ namespace ServiceManagers.AviraBridge
                                 lastDayTelemetryUnreportedOaDetections = 0;
                             }
                             else
-                            {   if (++lastDayTelemetryReportedOaDetections >= maxTelemetryReportedOaDetectionsPerDay)
+                            {   if (++lastDayTelemetryReportedOaDetections > maxTelemetryReportedOaDetectionsPerDay)
                                 {   if (++lastDayTelemetryUnreportedOaDetections >= lastDayTelemetryReportedOaDetectionsSetSize)
                                     {   lastDayTelemetryUnreportedOaDetections = 0;
                                         bfr = string.Format("{0} more OA detections, last one being {1} in ", lastDayTelemetryReportedOaDetectionsSetSize, malwareName);

@@ -768,19 +768,21 @@ namespace ServiceManagers.AviraBridge
                     int idx = line.IndexOf("ZoneId=");
                     if (idx != -1)
                     {
-                        // Returning here skips the Close below, and int.Parse throws on a value
-                        // that is not a number; the catch then falls through to -1.
+                        // int.Parse throws on a value that is not a number; the catch then falls
+                        // through to -1. The stream is closed on either path.
                         return int.Parse(line.Substring(idx + "ZoneId=".Length));
                     }
                 }
             }
             catch (Exception) { }
-
-            try
+            finally
             {
-                fileStream.Close();
+                try
+                {
+                    fileStream.Close();
+                }
+                catch (Exception) { }
             }
-            catch (Exception) { }
 
             return -1;
         }

@@ -323,7 +323,7 @@ namespace ServiceManagers.AviraBridge
         /// <summary>
         /// The order matters. State is reset, the scanner is created, config is logged, items are
         /// scanned, totals are sent, actions are applied, and the scanner is disposed. Returning
-        /// because of a cancel skips the totals, ReportAllScanCompleted, disposal and stats save.
+        /// because of a cancel skips the totals, ReportAllScanCompleted and stats save.
         /// </summary>
         public static void ScanFileOrFolderList(List<string> itemToScanList, ODActionOnDetection actionOnDetection)
         {
@@ -385,6 +385,7 @@ namespace ServiceManagers.AviraBridge
                     {
                         if (CancelScanCmdHandled())
                         {
+                            ScannerDispose_Async();
                             return;
                         }
 
@@ -452,6 +453,8 @@ namespace ServiceManagers.AviraBridge
             catch (Exception ex)
             {
                 MyLoggers.AvLogError($"ScanFileOrFolderList({itemToScanList?.Count} items, {actionOnDetection})", ex);
+                if (scanner != null)
+                    ScannerDispose_Async();
             }
         }
 
@@ -471,53 +474,58 @@ namespace ServiceManagers.AviraBridge
             TcpWriteMsg(new Dto(SvCmd.ScanStage_ActionOnDetectionStarted, BridgeOnDemand.InfectedFiles.Count));
 
             // The quarantine store is switched to OD mode for this loop and switched back to TDD
-            // at the end. An exception inside the loop would skip the switch back.
+            // at the end, also when an action throws.
             if (actionOnDetection == ODActionOnDetection.Quarantine)
             {
                 QuarantineXmlConnector.SetMode(QuarantineXmlConnector.Mode.InMemory);
                 quarantineDll = true;
             }
 
-            for (int poz = 0; poz< BridgeOnDemand.InfectedFiles.Count; poz++)
+            try
             {
-                if (CancelScanCmdHandled())
+                for (int poz = 0; poz< BridgeOnDemand.InfectedFiles.Count; poz++)
                 {
-                    MyLoggers.AvLog("ApplyActionToDetectedFiles canceled");
-                    break;
-                }
-
-                FileStatus infectedFileToBeAdded = BridgeOnDemand.InfectedFiles[poz];
-
-                switch (actionOnDetection)
-                {
-                    case ODActionOnDetection.Quarantine:
-                        ApplyActionQuarantineToDetectedFile(infectedFileToBeAdded);
+                    if (CancelScanCmdHandled())
+                    {
+                        MyLoggers.AvLog("ApplyActionToDetectedFiles canceled");
                         break;
+                    }
 
-                    case ODActionOnDetection.Delete:
-                        ApplyActionDeleteToDetectedFile(infectedFileToBeAdded.Path, infectedFileToBeAdded.MalwareName, infectedFileToBeAdded.MalwareType);
-                        break;
+                    FileStatus infectedFileToBeAdded = BridgeOnDemand.InfectedFiles[poz];
 
-                    case ODActionOnDetection.Rename:
-                        ApplyActionRenameToDetectedFile(infectedFileToBeAdded.Path, infectedFileToBeAdded.MalwareName, infectedFileToBeAdded.MalwareType);
-                        break;
+                    switch (actionOnDetection)
+                    {
+                        case ODActionOnDetection.Quarantine:
+                            ApplyActionQuarantineToDetectedFile(infectedFileToBeAdded);
+                            break;
 
-                    case ODActionOnDetection.ProvideFeedback:
-                        LogSucceededAction(ODActionOnDetection.ProvideFeedback, infectedFileToBeAdded.Path, infectedFileToBeAdded.MalwareName, infectedFileToBeAdded.MalwareType);
-                        break;
-                }
+                        case ODActionOnDetection.Delete:
+                            ApplyActionDeleteToDetectedFile(infectedFileToBeAdded.Path, infectedFileToBeAdded.MalwareName, infectedFileToBeAdded.MalwareType);
+                            break;
 
-                //notify front-end - meaning that a detected file has been processed
-                if (sendDtoTimer.ElapsedMilliseconds > 300)
-                {
-                    TcpWriteMsg(new Dto(SvCmd.ScanStage_ActionOnDetectionStatistics, poz));
-                    sendDtoTimer.Restart();
+                        case ODActionOnDetection.Rename:
+                            ApplyActionRenameToDetectedFile(infectedFileToBeAdded.Path, infectedFileToBeAdded.MalwareName, infectedFileToBeAdded.MalwareType);
+                            break;
+
+                        case ODActionOnDetection.ProvideFeedback:
+                            LogSucceededAction(ODActionOnDetection.ProvideFeedback, infectedFileToBeAdded.Path, infectedFileToBeAdded.MalwareName, infectedFileToBeAdded.MalwareType);
+                            break;
+                    }
+
+                    //notify front-end - meaning that a detected file has been processed
+                    if (sendDtoTimer.ElapsedMilliseconds > 300)
+                    {
+                        TcpWriteMsg(new Dto(SvCmd.ScanStage_ActionOnDetectionStatistics, poz));
+                        sendDtoTimer.Restart();
+                    }
                 }
             }
-
-            if (quarantineDll)
+            finally
             {
-                QuarantineXmlConnector.SetMode(QuarantineXmlConnector.Mode.OnDisk);
+                if (quarantineDll)
+                {
+                    QuarantineXmlConnector.SetMode(QuarantineXmlConnector.Mode.OnDisk);
+                }
             }
         }
 
@@ -647,19 +655,20 @@ namespace ServiceManagers.AviraBridge
 
         /// <summary>
         /// Waits for the engine to stop scanning before disposing, so a dispose never interrupts a
-        /// running scan. It then nulls the shared field, which the next scan replaces when it
-        /// creates a new scanner.
+        /// running scan. The scanner is taken when called, so a next scan's scanner is left alone;
+        /// the shared field is nulled only while it still holds the disposed one.
         /// </summary>
         private static void ScannerDispose_Async()
         {
+            Scanner oldScanner = scanner;
             Util.TaskRun("ScannerDispose_Async", () =>
             {
-                while (scanner.IsScanning())
+                while (oldScanner.IsScanning())
                 {
                     Thread.Sleep(100);
                 }
-                scanner.Dispose();
-                scanner = null;
+                oldScanner.Dispose();
+                Interlocked.CompareExchange(ref scanner, null, oldScanner);
             });
         }
     }
