@@ -347,6 +347,12 @@ namespace GlobalStuff
                 {
                     streamWriterSemaphore.Release();
                 }
+                // A message queued after the last check above, while the semaphore was still held,
+                // is written now instead of waiting for the next call.
+                if (MsgBuffer.Count > 0)
+                {
+                    LogStr(null);
+                }
             }
 
             // If Failed to Create StreamWriter, do not log

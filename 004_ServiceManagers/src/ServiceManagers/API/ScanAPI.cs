@@ -870,8 +870,9 @@ namespace ServiceManagers.API
                 }
             
                 // The difference is never negative on the shown paths, because each branch moves a
-                // past time forward. The delay is passed to the timer in milliseconds.
-                ScheduleScanAfter((long) (scanScheduledTime - now).TotalMilliseconds);
+                // past time forward. The delay is passed to the timer in milliseconds, rounded up so
+                // the reported time (now plus the delay) is not a second before the scheduled one.
+                ScheduleScanAfter((long) Math.Ceiling((scanScheduledTime - now).TotalMilliseconds));
             }
             
             private void DoScheduledScan()
