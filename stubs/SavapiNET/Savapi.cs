@@ -1,5 +1,5 @@
 // Stand-in for the scan-engine SDK (namespace Avira.SavapiNET, not to be had here): a plain signature engine with only
-// the members the service (004_ServiceManagers) calls. No archive unpacking, no heuristics, no cloud lookups.
+// the members the service (ServiceManagers) calls. No archive unpacking, no heuristics, no cloud lookups.
 //
 // Engine folder: <program folder>\savapi (Variables.SavapiFolder); ReloadEngine switches to the folder it is given.
 // Definitions file: <engine folder>\signatures.vdf, plain text, one entry per line, '#' starts a comment line:

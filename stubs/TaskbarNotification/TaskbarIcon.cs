@@ -1,5 +1,5 @@
 // Stand-in for Hardcodet.Wpf.TaskbarNotification (TaskbarIcon, BalloonIcon), which is not served:
-// only the members the tray (005_LandeFenTray) uses, handing on to System.Windows.Forms.NotifyIcon.
+// only the members the tray (LandeFenTray) uses, handing on to System.Windows.Forms.NotifyIcon.
 using System;
 using System.Windows;
 using System.Windows.Markup;
