@@ -31,13 +31,13 @@ namespace Quarantine
         /// </summary>
         /// <param name="detectedFilenameWithPath">path to detected file</param>
         /// <param name="quarantineFileName">FILE FINGERPRINT to be used for quarantined file</param>
-        /// <param name="malwareName">Type of malware </param>
+        /// <param name="malwareName">Name of malware </param>
         /// <param name="malwareType">Type of malware (virus, adware,..)</param>
         /// <param name="info">Additional info about the detection</param>
         /// <param name="errMsg"></param>
         /// <returns></returns>
         public static bool QuarantineFile(string detectedFilenameWithPath, string quarantineFileName,
-            string malwareType, string info, string malwareName, string nrOfMalwareInFile, out string errMsg)
+            string malwareName, string info, string malwareType, string nrOfMalwareInFile, out string errMsg)
         {
             // During a rescan the source is the copy already in the quarantine folder, so the
             // original path need not exist.
@@ -63,8 +63,8 @@ namespace Quarantine
                     // record never points to a missing file from this path.
                     if (File.Exists(Variables.QuarantineFolder + quarantineFileName + "_enc"))
                     {
-                        if (!QuarantineXmlConnector.AddFile(detectedFilenameWithPath, quarantineFileName, malwareType,
-                                        info, malwareName, nrOfMalwareInFile))
+                        if (!QuarantineXmlConnector.AddFile(detectedFilenameWithPath, quarantineFileName, malwareName,
+                                        info, malwareType, nrOfMalwareInFile))
                         {
                             errMsg = $"File '{detectedFilenameWithPath}' could not be recorded in quarantine";
                             return false;

@@ -76,10 +76,6 @@ namespace Quarantine
             }
         }
 
-        /// <summary>
-        /// Parameter order differs from QuarantineDb.QuarantineFile: values are passed by position,
-        /// so the second and fifth text arguments land in the opposite-named parameters there.
-        /// </summary>
         public static bool QuarantineFile(string detectedFilenameWithPath, string quarantineFileName,
             string malwareName, string info, string malwareType, string nrOfMalwareInFile, out string errMsg)
         {

@@ -384,7 +384,7 @@ namespace Quarantine
 
         // Add file FINGERPRINT to DB
         public static bool AddFile(string detectedFilenameWithPath, string quarantineFileName,
-            string result, string info, string type, string nrOfMalwareInFile)
+            string malwareName, string info, string malwareType, string nrOfMalwareInFile)
         {
             bool ret = true;
             lock (QuarantineLock)
@@ -432,9 +432,9 @@ namespace Quarantine
                     // entry.
                     entry.Value = Path.GetFileName(detectedFilenameWithPath);
                     entry["path"].Value = detectedFilenameWithPath;
-                    entry["malwareName"].Value = result;
+                    entry["malwareName"].Value = malwareName;
                     entry["info"].Value = info;
-                    entry["malwareType"].Value = type;
+                    entry["malwareType"].Value = malwareType;
                     entry["nrOfMalwareInFile"].Value = nrOfMalwareInFile;
                     entry["ts"].Value = Util.SafeConvertDatetimeToString(DateTime.UtcNow);
 
