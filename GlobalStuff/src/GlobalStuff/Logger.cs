@@ -14,7 +14,7 @@ namespace GlobalStuff
 
         private const int MaxQueueSize = 1000;
         private const int MaxWriteErrorCount = 9;
-        private const long maxLogFileBytes = 10485760;
+        private const long maxLogFileBytes = Variables.MaxLogFileSize;
         private const string ErrorQueueFullMsgPrefix = "ERROR Queue exceeded allowed size, discarded logs count = ";
         private readonly string LogName;
         private enum LoggerStatus { Uninitialized, Initialized, CreatingFile, Operational, FileOpenFailed, WriteFailed };

@@ -34,11 +34,11 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
         {
             try
             {
-                _server = new TcpClient("127.0.0.1", 7172);
+                _server = new TcpClient("127.0.0.1", Variables.TcpServerPort);
                 _ns = _server.GetStream();
                 // This timeout applies to each blocking Read: 30 seconds with no incoming bytes
                 // fails ClnTcpRead.
-                _ns.ReadTimeout = 30000;
+                _ns.ReadTimeout = Variables.LocalClientTcpTimeoutMs;
             }
             catch (Exception ex)
             {
@@ -349,7 +349,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
             try
             {
                 int reconnectionAttempts = 0;
-                const int maxReconnectionAttempts = 7;
+                const int maxReconnectionAttempts = Variables.ClnTcpRead_MaxRetries;
 
                 int recvBytesOffset = 0;
 
@@ -368,7 +368,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
                 }
                 else
                 {
-                    recvBytesBuffer = new byte[4096];
+                    recvBytesBuffer = new byte[Variables.TcpBufferByteSize];
                 }
 
                 bool hasReceivedSomething = recvBytesOffset > 0;
