@@ -41,7 +41,7 @@ namespace MyLogManager
 			// NullReferenceException.
 			AvLogger = new Logger(MainLogFileName, true);
 
-            AvLog("------------------------ 1.0.181.0 / " + Variables.SysInfoStr + " -------------------");
+            AvLog("------------------------ " + Variables.Version + " / " + Variables.SysInfoStr + " -------------------");
 
             // Only a non-service process reads the log level from the config file.
             if (!Variables.RunningAsService)
@@ -399,7 +399,7 @@ namespace MyLogManager
 			// Dictionary.Add throws on a duplicate key, so a caller's properties must not already
 			// contain any of the keys added here. The caller's dictionary itself is modified.
 			properties.Add("Timestamp", Util.SafeConvertDatetimeToString(DateTime.Now));
-			properties.Add("AppVersion", "1.0.181.0");
+			properties.Add("AppVersion", Variables.Version);
 			properties.Add("LastUpdate", Variables.LastUpdate);
 			properties.Add("SavapiVersion", Variables.SavapiVersion);
 			properties.Add("EngineVersion", Variables.EngineVersion);
