@@ -23,23 +23,23 @@ namespace GlobalStuff
 		/// </summary>
 		public static void Init()
 		{
-			string str = null;
+			string language = null;
 			try
 			{
 				// If the key or value is missing, GetValue returns null. Any registry error, such
 				// as denied access, is swallowed, and the language stays English.
 				string key = @"SYSTEM\CurrentControlSet\Services\LANDEFEN";
-				str = Registry.GetValue("HKEY_LOCAL_MACHINE\\" + key, "Language", null)?.ToString();
+				language = Registry.GetValue("HKEY_LOCAL_MACHINE\\" + key, "Language", null)?.ToString();
 			}
 			catch (Exception)
 			{
 			}
 
-			if (str != null)
+			if (language != null)
 			{
 				// This is a case-insensitive prefix test, so "de", "DE" and "de-DE" all select
 				// German. Every other value keeps English.
-				if (str.StartsWith("de", StringComparison.OrdinalIgnoreCase)) CrtLang = Languages.de;
+				if (language.StartsWith("de", StringComparison.OrdinalIgnoreCase)) CrtLang = Languages.de;
 			}
 
 			// The dictionary depends on CrtLang, so it must be built after the language is

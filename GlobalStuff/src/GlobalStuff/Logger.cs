@@ -94,17 +94,17 @@ namespace GlobalStuff
                         {
                             discardedMsgCount = discardedMsgCount + Convert.ToInt32(MsgBuffer[Logger.MaxQueueSize - 1].Substring(Logger.ErrorQueueFullMsgPrefix.Length, MsgBuffer[Logger.MaxQueueSize - 1].Length - Logger.ErrorQueueFullMsgPrefix.Length - 1));
                         }
-                        string str1 = string.Format("{0}{1}\n", Logger.ErrorQueueFullMsgPrefix, discardedMsgCount);
+                        string overflowMarker = string.Format("{0}{1}\n", Logger.ErrorQueueFullMsgPrefix, discardedMsgCount);
                         // Count is MaxQueueSize - 1 only on the first overflow, so the marker is
                         // appended. After that the list holds MaxQueueSize entries and the marker
                         // is replaced in place.
                         if (MsgBuffer.Count == Logger.MaxQueueSize - 1)
                         {
-                            MsgBuffer.Add(str1);
+                            MsgBuffer.Add(overflowMarker);
                         }
                         else
                         {
-                            MsgBuffer[Logger.MaxQueueSize - 1] = str1;
+                            MsgBuffer[Logger.MaxQueueSize - 1] = overflowMarker;
                         }
                     }
                 }
@@ -127,11 +127,11 @@ namespace GlobalStuff
                 // The message is tagged with this logger's name and a trailing newline is
                 // guaranteed. An empty string makes the index throw, which is caught and returned
                 // as false.
-                string text1 = strToWrite[strToWrite.Length - 1] == '\n' ? "[" + this.LogName + "] " + strToWrite : "[" + this.LogName + "] " + strToWrite + "\n";
+                string taggedMsg = strToWrite[strToWrite.Length - 1] == '\n' ? "[" + this.LogName + "] " + strToWrite : "[" + this.LogName + "] " + strToWrite + "\n";
                 string logName = idx == 1 ? Logger.FailoverLogName : Logger.FailoverLogName2;
                 streamWriter = new StreamWriter(this.FullPath(logName), true);
                 // The write is not awaited. The Dispose in finally flushes whatever is buffered.
-                streamWriter.WriteAsync(text1);
+                streamWriter.WriteAsync(taggedMsg);
                 if (checkFileSize)
                 {
                     // 3 - idx points at the other failover log, so size-check errors for log 1 go
@@ -160,9 +160,9 @@ namespace GlobalStuff
             {
                 try
                 {
-                    string text = strToWrite[strToWrite.Length - 1] == '\n' ? "[" + this.LogName + "] " + strToWrite : "[" + this.LogName + "] " + strToWrite + "\n";
+                    string taggedMsg = strToWrite[strToWrite.Length - 1] == '\n' ? "[" + this.LogName + "] " + strToWrite : "[" + this.LogName + "] " + strToWrite + "\n";
                     streamWriter = new StreamWriter(this.FullPath(Logger.FailoverLogName), true);
-                    await streamWriter.WriteAsync(System.DateTime.Now.ToString("yyMMdd-HHmmss.fff") + ": " + text);
+                    await streamWriter.WriteAsync(System.DateTime.Now.ToString("yyMMdd-HHmmss.fff") + ": " + taggedMsg);
                     this.CheckFailoverLogFileSize(2, Logger.FailoverLogName, ref streamWriter);
                 }
                 catch (Exception ex)
@@ -173,9 +173,9 @@ namespace GlobalStuff
                     StreamWriter streamWriter2 = null;
                     try
                     {
-                        string text2 = strToWrite[strToWrite.Length - 1] == '\n' ? "[" + this.LogName + "] " + strToWrite : "[" + this.LogName + "] " + strToWrite + "\n";
+                        string taggedMsg2 = strToWrite[strToWrite.Length - 1] == '\n' ? "[" + this.LogName + "] " + strToWrite : "[" + this.LogName + "] " + strToWrite + "\n";
                         streamWriter2 = new StreamWriter(this.FullPath(Logger.FailoverLogName2), true);
-                        await streamWriter2.WriteAsync(text2);
+                        await streamWriter2.WriteAsync(taggedMsg2);
                         this.CheckFailoverLogFileSize(1, Logger.FailoverLogName2, ref streamWriter2);
                     }
                     catch (Exception)

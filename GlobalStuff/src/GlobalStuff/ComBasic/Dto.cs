@@ -39,8 +39,8 @@ namespace GlobalStuff.ComBasic
         var ds = DataStr; 
         if( ds!=null && ds.Length>=2)
         {
-          int? x = Util.HexStrToByteCk(ds, 0);
-          if(x != null && x.Value < 12) return (ICoreAntiVirusGw.ApiResult)x.Value;
+          int? resultCode = Util.HexStrToByteCk(ds, 0);
+          if(resultCode != null && resultCode.Value < 12) return (ICoreAntiVirusGw.ApiResult)resultCode.Value;
         }
         return null;
       }

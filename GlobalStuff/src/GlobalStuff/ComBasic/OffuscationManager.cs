@@ -238,13 +238,13 @@ namespace GlobalStuff.ComBasic
             byte[] buffer = new byte[4096];
             Int32 intSize = sizeof(Int32);
             int bytesRead = 0, tries;
-            bool keepGoing = false;
+            bool copied = false;
             FileStream fp_in = null, fp_out = null;
             for (tries = 0; tries < 9; ++tries)
             {
                 try
                 {
-                    if (!keepGoing)
+                    if (!copied)
                     {
                         if (fp_in == null)
                             fp_in = File.OpenRead(inputFile);
@@ -277,7 +277,7 @@ namespace GlobalStuff.ComBasic
                         }
 
                         fp_in.Close(); fp_out.Close(); fp_out = null; fp_in = null;
-                        keepGoing = true;
+                        copied = true;
                     }
 
                     try { File.Delete(inputFile); MyLogManager.MyLoggers.AvLog2("File Deleted: " + inputFile); return true; }
