@@ -13,8 +13,7 @@ namespace GlobalStuff
 		{
 			// A parameter that is not a string becomes null, and Res maps null to "".
 			string param = parameter as string;
-			var s = Localizer.Res(param);
-			return s;
+			return Localizer.Res(param);
 		}
 		/// <summary>
 		/// This is a one-way converter. Writing back always yields "".

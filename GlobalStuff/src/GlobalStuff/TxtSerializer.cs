@@ -78,7 +78,7 @@ namespace GlobalStuff
             var found = false;
             while (char.IsDigit(ch = Buffer[Idx++]))
             {
-                len = 10 * len + (int)(ch - '0');
+                len = 10 * len + (ch - '0');
                 found = true;
             }
             // Idx has already moved past the offending character, so the offset reported is one

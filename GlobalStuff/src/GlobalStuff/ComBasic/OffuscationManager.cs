@@ -147,8 +147,7 @@ namespace GlobalStuff.ComBasic
                 MyLogManager.MyLoggers.OnInternalError(string.Format("DtoEncrypt({0}, {1} ({2}))", dto?.Type, dto?.Data, dto?.Data?.GetType().Name), ex);
             }
 
-            string ret = Util.Enum2Hex(dto.Type) + res;
-            return ret;
+            return Util.Enum2Hex(dto.Type) + res;
         }
 
         public static Dto DtoDecrypt(string receivedStr)
@@ -301,8 +300,7 @@ namespace GlobalStuff.ComBasic
                 Buffer.BlockCopy(srvRandom, srvIdx, toHash, 32, 32);
                 Buffer.BlockCopy(licBytes, 0, toHash, 64, licBytes.Length);
 
-                byte[] ret = SHA256.Create().ComputeHash(toHash);
-                return ret;
+                return SHA256.Create().ComputeHash(toHash);
             }
             catch (Exception ex)
             {

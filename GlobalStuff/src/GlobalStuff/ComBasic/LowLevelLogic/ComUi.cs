@@ -174,7 +174,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
 
         public Dto ServiceCommand(Enums.SvCmd cmd, string cmdParams)
         {
-            Dto dto = new Dto(cmd, (object)cmdParams);
+            Dto dto = new Dto(cmd, cmdParams);
             ClnTcpWriteMsg(OffuscationManager.DtoEncrypt(dto));
             Dto rsp = ListenForDto();
             CloseCom();
@@ -183,7 +183,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
 
         public Dto QuarantineAction(Enums.SvCmd cmd, string cmdParams)
         {
-            Dto dto = new Dto(cmd, (object)cmdParams);
+            Dto dto = new Dto(cmd, cmdParams);
             ClnTcpWriteMsg(OffuscationManager.DtoEncrypt(dto));
             Dto rsp = ListenForDto();
             CloseCom();
@@ -196,7 +196,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
         /// </summary>
         public void ScanAndCloseCom(Enums.SvCmd scanType, string path, Action<string, Enums.SvCmd> ui)
         {
-            Dto dto = new Dto(scanType, (object)path);
+            Dto dto = new Dto(scanType, path);
             ClnTcpWriteMsg(OffuscationManager.DtoEncrypt(dto));
             while (true)
             {
@@ -322,8 +322,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
                 {
                     OffuscationManager.DecryptTcpMsg(ClientMsgCounter, TcpEncryptionKey, buffer,
                         recvBytesStartingIdx, recvBytesCount);
-                    string s = Encoding.ASCII.GetString(buffer, recvBytesStartingIdx, recvBytesCount);
-                    return s;
+                    return Encoding.ASCII.GetString(buffer, recvBytesStartingIdx, recvBytesCount);
                 }
                 return null;
             }
@@ -598,8 +597,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
             {
                 return null;
             }
-            Dto dto = OffuscationManager.DtoDecrypt(s);
-            return dto;
+            return OffuscationManager.DtoDecrypt(s);
         }
 
 
