@@ -89,7 +89,7 @@ namespace GlobalStuff
                         // Only the last slot (index MaxQueueSize - 1) can hold the overflow
                         // marker. When it already does, its count is read back so the total keeps
                         // growing instead of restarting at 1. The Substring drops the trailing
-                        // "\n" that line 86 appends.
+                        // "\n" that the marker's format below appends.
                         if (MsgBuffer.Count == Logger.MaxQueueSize && MsgBuffer[Logger.MaxQueueSize - 1].StartsWith(Logger.ErrorQueueFullMsgPrefix))
                         {
                             discardedMsgCount = discardedMsgCount + Convert.ToInt32(MsgBuffer[Logger.MaxQueueSize - 1].Substring(Logger.ErrorQueueFullMsgPrefix.Length, MsgBuffer[Logger.MaxQueueSize - 1].Length - Logger.ErrorQueueFullMsgPrefix.Length - 1));
@@ -309,8 +309,7 @@ namespace GlobalStuff
                                     {
                                         string prefix = string.Empty;
                                         // Only MaxWriteErrorCount (9) consecutive failures stop
-                                        // logging. Any successful write resets the counter at line
-                                        // 264.
+                                        // logging. Any successful write resets the counter above.
                                         if (++this.ConsecutiveWriteErrors >= Logger.MaxWriteErrorCount)
                                         {
                                             prefix = "TOO MANY WRITE ERRORS IN A ROW - LOG STOPPED\n";
