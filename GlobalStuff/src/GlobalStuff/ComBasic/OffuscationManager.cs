@@ -147,8 +147,7 @@ namespace GlobalStuff.ComBasic
                 MyLogManager.MyLoggers.OnInternalError(string.Format("DtoEncrypt({0}, {1} ({2}))", dto?.Type, dto?.Data, dto?.Data?.GetType().Name), ex);
             }
 
-            string ret = Util.Enum2Hex(dto.Type) + res;
-            return ret;
+            return Util.Enum2Hex(dto.Type) + res;
         }
 
         public static Dto DtoDecrypt(string receivedStr)
@@ -238,13 +237,13 @@ namespace GlobalStuff.ComBasic
             byte[] buffer = new byte[4096];
             Int32 intSize = sizeof(Int32);
             int bytesRead = 0, tries;
-            bool keepGoing = false;
+            bool copied = false;
             FileStream fp_in = null, fp_out = null;
             for (tries = 0; tries < 9; ++tries)
             {
                 try
                 {
-                    if (!keepGoing)
+                    if (!copied)
                     {
                         if (fp_in == null)
                             fp_in = File.OpenRead(inputFile);
@@ -277,7 +276,7 @@ namespace GlobalStuff.ComBasic
                         }
 
                         fp_in.Close(); fp_out.Close(); fp_out = null; fp_in = null;
-                        keepGoing = true;
+                        copied = true;
                     }
 
                     try { File.Delete(inputFile); MyLogManager.MyLoggers.AvLog2("File Deleted: " + inputFile); return true; }
@@ -301,8 +300,7 @@ namespace GlobalStuff.ComBasic
                 Buffer.BlockCopy(srvRandom, srvIdx, toHash, 32, 32);
                 Buffer.BlockCopy(licBytes, 0, toHash, 64, licBytes.Length);
 
-                byte[] ret = SHA256.Create().ComputeHash(toHash);
-                return ret;
+                return SHA256.Create().ComputeHash(toHash);
             }
             catch (Exception ex)
             {

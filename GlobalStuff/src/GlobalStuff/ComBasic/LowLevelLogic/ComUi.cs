@@ -34,11 +34,11 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
         {
             try
             {
-                _server = new TcpClient("127.0.0.1", 7172);
+                _server = new TcpClient("127.0.0.1", Variables.TcpServerPort);
                 _ns = _server.GetStream();
                 // This timeout applies to each blocking Read: 30 seconds with no incoming bytes
                 // fails ClnTcpRead.
-                _ns.ReadTimeout = 30000;
+                _ns.ReadTimeout = Variables.LocalClientTcpTimeoutMs;
             }
             catch (Exception ex)
             {
@@ -174,7 +174,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
 
         public Dto ServiceCommand(Enums.SvCmd cmd, string cmdParams)
         {
-            Dto dto = new Dto(cmd, (object)cmdParams);
+            Dto dto = new Dto(cmd, cmdParams);
             ClnTcpWriteMsg(OffuscationManager.DtoEncrypt(dto));
             Dto rsp = ListenForDto();
             CloseCom();
@@ -183,7 +183,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
 
         public Dto QuarantineAction(Enums.SvCmd cmd, string cmdParams)
         {
-            Dto dto = new Dto(cmd, (object)cmdParams);
+            Dto dto = new Dto(cmd, cmdParams);
             ClnTcpWriteMsg(OffuscationManager.DtoEncrypt(dto));
             Dto rsp = ListenForDto();
             CloseCom();
@@ -196,7 +196,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
         /// </summary>
         public void ScanAndCloseCom(Enums.SvCmd scanType, string path, Action<string, Enums.SvCmd> ui)
         {
-            Dto dto = new Dto(scanType, (object)path);
+            Dto dto = new Dto(scanType, path);
             ClnTcpWriteMsg(OffuscationManager.DtoEncrypt(dto));
             while (true)
             {
@@ -322,8 +322,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
                 {
                     OffuscationManager.DecryptTcpMsg(ClientMsgCounter, TcpEncryptionKey, buffer,
                         recvBytesStartingIdx, recvBytesCount);
-                    string s = Encoding.ASCII.GetString(buffer, recvBytesStartingIdx, recvBytesCount);
-                    return s;
+                    return Encoding.ASCII.GetString(buffer, recvBytesStartingIdx, recvBytesCount);
                 }
                 return null;
             }
@@ -349,7 +348,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
             try
             {
                 int reconnectionAttempts = 0;
-                const int maxReconnectionAttempts = 7;
+                const int maxReconnectionAttempts = Variables.ClnTcpRead_MaxRetries;
 
                 int recvBytesOffset = 0;
 
@@ -368,7 +367,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
                 }
                 else
                 {
-                    recvBytesBuffer = new byte[4096];
+                    recvBytesBuffer = new byte[Variables.TcpBufferByteSize];
                 }
 
                 bool hasReceivedSomething = recvBytesOffset > 0;
@@ -598,8 +597,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
             {
                 return null;
             }
-            Dto dto = OffuscationManager.DtoDecrypt(s);
-            return dto;
+            return OffuscationManager.DtoDecrypt(s);
         }
 
 
