@@ -275,7 +275,7 @@ namespace ServiceManagers.AviraBridge
                 scanResult = scanner.ScanFile(file);
             } catch(Exception ex)
             {
-                // Any exception from the engine is reported to the GUI as LoadAvDll_Failed,
+                // Any exception from the engine is reported to the GUI as SavapiErrorNoBlocking,
                 // whatever the cause.
                 TcpWriteMsg(new Dto(SvCmd.SavapiErrorNoBlocking, ex.Message));
 
@@ -323,7 +323,7 @@ namespace ServiceManagers.AviraBridge
         /// <summary>
         /// The order matters. State is reset, the scanner is created, config is logged, items are
         /// scanned, totals are sent, actions are applied, and the scanner is disposed. Returning
-        /// because of a cancel skips the totals, ReportAllScanCompleted and stats save.
+        /// because of a cancel skips the totals, ScanStage_ActionOnDetectionFinished and stats save.
         /// </summary>
         public static void ScanFileOrFolderList(List<string> itemToScanList, ODActionOnDetection actionOnDetection)
         {
@@ -473,7 +473,7 @@ namespace ServiceManagers.AviraBridge
             bool quarantineDll = false;
             TcpWriteMsg(new Dto(SvCmd.ScanStage_ActionOnDetectionStarted, BridgeOnDemand.InfectedFiles.Count));
 
-            // The quarantine store is switched to OD mode for this loop and switched back to TDD
+            // The quarantine store is switched to InMemory mode for this loop and back to OnDisk
             // at the end, also when an action throws.
             if (actionOnDetection == ODActionOnDetection.Quarantine)
             {

@@ -12,7 +12,7 @@ namespace ServiceManagers.ServiceRoutine
 
         /// <summary>
         /// The checks run in priority order and the first match wins: loading, then not
-        /// initialized, then scan, then live scan thread, then update. RESUMING is the idle state
+        /// initialized, then scan, then live scan thread, then update. SavapiFree is the idle state
         /// that Service_InitSavapi waits for.
         /// </summary>
         public static Enums.ServiceState Service_SavapiBridgeState()

@@ -123,14 +123,14 @@ namespace ServiceManagers.ServiceRoutine.Toogle
 
                 // The flag must be released before the wait below, because
                 // Service_SavapiBridgeState reports PENDING while it is set and the wait would
-                // never see RESUMING.
+                // never see SavapiFree.
                 SavapiBusyFlag = 0; // SAVAPI is free now because loaded ..
 
                 /* check if by now Savapi is initialized and ready, to avoid turning on the bridge
                  when it fails ..  */
                 savapiScanState = Enums.ServiceState.SERVICE_STATE_UNKNOWN;
                 // Polls every 250 ms for up to 30000 ms, that is 2 × 15000, until the engine
-                // reports the idle RESUMING state. Any other final state is returned as an error,
+                // reports the idle SavapiFree state. Any other final state is returned as an error,
                 // and OnSavapiInitialized is then skipped.
                 if (
                     Util.RetryUntil(() =>
