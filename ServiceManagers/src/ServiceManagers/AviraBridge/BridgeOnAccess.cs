@@ -226,7 +226,7 @@ namespace ServiceManagers.AviraBridge
                         switch (oaEvent.Value.logType)
                         {
                         case OALogType.GenericLogMsg:
-                            if (Variables.LogLevel >= 2) {
+                            if (Variables.LogLevel >= OnAccessMinLogLevel) {
                                 if (!string.IsNullOrWhiteSpace(malwareDescription))
                                     SvcLoggers.OALog($"<{msg}> <{malwareDescription}>");
                                 else
@@ -374,7 +374,7 @@ namespace ServiceManagers.AviraBridge
 
                     OnAccessInitialized = true;
 
-                    if (LogLevel >= 2)
+                    if (LogLevel >= OnAccessMinLogLevel)
                         SvcLoggers.OALog($"------------------------ 1.0.181.0 / {SysInfoStr} / {crtActionOnDetection} / {oaExtensions} -------------------");
 
                     MyLoggers.AvLog2("OnAccess succesfully initialized");
