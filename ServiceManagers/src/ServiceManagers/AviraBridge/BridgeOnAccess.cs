@@ -47,7 +47,7 @@ namespace ServiceManagers.AviraBridge
         /// </summary>
         public class OAEventsQueue
         {
-            protected System.Collections.Generic.Queue<OAEvent> fileList = new Queue<OAEvent>(QueueSize);
+            protected System.Collections.Generic.Queue<OAEvent> eventQueue = new Queue<OAEvent>(QueueSize);
 
             public struct OAEvent
             {
@@ -92,14 +92,14 @@ namespace ServiceManagers.AviraBridge
                 }
 
                 bool retVal;
-                lock (fileList)
-                {   if (fileList.Count < (QueueSize - 1))
-                    {   fileList.Enqueue(new OAEvent(logType, fileFullPath, malwareName, malwareDescription, malwareType, actionOnDetection));
+                lock (eventQueue)
+                {   if (eventQueue.Count < (QueueSize - 1))
+                    {   eventQueue.Enqueue(new OAEvent(logType, fileFullPath, malwareName, malwareDescription, malwareType, actionOnDetection));
                         retVal = true;
                     }
                     else
-                    if (fileList.Count == (QueueSize - 1))
-                    {   fileList.Enqueue(new OAEvent(OALogType.BadLogEvent, QueueOverloadedMarker));
+                    if (eventQueue.Count == (QueueSize - 1))
+                    {   eventQueue.Enqueue(new OAEvent(OALogType.BadLogEvent, QueueOverloadedMarker));
                         retVal = false;
                     }
                     else
@@ -120,11 +120,11 @@ namespace ServiceManagers.AviraBridge
             /// time.
             /// </summary>
             public OAEvent? Dequeue()
-            {   if (fileList.Count == 0)
+            {   if (eventQueue.Count == 0)
                     return null;
-                lock (fileList)
-                {   if (fileList.Count > 0)
-                    {   OAEvent? oaEvent = fileList.Dequeue();
+                lock (eventQueue)
+                {   if (eventQueue.Count > 0)
+                    {   OAEvent? oaEvent = eventQueue.Dequeue();
                         return oaEvent;
                     }
                     else
@@ -133,7 +133,7 @@ namespace ServiceManagers.AviraBridge
             }
 
             public int Count
-            {   get { return fileList.Count; }
+            {   get { return eventQueue.Count; }
             }
         }
 
@@ -671,13 +671,13 @@ namespace ServiceManagers.AviraBridge
                 "Infected%",
                 "virus%",
                 "1",
-                out string randomGUID);
+                out string errMsg);
 
             if (result)
             {   SvcLoggers.OALog($"<MoveToQuarantine> <{filePath}> <{malwareName}> <{malwareType}>");
             }
             else
-            {   SvcLoggers.OALogError($"<MoveToQuarantine Failed> <{filePath}> <{malwareName}> <{malwareType}> <{randomGUID}>");
+            {   SvcLoggers.OALogError($"<MoveToQuarantine Failed> <{filePath}> <{malwareName}> <{malwareType}> <{errMsg}>");
                 StatManager.IncStat(StatManager.IDs.OaUnsolvedFiles);
             }
         }

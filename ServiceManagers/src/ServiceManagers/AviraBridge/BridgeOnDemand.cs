@@ -307,8 +307,8 @@ namespace ServiceManagers.AviraBridge
         /// </summary>
         private static void OnArchiveOpen(object sender, OpenArchiveEventArgs openArchiveEventArgs)
         {
-            Stopwatch osw = new Stopwatch();
-            osw.Start();
+            Stopwatch callbackTimer = new Stopwatch();
+            callbackTimer.Start();
 
 
             try
@@ -317,28 +317,28 @@ namespace ServiceManagers.AviraBridge
                 {
                     lastCallbackWas_onReportLevelZeroFileStatus_Finished = false;
                 }
-                OpenArchiveData  OpenArchiveData = openArchiveEventArgs.OpenArchiveData;
+                OpenArchiveData  openArchiveData = openArchiveEventArgs.OpenArchiveData;
                 // Only a top-level archive sets archivePath. Included files and attachments are
                 // then logged as "archivePath|itemName", e.g. "C:\a.zip|doc.exe".
-                if (OpenArchiveData.FileDetails.Type==FileType.SCAN_TYPE_ARCHIVE && OpenArchiveData.FileDetails.Level == 0)
+                if (openArchiveData.FileDetails.Type==FileType.SCAN_TYPE_ARCHIVE && openArchiveData.FileDetails.Level == 0)
                 {
-                    archivePath = OpenArchiveData.FileDetails.Name;
+                    archivePath = openArchiveData.FileDetails.Name;
                 }
                 
-                archiveFileStatusStack.Push(new SavapiBridge.FileStatus { Path = OpenArchiveData.FileDetails.Name, NrOfMalwareInFile = 0 });
+                archiveFileStatusStack.Push(new SavapiBridge.FileStatus { Path = openArchiveData.FileDetails.Name, NrOfMalwareInFile = 0 });
             }
             catch (Exception ex)
             {
                 MyLoggers.AvLog2Error("OD OnArchiveOpen(" + openArchiveEventArgs.OpenArchiveData.FileDetails.Name + ")", ex);
             }
 
-            SavapiCallbacksTimers.tmOnArchiveOpen += osw.Elapsed.TotalMilliseconds;
+            SavapiCallbacksTimers.tmOnArchiveOpen += callbackTimer.Elapsed.TotalMilliseconds;
         }
 
         private static void OnReportError(object sender, ErrorEventArgs args)
         {
-            Stopwatch osw = new Stopwatch();
-            osw.Start();
+            Stopwatch callbackTimer = new Stopwatch();
+            callbackTimer.Start();
 
 
             try
@@ -360,29 +360,29 @@ namespace ServiceManagers.AviraBridge
                 CrtItemNeedsProcessing = true;
 
                 NrOfErrors++;
-                string exception;
+                string errorText;
                 // Uses the exception text if there is one, else builds "Error <code>
                 // '<errorCode>'". An exception from a null args here is swallowed by the empty
                 // catch.
                 if (!string.IsNullOrEmpty(args.Exception?.Message))
                 {
-                    exception = args.Exception?.Message;
+                    errorText = args.Exception?.Message;
                 }
                 else
                 {
-                    exception = $"Error {args.ErrorData.Code} '{args.ErrorCode}'";
+                    errorText = $"Error {args.ErrorData.Code} '{args.ErrorCode}'";
                 }
 
-                MyLoggers.AvLog2Error(args.ErrorData.FileDetails.Name + exception);
+                MyLoggers.AvLog2Error(args.ErrorData.FileDetails.Name + errorText);
 
-                SvcLoggers.SingleScanLog(GetLogFileContentODScan(SvCmd.Error, args.ErrorData.FileDetails.Name, exception,"" ));
+                SvcLoggers.SingleScanLog(GetLogFileContentODScan(SvCmd.Error, args.ErrorData.FileDetails.Name, errorText,"" ));
             }
             catch (Exception)
             {
 
             }
 
-            SavapiCallbacksTimers.tmOnReportError += osw.Elapsed.TotalMilliseconds;
+            SavapiCallbacksTimers.tmOnReportError += callbackTimer.Elapsed.TotalMilliseconds;
         }
 
 
@@ -392,8 +392,8 @@ namespace ServiceManagers.AviraBridge
         /// </summary>
         private static void OnReportFileStatus(object sender, FileStatusEventArgs fileStatusEventArgs)
         {
-            Stopwatch osw = new Stopwatch();
-            osw.Start();
+            Stopwatch callbackTimer = new Stopwatch();
+            callbackTimer.Start();
 
 
             try
@@ -472,7 +472,7 @@ namespace ServiceManagers.AviraBridge
                 MyLoggers.AvLog2Error($"OnReportFileStatus('{fileStatusEventArgs.FileStatusData.FileDetails.Name}', {fileStatusEventArgs.FileStatusData.FileDetails.Level}, {fileStatusEventArgs.FileStatusData.ScanAnswer})", ex);
             }
 
-            SavapiCallbacksTimers.tmOnReportFileStatus += osw.Elapsed.TotalMilliseconds;
+            SavapiCallbacksTimers.tmOnReportFileStatus += callbackTimer.Elapsed.TotalMilliseconds;
         }
 
         /// <summary>

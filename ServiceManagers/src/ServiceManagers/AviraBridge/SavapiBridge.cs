@@ -336,7 +336,7 @@ namespace ServiceManagers.AviraBridge
                 BridgeOnDemand.InfectedFiles.Clear();
                 BridgeOnDemand.SavapiCallbacksTimers.Init();
 
-                var crtScanElapse1 = Stopwatch.StartNew();
+                var crtScanTimer = Stopwatch.StartNew();
 
                 BridgeOnDemand.ResetScanCounters();
 
@@ -399,7 +399,7 @@ namespace ServiceManagers.AviraBridge
                 Managers.SvcLoggers.SingleScanLog("Number of detected items: " + BridgeOnDemand.DetectedItems.ToString());
                 Managers.SvcLoggers.SingleScanLog("Number of errors or warnings: " + BridgeOnDemand.NrOfErrors.ToString());
 
-                var crtScanElapsed = crtScanElapse1.Elapsed;
+                var crtScanElapsed = crtScanTimer.Elapsed;
                 BridgeOnDemand.SavapiCallbacksTimers.TraceReport(crtScanElapsed.TotalMilliseconds);
 
                 // Send the results to GUI
@@ -470,7 +470,7 @@ namespace ServiceManagers.AviraBridge
             var ApplyActionToDetectedFiles_ElapsedTimer = Stopwatch.StartNew();
             var sendDtoTimer = Stopwatch.StartNew();
 
-            bool quarantineDll = false;
+            bool quarantineInMemory = false;
             TcpWriteMsg(new Dto(SvCmd.ScanStage_ActionOnDetectionStarted, BridgeOnDemand.InfectedFiles.Count));
 
             // The quarantine store is switched to InMemory mode for this loop and back to OnDisk
@@ -478,7 +478,7 @@ namespace ServiceManagers.AviraBridge
             if (actionOnDetection == ODActionOnDetection.Quarantine)
             {
                 QuarantineXmlConnector.SetMode(QuarantineXmlConnector.Mode.InMemory);
-                quarantineDll = true;
+                quarantineInMemory = true;
             }
 
             try
@@ -522,7 +522,7 @@ namespace ServiceManagers.AviraBridge
             }
             finally
             {
-                if (quarantineDll)
+                if (quarantineInMemory)
                 {
                     QuarantineXmlConnector.SetMode(QuarantineXmlConnector.Mode.OnDisk);
                 }

@@ -50,10 +50,10 @@ namespace ServiceManagers.Managers
             var errRead = _proc.StandardError.ReadToEndAsync();
             while(!_proc.StandardOutput.EndOfStream)
             {
-               string tData = _proc.StandardOutput.ReadLine().Trim();
-               if(!string.IsNullOrEmpty(tData))
+               string line = _proc.StandardOutput.ReadLine().Trim();
+               if(!string.IsNullOrEmpty(line))
                {
-                  resultList.Add(tData);
+                  resultList.Add(line);
                }
             }
 

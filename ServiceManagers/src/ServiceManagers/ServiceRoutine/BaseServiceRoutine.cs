@@ -22,7 +22,7 @@ namespace ServiceManagers.ServiceRoutine
                 {
                     // Any response at all counts as online, since only a failure to open the
                     // stream reaches the catch; the stream is never read.
-                    using (System.IO.Stream streamICheckInetOn = client.OpenRead("http://google.com/generate_204"))
+                    using (System.IO.Stream stream = client.OpenRead("http://google.com/generate_204"))
                     {
                         return true;
                     }
