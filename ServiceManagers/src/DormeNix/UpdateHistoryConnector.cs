@@ -14,7 +14,6 @@ namespace DormeNix
         public static void AddFile(string LastUpdate, string ProductVersion, string SAVAPIVersion, string EngineVersion, string VDFVersion)
         {
             var file = new List<UpdateHistoryFileRaw>();
-            UpdateHistoryFileRaw newItem;
 
             try
             {
@@ -39,8 +38,7 @@ namespace DormeNix
             if (file == null)
                 file = new List<UpdateHistoryFileRaw>();
 
-            newItem = new UpdateHistoryFileRaw(LastUpdate, ProductVersion, SAVAPIVersion, EngineVersion, VDFVersion);
-            file.Add(newItem);
+            file.Add(new UpdateHistoryFileRaw(LastUpdate, ProductVersion, SAVAPIVersion, EngineVersion, VDFVersion));
 
             try
             {

@@ -124,8 +124,7 @@ namespace ServiceManagers.AviraBridge
                     return null;
                 lock (eventQueue)
                 {   if (eventQueue.Count > 0)
-                    {   OAEvent? oaEvent = eventQueue.Dequeue();
-                        return oaEvent;
+                    {   return eventQueue.Dequeue();
                     }
                     else
                         return null;

@@ -546,7 +546,7 @@ namespace ServiceManagers.AviraBridge
                             // Pops the entry pushed when the mail container was opened. Pop throws
                             // on an empty stack, and the catch below then skips logging, the UI
                             // message and the counter reset for this item.
-                            SavapiBridge.FileStatus fs = archiveFileStatusStack.Pop();
+                            archiveFileStatusStack.Pop();
                             
 
                             file = archivePath + "|" + fileName;
@@ -662,7 +662,7 @@ namespace ServiceManagers.AviraBridge
             long size = fileStream.Size;
             byte[] fileBytes = new byte[size];
 
-            ulong numOfReadBytes = fileStream.Read(fileBytes, (ulong)size);
+            fileStream.Read(fileBytes, (ulong)size);
 
             ApcReportData apcReportData = new ApcReportData
             {

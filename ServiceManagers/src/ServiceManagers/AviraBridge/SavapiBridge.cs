@@ -399,8 +399,7 @@ namespace ServiceManagers.AviraBridge
                 Managers.SvcLoggers.SingleScanLog("Number of detected items: " + BridgeOnDemand.DetectedItems.ToString());
                 Managers.SvcLoggers.SingleScanLog("Number of errors or warnings: " + BridgeOnDemand.NrOfErrors.ToString());
 
-                var crtScanElapsed = crtScanTimer.Elapsed;
-                BridgeOnDemand.SavapiCallbacksTimers.TraceReport(crtScanElapsed.TotalMilliseconds);
+                BridgeOnDemand.SavapiCallbacksTimers.TraceReport(crtScanTimer.Elapsed.TotalMilliseconds);
 
                 // Send the results to GUI
                 ulong[] results = { BridgeOnDemand.ScannedFiles,
@@ -467,7 +466,6 @@ namespace ServiceManagers.AviraBridge
         /// </summary>
         private static void ApplyActionToDetectedFiles(ODActionOnDetection actionOnDetection)
         {
-            var ApplyActionToDetectedFiles_ElapsedTimer = Stopwatch.StartNew();
             var sendDtoTimer = Stopwatch.StartNew();
 
             bool quarantineInMemory = false;
