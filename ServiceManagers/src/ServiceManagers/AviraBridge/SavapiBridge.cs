@@ -380,7 +380,7 @@ namespace ServiceManagers.AviraBridge
                 }
                 else
                 {
-                    //Procedure 1 - scan only the selected files/folders
+                    //scan only the selected files/folders
                     foreach (string itemToScan in itemToScanList)
                     {
                         if (CancelScanCmdHandled())
