@@ -275,7 +275,7 @@ namespace ServiceManagers.AviraBridge
                 scanResult = scanner.ScanFile(file);
             } catch(Exception ex)
             {
-                // Any exception from the engine is reported to the GUI as LoadAvDll_Failed,
+                // Any exception from the engine is reported to the GUI as SavapiErrorNoBlocking,
                 // whatever the cause.
                 TcpWriteMsg(new Dto(SvCmd.SavapiErrorNoBlocking, ex.Message));
 
@@ -323,7 +323,7 @@ namespace ServiceManagers.AviraBridge
         /// <summary>
         /// The order matters. State is reset, the scanner is created, config is logged, items are
         /// scanned, totals are sent, actions are applied, and the scanner is disposed. Returning
-        /// because of a cancel skips the totals, ReportAllScanCompleted and stats save.
+        /// because of a cancel skips the totals, ScanStage_ActionOnDetectionFinished and stats save.
         /// </summary>
         public static void ScanFileOrFolderList(List<string> itemToScanList, ODActionOnDetection actionOnDetection)
         {
@@ -336,7 +336,7 @@ namespace ServiceManagers.AviraBridge
                 BridgeOnDemand.InfectedFiles.Clear();
                 BridgeOnDemand.SavapiCallbacksTimers.Init();
 
-                var crtScanElapse1 = Stopwatch.StartNew();
+                var crtScanTimer = Stopwatch.StartNew();
 
                 BridgeOnDemand.ResetScanCounters();
 
@@ -380,7 +380,7 @@ namespace ServiceManagers.AviraBridge
                 }
                 else
                 {
-                    //Procedure 1 - scan only the selected files/folders
+                    //scan only the selected files/folders
                     foreach (string itemToScan in itemToScanList)
                     {
                         if (CancelScanCmdHandled())
@@ -399,8 +399,7 @@ namespace ServiceManagers.AviraBridge
                 Managers.SvcLoggers.SingleScanLog("Number of detected items: " + BridgeOnDemand.DetectedItems.ToString());
                 Managers.SvcLoggers.SingleScanLog("Number of errors or warnings: " + BridgeOnDemand.NrOfErrors.ToString());
 
-                var crtScanElapsed = crtScanElapse1.Elapsed;
-                BridgeOnDemand.SavapiCallbacksTimers.TraceReport(crtScanElapsed.TotalMilliseconds);
+                BridgeOnDemand.SavapiCallbacksTimers.TraceReport(crtScanTimer.Elapsed.TotalMilliseconds);
 
                 // Send the results to GUI
                 ulong[] results = { BridgeOnDemand.ScannedFiles,
@@ -467,18 +466,17 @@ namespace ServiceManagers.AviraBridge
         /// </summary>
         private static void ApplyActionToDetectedFiles(ODActionOnDetection actionOnDetection)
         {
-            var ApplyActionToDetectedFiles_ElapsedTimer = Stopwatch.StartNew();
             var sendDtoTimer = Stopwatch.StartNew();
 
-            bool quarantineDll = false;
+            bool quarantineInMemory = false;
             TcpWriteMsg(new Dto(SvCmd.ScanStage_ActionOnDetectionStarted, BridgeOnDemand.InfectedFiles.Count));
 
-            // The quarantine store is switched to OD mode for this loop and switched back to TDD
+            // The quarantine store is switched to InMemory mode for this loop and back to OnDisk
             // at the end, also when an action throws.
             if (actionOnDetection == ODActionOnDetection.Quarantine)
             {
                 QuarantineXmlConnector.SetMode(QuarantineXmlConnector.Mode.InMemory);
-                quarantineDll = true;
+                quarantineInMemory = true;
             }
 
             try
@@ -522,7 +520,7 @@ namespace ServiceManagers.AviraBridge
             }
             finally
             {
-                if (quarantineDll)
+                if (quarantineInMemory)
                 {
                     QuarantineXmlConnector.SetMode(QuarantineXmlConnector.Mode.OnDisk);
                 }
