@@ -40,8 +40,7 @@ namespace LandeFenService
                 // Only files last written more than 30 days ago are removed.
                 deprecatedLogsCheckTimer = new Timer(delegate (object arg)
                 {
-                    string[] enumerateAllFilesOlderThan = Util.EnumerateAllFilesOlderThan(TimeSpan.FromDays(30.0), Variables.LogFolder);
-                    foreach (string text in enumerateAllFilesOlderThan)
+                    foreach (string text in Util.EnumerateAllFilesOlderThan(TimeSpan.FromDays(Variables.MaxAllowedLogAgeDays), Variables.LogFolder))
                     {
                         // Each file has its own try, so a locked or vanished file is logged and
                         // the sweep goes on with the rest.
@@ -56,7 +55,7 @@ namespace LandeFenService
                             MyLogManager.MyLoggers.AvLog2Error("Could not delete deprecated log file " + text, ex);
                         }
                     }
-                }, null, 30000, (int)TimeSpan.FromDays(1.0).TotalMilliseconds);
+                }, null, 30000, Variables.DeprecatedLogCheckIntervalMs);
 
                 // The tray watchdog runs on desktop systems only.
                 if (!BaseServiceRoutine.RunningOnWindowsServer)
@@ -81,13 +80,13 @@ namespace LandeFenService
                             {
                                 landeFenTrayStartTryCount = 0;
                             }
-                            else if (++landeFenTrayStartTryCount >= 12)
+                            else if (++landeFenTrayStartTryCount >= Variables.LandeFenTrayStartMaxRetryCount)
                             {
-                                MyLogManager.MyLoggers.AvLog2("Started LandeFenTray.exe from service {0} times, stoping timer", 12);
+                                MyLogManager.MyLoggers.AvLog2("Started LandeFenTray.exe from service {0} times, stoping timer", Variables.LandeFenTrayStartMaxRetryCount);
                                 avTrayWatchdogTimer.Dispose();
                             }
                         }
-                    }, null, 10000, 30000);
+                    }, null, 10000, Variables.LandeFenTrayStartTryInterval);
 
                 }
 
