@@ -40,19 +40,19 @@ namespace LandeFenService
                 // Only files last written more than 30 days ago are removed.
                 deprecatedLogsCheckTimer = new Timer(delegate (object arg)
                 {
-                    foreach (string text in Util.EnumerateAllFilesOlderThan(TimeSpan.FromDays(Variables.MaxAllowedLogAgeDays), Variables.LogFolder))
+                    foreach (string logFile in Util.EnumerateAllFilesOlderThan(TimeSpan.FromDays(Variables.MaxAllowedLogAgeDays), Variables.LogFolder))
                     {
                         // Each file has its own try, so a locked or vanished file is logged and
                         // the sweep goes on with the rest.
                         try
                         {
-                            FileInfo fileInfo = new FileInfo(text);
-                            MyLogManager.MyLoggers.AvLog2Warn(string.Format("Deleting deprecated log file '{0}' ({1} bytes, lastWriteTime={2})", text, fileInfo.Length, fileInfo.LastWriteTime));
-                            File.Delete(text);
+                            FileInfo fileInfo = new FileInfo(logFile);
+                            MyLogManager.MyLoggers.AvLog2Warn(string.Format("Deleting deprecated log file '{0}' ({1} bytes, lastWriteTime={2})", logFile, fileInfo.Length, fileInfo.LastWriteTime));
+                            File.Delete(logFile);
                         }
                         catch (Exception ex)
                         {
-                            MyLogManager.MyLoggers.AvLog2Error("Could not delete deprecated log file " + text, ex);
+                            MyLogManager.MyLoggers.AvLog2Error("Could not delete deprecated log file " + logFile, ex);
                         }
                     }
                 }, null, 30000, Variables.DeprecatedLogCheckIntervalMs);
@@ -197,7 +197,7 @@ namespace LandeFenService
                 MyLogManager.MyLoggers.OnInternalError("SEA", e);
                 Environment.Exit(0);
             }
-            Boolean functioned = false;
+            Boolean eventsCreated = false;
             for (int crtTry = 0; crtTry < 9; ++crtTry)
             {
                 try
@@ -217,7 +217,7 @@ namespace LandeFenService
                             }
                         }
                     }
-                    functioned = true;
+                    eventsCreated = true;
                     break;
                 }
                 catch (Exception e)
@@ -226,7 +226,7 @@ namespace LandeFenService
                     Thread.Sleep(300);
                 }
             }
-            if (!functioned)
+            if (!eventsCreated)
             {
                 MyLogManager.MyLoggers.OnInternalError("SvcEventsProcessor_Thread could not initialize events table in expected time frame (probably another instance is already running)");
                 Environment.Exit(0);
