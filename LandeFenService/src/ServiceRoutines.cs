@@ -119,7 +119,7 @@ namespace LandeFenService
         public static Object RaiseServiceStopInternalSignal_SyncObj = new Object();
 
         /// <summary>
-        /// Quit is signalled at most once, however many of OnStop, OnShutdown and Dispose call
+        /// StoppingSvc is signalled at most once, however many of OnStop, OnShutdown and Dispose call
         /// this. StoppingService is set before the event, so when WaitAny wakes the processor
         /// thread it sees the flag and leaves its loop.
         /// </summary>
@@ -234,7 +234,7 @@ namespace LandeFenService
             return result;
         }
         /// <summary>
-        /// Waits on the service events until the stop flag is set. Index 0 is Quit; any other index
+        /// Waits on the service events until the stop flag is set. Index 0 is StoppingSvc; any other index
         /// is logged and ignored.
         /// </summary>
         static void SvcEventsProcessor_Thread()
