@@ -72,29 +72,25 @@ namespace LandeFenTray
 
             Util.TaskRun("ShowBaloon_Async-ShowBalloonTip", () =>
             {
-                var capturedText = text;
-                var capturedDuration = baloonDuration;
-                var capturedIdx = crtBaloonIdx;
-
                 Dispatcher.BeginInvoke((Action)(() =>
                 {
                     try
                     {
-                        taskbarIcon.ShowBalloonTip("Core Antivirus", capturedText, BalloonIcon.Info);
+                        taskbarIcon.ShowBalloonTip("Core Antivirus", text, BalloonIcon.Info);
                     }
                     catch (Exception ex)
                     {
-                        MyLogManager.MyLoggers.AvLog2Error("ShowBalloonTip(" + capturedText + ")", ex);
+                        MyLogManager.MyLoggers.AvLog2Error("ShowBalloonTip(" + text + ")", ex);
                     }
                 }));
 
                 // Sleeps on a pool thread, not the dispatcher, so the UI stays responsive for the
                 // whole duration.
-                Thread.Sleep(capturedDuration);
+                Thread.Sleep(baloonDuration);
 
                 // If a newer balloon was shown during the sleep, hiding is left to it; otherwise
                 // an older balloon would cut the new one short.
-                if (capturedIdx == lastBaloonIdx)
+                if (crtBaloonIdx == lastBaloonIdx)
                 {
                     Dispatcher.BeginInvoke((Action)(() =>
                     {
@@ -257,9 +253,7 @@ namespace LandeFenTray
                 var dtoData = dto?.DataStr;
                 if (dto != null && dto.Type == SvCmd.RaGetOnAccessActualStatus && dtoData.IsNotNullOrWhiteSpace())
                 {
-                    var oaEnabled = Util.SafeConvertBool(dto.Data);
-
-                    return oaEnabled;
+                    return Util.SafeConvertBool(dto.Data);
                 }
 
                 MyLogManager.MyLoggers.AvLog2Error($@"ReadOnAccessStatusFromSvc() => ({dto?.Type}, {dtoData})");
