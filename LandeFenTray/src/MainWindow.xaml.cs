@@ -162,8 +162,8 @@ namespace LandeFenTray
                         }
                     },
                                         null, /* state */
-                                        60 * 1000, /* dueTime - when first executed */
-                                        60 * 1000); /* period - delay between consecutive executions */
+                                        Variables.CkSvcStatusTimerIntervalMs, /* dueTime - when first executed */
+                                        Variables.CkSvcStatusTimerIntervalMs); /* period - delay between consecutive executions */
 
                     // Seeds the last value so the first timer tick, one minute later, does not
                     // repeat the startup state as a change.
@@ -342,7 +342,7 @@ namespace LandeFenTray
                     try
                     {
                         // reset the timer to fire during the next 1 minutes, to avoid doubling the sending of the prev evt request
-                        ckSvcStatusTimer?.Change(60 * 1000, 60 * 1000);
+                        ckSvcStatusTimer?.Change(Variables.CkSvcStatusTimerIntervalMs, Variables.CkSvcStatusTimerIntervalMs);
 
                         //default text        
                         var tooltipText = TrayEventTooltips[evIdx];
