@@ -40,23 +40,22 @@ namespace LandeFenService
                 // Only files last written more than 30 days ago are removed.
                 deprecatedLogsCheckTimer = new Timer(delegate (object arg)
                 {
-                    string[] enumerateAllFilesOlderThan = Util.EnumerateAllFilesOlderThan(TimeSpan.FromDays(30.0), Variables.LogFolder);
-                    foreach (string text in enumerateAllFilesOlderThan)
+                    foreach (string logFile in Util.EnumerateAllFilesOlderThan(TimeSpan.FromDays(Variables.MaxAllowedLogAgeDays), Variables.LogFolder))
                     {
                         // Each file has its own try, so a locked or vanished file is logged and
                         // the sweep goes on with the rest.
                         try
                         {
-                            FileInfo fileInfo = new FileInfo(text);
-                            MyLogManager.MyLoggers.AvLog2Warn(string.Format("Deleting deprecated log file '{0}' ({1} bytes, lastWriteTime={2})", text, fileInfo.Length, fileInfo.LastWriteTime));
-                            File.Delete(text);
+                            FileInfo fileInfo = new FileInfo(logFile);
+                            MyLogManager.MyLoggers.AvLog2Warn(string.Format("Deleting deprecated log file '{0}' ({1} bytes, lastWriteTime={2})", logFile, fileInfo.Length, fileInfo.LastWriteTime));
+                            File.Delete(logFile);
                         }
                         catch (Exception ex)
                         {
-                            MyLogManager.MyLoggers.AvLog2Error("Could not delete deprecated log file " + text, ex);
+                            MyLogManager.MyLoggers.AvLog2Error("Could not delete deprecated log file " + logFile, ex);
                         }
                     }
-                }, null, 30000, (int)TimeSpan.FromDays(1.0).TotalMilliseconds);
+                }, null, 30000, Variables.DeprecatedLogCheckIntervalMs);
 
                 // The tray watchdog runs on desktop systems only.
                 if (!BaseServiceRoutine.RunningOnWindowsServer)
@@ -81,13 +80,13 @@ namespace LandeFenService
                             {
                                 landeFenTrayStartTryCount = 0;
                             }
-                            else if (++landeFenTrayStartTryCount >= 12)
+                            else if (++landeFenTrayStartTryCount >= Variables.LandeFenTrayStartMaxRetryCount)
                             {
-                                MyLogManager.MyLoggers.AvLog2("Started LandeFenTray.exe from service {0} times, stoping timer", 12);
+                                MyLogManager.MyLoggers.AvLog2("Started LandeFenTray.exe from service {0} times, stoping timer", Variables.LandeFenTrayStartMaxRetryCount);
                                 avTrayWatchdogTimer.Dispose();
                             }
                         }
-                    }, null, 10000, 30000);
+                    }, null, 10000, Variables.LandeFenTrayStartTryInterval);
 
                 }
 
@@ -120,7 +119,7 @@ namespace LandeFenService
         public static Object RaiseServiceStopInternalSignal_SyncObj = new Object();
 
         /// <summary>
-        /// Quit is signalled at most once, however many of OnStop, OnShutdown and Dispose call
+        /// StoppingSvc is signalled at most once, however many of OnStop, OnShutdown and Dispose call
         /// this. StoppingService is set before the event, so when WaitAny wakes the processor
         /// thread it sees the flag and leaves its loop.
         /// </summary>
@@ -198,7 +197,7 @@ namespace LandeFenService
                 MyLogManager.MyLoggers.OnInternalError("SEA", e);
                 Environment.Exit(0);
             }
-            Boolean functioned = false;
+            Boolean eventsCreated = false;
             for (int crtTry = 0; crtTry < 9; ++crtTry)
             {
                 try
@@ -218,7 +217,7 @@ namespace LandeFenService
                             }
                         }
                     }
-                    functioned = true;
+                    eventsCreated = true;
                     break;
                 }
                 catch (Exception e)
@@ -227,7 +226,7 @@ namespace LandeFenService
                     Thread.Sleep(300);
                 }
             }
-            if (!functioned)
+            if (!eventsCreated)
             {
                 MyLogManager.MyLoggers.OnInternalError("SvcEventsProcessor_Thread could not initialize events table in expected time frame (probably another instance is already running)");
                 Environment.Exit(0);
@@ -235,7 +234,7 @@ namespace LandeFenService
             return result;
         }
         /// <summary>
-        /// Waits on the service events until the stop flag is set. Index 0 is Quit; any other index
+        /// Waits on the service events until the stop flag is set. Index 0 is StoppingSvc; any other index
         /// is logged and ignored.
         /// </summary>
         static void SvcEventsProcessor_Thread()
