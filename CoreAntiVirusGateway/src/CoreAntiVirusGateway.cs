@@ -95,12 +95,12 @@ namespace CoreAntiVirusGateway
             if (dataStr.Length < 2)
                 return MkRetCode(ApiResult.ProtocolError, Enums.SvInternalRetCode.serviceCmdRetCodeLenBad, 
                     dataStr);
-            byte KexRetCode;
+            byte retCode;
             try
             {
                 // Parsing exactly two hex characters keeps the status in byte range, so "FF" gives
                 // 255 and is then rejected by the range check below.
-                KexRetCode = byte.Parse(dataStr.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+                retCode = byte.Parse(dataStr.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
             }
             catch
             {
@@ -110,11 +110,11 @@ namespace CoreAntiVirusGateway
             // The first two hex digits of every reply are a status byte; values 12 and above fall
             // outside the accepted range and are reported as a communication error with the whole
             // reply attached.
-            if (KexRetCode >= 12)
+            if (retCode >= 12)
                 return MkRetCode(ApiResult.ProtocolError, Enums.SvInternalRetCode.serviceCmdRetCodeInvalid, 
                     dataStr);
             // check 07
-            if (KexRetCode != 0x00)
+            if (retCode != 0x00)
             {
                 // A nonzero status byte becomes the ApiResult itself, so status values must stay
                 // aligned with the ApiResult numbering; the text after the two digits becomes
