@@ -110,7 +110,7 @@ namespace CoreAntiVirusGateway
             // The first two hex digits of every reply are a status byte; values 12 and above fall
             // outside the accepted range and are reported as a communication error with the whole
             // reply attached.
-            if (retCode >= 12)
+            if (retCode >= (int)ApiResult.ApiResult__Enum_Item_Count)
                 return MkRetCode(ApiResult.ProtocolError, Enums.SvInternalRetCode.serviceCmdRetCodeInvalid, 
                     dataStr);
             // check 07
