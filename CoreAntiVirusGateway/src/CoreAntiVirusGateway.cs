@@ -140,8 +140,7 @@ namespace CoreAntiVirusGateway
         }
         private ApiResult ServiceCommand(Enums.SvCmd cmd, out string recvStr)
         {
-            ApiResult kk = ServiceCommand(cmd, "", out recvStr);
-            return kk;
+            return ServiceCommand(cmd, "", out recvStr);
         }
         public ApiResult SetLicenseKey(string activationKey, string email)
         {
@@ -383,10 +382,9 @@ namespace CoreAntiVirusGateway
                 // The current statistics arrive as a single string field that is then split on
                 // semicolons.
                 string str2 = d.GetNextString();
-                Statistics auxS = StrToStatistics(str2);
-                if (auxS == null)
+                stats = StrToStatistics(str2);
+                if (stats == null)
                     return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errAvStats_2, str2);
-                stats = auxS;
                 return ApiResult.Success;
             }
             catch (Exception e)
@@ -399,8 +397,7 @@ namespace CoreAntiVirusGateway
         {
             try
             {
-                string dummy_recvstr;
-                return ServiceCommand(Enums.SvCmd.RaResetStatistics, out dummy_recvstr);
+                return ServiceCommand(Enums.SvCmd.RaResetStatistics);
             }
             catch (Exception e)
             {
