@@ -350,23 +350,23 @@ namespace CoreAntiVirusGateway
         // exceptions possible here!
         private Statistics StrToStatistics(string str)
         {
-            List<int> auxLst = Util.StringToIntList(str, ';');
+            List<int> values = Util.StringToIntList(str, ';');
             // Exactly eleven semicolon-separated integers are required; any other count yields
             // null rather than a partial object.
-            if (auxLst.Count != 11)
+            if (values.Count != 11)
                 return null;
             Statistics stats = new Statistics();
-            stats.OaDetectedItems = auxLst[0];
-            stats.OaDetectedFiles = auxLst[1];
-            stats.OaUnsolvedFiles = auxLst[2];
-            stats.OdDetectedItems = auxLst[3];
-            stats.OdDetectedFiles = auxLst[4];
-            stats.OdUnsolvedFiles = auxLst[5];
-            stats.ScanErrors = auxLst[6];
-            stats.FunctionalErrors = auxLst[7];
-            stats.OdScansCount = auxLst[8];
-            stats.EngineUpdatesCount = auxLst[9];
-            stats.ProductUpdatesCount = auxLst[10];
+            stats.OaDetectedItems = values[0];
+            stats.OaDetectedFiles = values[1];
+            stats.OaUnsolvedFiles = values[2];
+            stats.OdDetectedItems = values[3];
+            stats.OdDetectedFiles = values[4];
+            stats.OdUnsolvedFiles = values[5];
+            stats.ScanErrors = values[6];
+            stats.FunctionalErrors = values[7];
+            stats.OdScansCount = values[8];
+            stats.EngineUpdatesCount = values[9];
+            stats.ProductUpdatesCount = values[10];
             return stats;
         }
         public ApiResult GetStatistics(out Statistics stats)
@@ -381,10 +381,10 @@ namespace CoreAntiVirusGateway
                 TxtDeserializer d = new TxtDeserializer(str, 2);
                 // The current statistics arrive as a single string field that is then split on
                 // semicolons.
-                string str2 = d.GetNextString();
-                stats = StrToStatistics(str2);
+                string statsStr = d.GetNextString();
+                stats = StrToStatistics(statsStr);
                 if (stats == null)
-                    return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errAvStats_2, str2);
+                    return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errAvStats_2, statsStr);
                 return ApiResult.Success;
             }
             catch (Exception e)
@@ -420,23 +420,23 @@ namespace CoreAntiVirusGateway
                 // Zero items return Success with statsHistory left null, not an empty array.
                 if (numOfItems == 0)
                     return ApiResult.Success;
-                StatisticsHistoryItem[] tmp = new StatisticsHistoryItem[numOfItems];
+                StatisticsHistoryItem[] items = new StatisticsHistoryItem[numOfItems];
                 for (uint i = 0; i < numOfItems; i++)
                 {
-                    string str2 = d.GetNextString();
+                    string entry = d.GetNextString();
                     // Each entry begins with a 12-character timestamp followed by the statistics
                     // text; entries of 12 characters or fewer leave a null slot in the array.
-                    if (str2?.Length > 12)
+                    if (entry?.Length > 12)
                     {
-                        StatisticsHistoryItem auxObj = new StatisticsHistoryItem();
-                        auxObj.Timestamp = Util.SafeConvertStringToDatetime2(str2);
+                        StatisticsHistoryItem item = new StatisticsHistoryItem();
+                        item.Timestamp = Util.SafeConvertStringToDatetime2(entry);
                         // Stats may be null here when the remainder does not hold eleven values;
                         // the entry is still kept.
-                        auxObj.Stats = StrToStatistics(str2.Substring(12));
-                        tmp[i] = auxObj;
+                        item.Stats = StrToStatistics(entry.Substring(12));
+                        items[i] = item;
                     }
                 }
-                statsHistory = tmp; 
+                statsHistory = items; 
                 return ApiResult.Success;
             }
             catch (Exception e)
