@@ -473,21 +473,21 @@ namespace CoreAntiVirusGateway
                     List<QuarantineFile.MalwareDetails> virDetails = new List<QuarantineFile.MalwareDetails>(numOfViruses);
                     for (int j = 0; j < numOfViruses; j++)
                     {
-                        string cat = d.GetNextString();
-                        string dtctType = d.GetNextString();
-                        string engvirName = d.GetNextString();
-                        virDetails.Add(new QuarantineFile.MalwareDetails(cat, dtctType, engvirName));
+                        string name = d.GetNextString();
+                        string info = d.GetNextString();
+                        string type = d.GetNextString();
+                        virDetails.Add(new QuarantineFile.MalwareDetails(name, info, type));
                     }
                     
                     // the time of quarantine (date and time) + the quarantine file name
-                    string tim = d.GetNextString(), dat = d.GetNextString();
+                    string timestamp = d.GetNextString(), quarantineFileName = d.GetNextString();
 
                     quarantineInfos.Add(
                         new QuarantineFile(
                             quarantineFileId,
                             originalFile,
                             originalPath,
-                            tim,
+                            timestamp,
                             virDetails)
                         );
                 }
