@@ -95,12 +95,12 @@ namespace CoreAntiVirusGateway
             if (dataStr.Length < 2)
                 return MkRetCode(ApiResult.ProtocolError, Enums.SvInternalRetCode.serviceCmdRetCodeLenBad, 
                     dataStr);
-            byte KexRetCode;
+            byte retCode;
             try
             {
                 // Parsing exactly two hex characters keeps the status in byte range, so "FF" gives
                 // 255 and is then rejected by the range check below.
-                KexRetCode = byte.Parse(dataStr.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+                retCode = byte.Parse(dataStr.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
             }
             catch
             {
@@ -110,11 +110,11 @@ namespace CoreAntiVirusGateway
             // The first two hex digits of every reply are a status byte; values 12 and above fall
             // outside the accepted range and are reported as a communication error with the whole
             // reply attached.
-            if (KexRetCode >= 12)
+            if (retCode >= (int)ApiResult.ApiResult__Enum_Item_Count)
                 return MkRetCode(ApiResult.ProtocolError, Enums.SvInternalRetCode.serviceCmdRetCodeInvalid, 
                     dataStr);
             // check 07
-            if (KexRetCode != 0x00)
+            if (retCode != 0x00)
             {
                 // A nonzero status byte becomes the ApiResult itself, so status values must stay
                 // aligned with the ApiResult numbering; the text after the two digits becomes
@@ -140,8 +140,7 @@ namespace CoreAntiVirusGateway
         }
         private ApiResult ServiceCommand(Enums.SvCmd cmd, out string recvStr)
         {
-            ApiResult kk = ServiceCommand(cmd, "", out recvStr);
-            return kk;
+            return ServiceCommand(cmd, "", out recvStr);
         }
         public ApiResult SetLicenseKey(string activationKey, string email)
         {
@@ -351,23 +350,23 @@ namespace CoreAntiVirusGateway
         // exceptions possible here!
         private Statistics StrToStatistics(string str)
         {
-            List<int> auxLst = Util.StringToIntList(str, ';');
+            List<int> values = Util.StringToIntList(str, ';');
             // Exactly eleven semicolon-separated integers are required; any other count yields
             // null rather than a partial object.
-            if (auxLst.Count != 11)
+            if (values.Count != 11)
                 return null;
             Statistics stats = new Statistics();
-            stats.OaDetectedItems = auxLst[0];
-            stats.OaDetectedFiles = auxLst[1];
-            stats.OaUnsolvedFiles = auxLst[2];
-            stats.OdDetectedItems = auxLst[3];
-            stats.OdDetectedFiles = auxLst[4];
-            stats.OdUnsolvedFiles = auxLst[5];
-            stats.ScanErrors = auxLst[6];
-            stats.FunctionalErrors = auxLst[7];
-            stats.OdScansCount = auxLst[8];
-            stats.EngineUpdatesCount = auxLst[9];
-            stats.ProductUpdatesCount = auxLst[10];
+            stats.OaDetectedItems = values[0];
+            stats.OaDetectedFiles = values[1];
+            stats.OaUnsolvedFiles = values[2];
+            stats.OdDetectedItems = values[3];
+            stats.OdDetectedFiles = values[4];
+            stats.OdUnsolvedFiles = values[5];
+            stats.ScanErrors = values[6];
+            stats.FunctionalErrors = values[7];
+            stats.OdScansCount = values[8];
+            stats.EngineUpdatesCount = values[9];
+            stats.ProductUpdatesCount = values[10];
             return stats;
         }
         public ApiResult GetStatistics(out Statistics stats)
@@ -382,11 +381,10 @@ namespace CoreAntiVirusGateway
                 TxtDeserializer d = new TxtDeserializer(str, 2);
                 // The current statistics arrive as a single string field that is then split on
                 // semicolons.
-                string str2 = d.GetNextString();
-                Statistics auxS = StrToStatistics(str2);
-                if (auxS == null)
-                    return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errAvStats_2, str2);
-                stats = auxS;
+                string statsStr = d.GetNextString();
+                stats = StrToStatistics(statsStr);
+                if (stats == null)
+                    return MkRetCode(ApiResult.InternalError, Enums.SvInternalRetCode.errAvStats_2, statsStr);
                 return ApiResult.Success;
             }
             catch (Exception e)
@@ -399,8 +397,7 @@ namespace CoreAntiVirusGateway
         {
             try
             {
-                string dummy_recvstr;
-                return ServiceCommand(Enums.SvCmd.RaResetStatistics, out dummy_recvstr);
+                return ServiceCommand(Enums.SvCmd.RaResetStatistics);
             }
             catch (Exception e)
             {
@@ -423,23 +420,23 @@ namespace CoreAntiVirusGateway
                 // Zero items return Success with statsHistory left null, not an empty array.
                 if (numOfItems == 0)
                     return ApiResult.Success;
-                StatisticsHistoryItem[] tmp = new StatisticsHistoryItem[numOfItems];
+                StatisticsHistoryItem[] items = new StatisticsHistoryItem[numOfItems];
                 for (uint i = 0; i < numOfItems; i++)
                 {
-                    string str2 = d.GetNextString();
+                    string entry = d.GetNextString();
                     // Each entry begins with a 12-character timestamp followed by the statistics
                     // text; entries of 12 characters or fewer leave a null slot in the array.
-                    if (str2?.Length > 12)
+                    if (entry?.Length > 12)
                     {
-                        StatisticsHistoryItem auxObj = new StatisticsHistoryItem();
-                        auxObj.Timestamp = Util.SafeConvertStringToDatetime2(str2);
+                        StatisticsHistoryItem item = new StatisticsHistoryItem();
+                        item.Timestamp = Util.SafeConvertStringToDatetime2(entry);
                         // Stats may be null here when the remainder does not hold eleven values;
                         // the entry is still kept.
-                        auxObj.Stats = StrToStatistics(str2.Substring(12));
-                        tmp[i] = auxObj;
+                        item.Stats = StrToStatistics(entry.Substring(12));
+                        items[i] = item;
                     }
                 }
-                statsHistory = tmp; 
+                statsHistory = items; 
                 return ApiResult.Success;
             }
             catch (Exception e)
@@ -476,21 +473,21 @@ namespace CoreAntiVirusGateway
                     List<QuarantineFile.MalwareDetails> virDetails = new List<QuarantineFile.MalwareDetails>(numOfViruses);
                     for (int j = 0; j < numOfViruses; j++)
                     {
-                        string cat = d.GetNextString();
-                        string dtctType = d.GetNextString();
-                        string engvirName = d.GetNextString();
-                        virDetails.Add(new QuarantineFile.MalwareDetails(cat, dtctType, engvirName));
+                        string name = d.GetNextString();
+                        string info = d.GetNextString();
+                        string type = d.GetNextString();
+                        virDetails.Add(new QuarantineFile.MalwareDetails(name, info, type));
                     }
                     
                     // the time of quarantine (date and time) + the quarantine file name
-                    string tim = d.GetNextString(), dat = d.GetNextString();
+                    string timestamp = d.GetNextString(), quarantineFileName = d.GetNextString();
 
                     quarantineInfos.Add(
                         new QuarantineFile(
                             quarantineFileId,
                             originalFile,
                             originalPath,
-                            tim,
+                            timestamp,
                             virDetails)
                         );
                 }
