@@ -118,7 +118,7 @@ namespace ServiceManagers.TCP
                 return;
             }
 
-            if (clientRandNumbStartingIdx != 1 || clientRandNumbLength != 32)
+            if (clientRandNumbStartingIdx != 1 || clientRandNumbLength != Variables.ConnChallengeByteSize)
             {
                 MyLogManager.MyLoggers.AvLog2Error(
                     $"EstablishConnection() received wrong code ({clientRandNumbLength} bytes): " +
@@ -128,7 +128,7 @@ namespace ServiceManagers.TCP
                 return;
             }
                         
-            var serverRandomNumb = Util.RandomByteArray(32);
+            var serverRandomNumb = Util.RandomByteArray(Variables.ConnChallengeByteSize);
             var sndBytes = OffuscationManager.BuildTcpMsg(serverRandomNumb);
             TcpWrite(sndBytes);
 
@@ -143,7 +143,7 @@ namespace ServiceManagers.TCP
                 return;
             }
 
-            if (clientEncryptRespStartingIdx != 1 || clientEncryptRespLength != 32)
+            if (clientEncryptRespStartingIdx != 1 || clientEncryptRespLength != Variables.ConnPwdByteSize)
             {
                 MyLogManager.MyLoggers.OnInternalError("EstablishConnection() - Invalid client response");
                 return;
@@ -867,9 +867,9 @@ namespace ServiceManagers.TCP
                                 };
                                 detectionDetailsList.Add(detectionDetails);
 
-                                if (++reportedDetectionsCount >= 1000)
+                                if (++reportedDetectionsCount >= Variables.RaMaxNrOfDetectionsInReport)
                                 {
-                                    MyLogManager.MyLoggers.AvLogWarn(string.Format("Detections in GetHealthStatus report limited to {0} items", 1000));
+                                    MyLogManager.MyLoggers.AvLogWarn(string.Format("Detections in GetHealthStatus report limited to {0} items", Variables.RaMaxNrOfDetectionsInReport));
                                     return false; // Break
                                 }
 
@@ -980,7 +980,7 @@ namespace ServiceManagers.TCP
                     {
                         var sinceWhen = Util.SafeConvertStringToDatetime2((string)recvDto.Data);
                         StatManager.HistoryIterator hi = new StatManager.HistoryIterator(sinceWhen);
-                        uint limit = Math.Min(hi.Count, 10000u);
+                        uint limit = Math.Min(hi.Count, Variables.RaMaxNrOfItemsInStatHistory);
                         uint actualCount;
                         var s = CreateHistorySerializer(hi, limit, out actualCount);
                         if (actualCount != limit) // History changed while iterating

@@ -139,9 +139,9 @@ namespace ServiceManagers.TCP
                                     MyLoggers.AvLog2Warn(String.Format("SrvTcpWrite {0}-{1}-{2}", ex.ErrorCode, ex.SocketErrorCode, ex.NativeErrorCode), ex);
                                     // The eighth consecutive error aborts, so there are at most
                                     // seven retries, 5 ms apart.
-                                    if (++exCtr > 7)
+                                    if (++exCtr > Variables.SrvTcpWrite_MaxRetries)
                                     {
-                                        throw new Exception(String.Format("SrvTcpWrite abort after {0} errors", 7));
+                                        throw new Exception(String.Format("SrvTcpWrite abort after {0} errors", Variables.SrvTcpWrite_MaxRetries));
                                     }
 
                                     // delay before retrying
@@ -152,9 +152,9 @@ namespace ServiceManagers.TCP
                                 default:
                                     MyLoggers.OnInternalError(String.Format("SrvTcpWrite({0} bytes: {1}) --> {2}-{3}-{4}",
                                         data?.Length, Util.ByteArrayToHexStr(data, 32), ex.ErrorCode, ex.SocketErrorCode, ex.NativeErrorCode), ex);
-                                    if (++exCtr > 7)
+                                    if (++exCtr > Variables.SrvTcpWrite_MaxRetries2)
                                     {
-                                        throw new Exception(String.Format("SrvTcpWrite abort after {0} errors", 7));
+                                        throw new Exception(String.Format("SrvTcpWrite abort after {0} errors", Variables.SrvTcpWrite_MaxRetries2));
                                     }
 
                                     // delay before retrying
@@ -236,7 +236,7 @@ namespace ServiceManagers.TCP
                 }
                 else
                 {
-                    recvBytesBuffer = new byte[4096];
+                    recvBytesBuffer = new byte[Variables.TcpBufferByteSize];
                 }
                 // Parsing runs only when the buffer holds bytes. With leftovers it runs before any
                 // socket read, because they may already hold a whole message.
@@ -448,9 +448,9 @@ namespace ServiceManagers.TCP
                             case SocketError.TryAgain:
                                 // temporary problems
                                 MyLoggers.AvLog2Warn(String.Format("SrvTcpRead {0}-{1}-{2}", ex.ErrorCode, ex.SocketErrorCode, ex.NativeErrorCode), ex);
-                                if (++exCtr > 7)
+                                if (++exCtr > Variables.SrvTcpRead_MaxRetries)
                                 {
-                                    throw new Exception(String.Format("SrvTcpRead abort after {0} errors", 7));
+                                    throw new Exception(String.Format("SrvTcpRead abort after {0} errors", Variables.SrvTcpRead_MaxRetries));
                                 }
 
                                 // delay before retrying
@@ -459,9 +459,9 @@ namespace ServiceManagers.TCP
                             default:
                                 MyLoggers.OnInternalError(String.Format("SrvTcpRead() --> {0}-{1}-{2}",
                                     ex.ErrorCode, ex.SocketErrorCode, ex.NativeErrorCode), ex);
-                                if (++exCtr > 7)
+                                if (++exCtr > Variables.SrvTcpRead_MaxRetries2)
                                 {
-                                    throw new Exception(String.Format("SrvTcpRead abort after {0} errors", 7));
+                                    throw new Exception(String.Format("SrvTcpRead abort after {0} errors", Variables.SrvTcpRead_MaxRetries2));
                                 }
 
                                 // delay before retrying
