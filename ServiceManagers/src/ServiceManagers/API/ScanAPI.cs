@@ -751,7 +751,7 @@ namespace ServiceManagers.API
                     {
                         // Created only once. The period given here is replaced by ScheduleNextScan
                         // right after, which switches the timer to one-shot mode.
-                        scheduledScanTimer = new Timer(arg => DoScheduledScan(), null, 0x02932E00, 0x05265C00);
+                        scheduledScanTimer = new Timer(arg => DoScheduledScan(), null, 0x02932E00, Variables.ScanSchedulerIntervalMs);
                     }
                     // The stored schedule, not the fields' defaults, decides the first scan.
                     foreach (ConfigKeys key in ScheduleKeys)
@@ -901,7 +901,7 @@ namespace ServiceManagers.API
                 // disabled feature or an unknown scan type. In every case the scan is retried
                 // after a fixed delay instead of being skipped until the next interval.
                 MyLogManager.MyLoggers.AvLog2("Rescheduling automatic scan because: " + errMsg);
-                ScheduleScanAfter(0x000DBBA0); //-- 15 minutes
+                ScheduleScanAfter(Variables.ScanRetryWaitDurationMs); //-- 15 minutes
             }
             
         }

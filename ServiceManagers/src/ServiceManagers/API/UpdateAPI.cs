@@ -291,7 +291,7 @@ namespace ServiceManagers.API
                 var sw = Stopwatch.StartNew();
                 MyLoggers.AvLog2("--ReloadEngine({0})", reloadfolder);
 
-                var r = Savapi.ReloadEngine(new SavapiGlobalInitProperties() { ProductId = 12485u, EngineDirectoryPath = reloadfolder, VdfsDirectoryPath = reloadfolder });
+                var r = Savapi.ReloadEngine(new SavapiGlobalInitProperties() { ProductId = Variables.SavapiProdId, EngineDirectoryPath = reloadfolder, VdfsDirectoryPath = reloadfolder });
 
                 MyLoggers.AvLog2("--ReloadEngine => " + r.ToString() + " in " + sw.Elapsed.ToString() + " sec");
 
