@@ -318,7 +318,7 @@ namespace ServiceManagers.API
       updateHistoryFileRaw.Add(new UpdateHistoryFileRaw
       {
         LastUpdate = LASTUPDATE_VALUE,
-        ProductVersion = "1.0.181.0",
+        ProductVersion = Variables.Version,
         SAVAPIVersion = SAVAPI_VER,
         EngineVersion = ENGINE_VER,
         VDFVersion = VDF_VER
@@ -330,7 +330,7 @@ namespace ServiceManagers.API
     public static List<string> GetAboutViewSettings()
     {
       List<string> rawUISettings = new List<string>();
-      rawUISettings.Add("1.0.181.0");
+      rawUISettings.Add(Variables.Version);
       rawUISettings.Add(GetValue(ConfigKeys.LastUpdate, ""));
 
       rawUISettings.Add(GetValue(ConfigKeys.Eng, ""));

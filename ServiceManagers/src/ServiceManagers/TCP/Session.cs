@@ -905,7 +905,7 @@ namespace ServiceManagers.TCP
                         s.Add(ConfigApi.GetCachedConfigValue(ConfigKeys.Vdf, ref Variables.VDFVersion, string.Empty));
                         s.Add(ConfigApi.GetCachedConfigValue(ConfigKeys.Eng, ref Variables.EngineVersion, string.Empty));
                         s.Add(LicensingManager.ExpirationDate);
-                        s.Add("1.0.181.0");
+                        s.Add(Variables.Version);
 
                         s.Add(detectionDetailsList.Count);
                         foreach (var item in detectionDetailsList)
