@@ -13,8 +13,7 @@ namespace ServiceManagers.API
   {
     public static string GetValue(string key, string defaultValue = "")
     {
-      string outVal = ConfigManager.ConfigAPI.GetValue(key, defaultValue);
-      return outVal;
+      return ConfigManager.ConfigAPI.GetValue(key, defaultValue);
     }
 
     public static string GetValue(ConfigKeys key, string defaultValue = "")
@@ -32,21 +31,16 @@ namespace ServiceManagers.API
       string[] newKeys = new string[keys.Length];
       for (int i = 0; i < keys.Length; i++)
       {
-        newKeys[i] = ((ConfigKeys)keys[i]).ToString();
+        newKeys[i] = keys[i].ToString();
       }
-      string[] outArray = ConfigManager.ConfigAPI.GetValues(newKeys, defaultValues);
-
-      return outArray;
+      return ConfigManager.ConfigAPI.GetValues(newKeys, defaultValues);
     }
 
     public static bool GetBoolValue(ConfigKeys key, bool defaultValue = false)
     {
       try
       {
-        bool outValue = defaultValue;
-        outValue = Util.SafeConvertBool(ConfigApi.GetValue(key.ToString(), ""), defaultValue);
-
-        return outValue;
+        return Util.SafeConvertBool(ConfigApi.GetValue(key.ToString(), ""), defaultValue);
       }
       catch (Exception ex)
       {
@@ -59,10 +53,7 @@ namespace ServiceManagers.API
     {
       try
       {
-        int outValue = defaultValue;
-        outValue = Util.SafeConvertInt(ConfigApi.GetValue(key.ToString(), ""), defaultValue);
-
-        return outValue;
+        return Util.SafeConvertInt(ConfigApi.GetValue(key.ToString(), ""), defaultValue);
       }
       catch (Exception ex)
       {

@@ -213,7 +213,7 @@ namespace ServiceManagers.API
             {
                 // W A R N I N G: DO NOT use MyLoggers.AvLogError or TrackException - this code is run inside an API callback 
                 MyLoggers.AvLog2Error("UpdateEngine copy folder1 '" + crtSavapiFolder + "' to '" + secondarySavapiFolder + "'", e);
-                errMsg = string.Format("Failed copying folder");
+                errMsg = "Failed copying folder";
                 return false;
             }
 
@@ -611,7 +611,7 @@ namespace ServiceManagers.API
                             {
                                 if (repeatedCount >= 10)
                                 {
-                                    MyLoggers.AvLog2("UpdateApp() - idx already checked {0} times", (short)10);
+                                    MyLoggers.AvLog2("UpdateApp() - idx already checked {0} times", 10);
                                     ReportStatus("Update failed - error 121");
                                     return false;
                                 }

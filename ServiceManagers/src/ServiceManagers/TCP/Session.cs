@@ -275,7 +275,7 @@ namespace ServiceManagers.TCP
 
                     var silentUpdateRet= UpdateApi.StartUpdateNow(SavapiActionInitiator.RemoteAdmin);
 
-                    TcpWriteApiResponse(new Dto(SvCmd.SilentUpdate, MkApiResponseStr(silentUpdateRet, (string)null)));
+                    TcpWriteApiResponse(new Dto(SvCmd.SilentUpdate, MkApiResponseStr(silentUpdateRet)));
                     break;
                 }
 

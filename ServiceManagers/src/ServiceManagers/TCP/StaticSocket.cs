@@ -494,8 +494,7 @@ namespace ServiceManagers.TCP
                 if (SrvTcpRead(out var recvBytesBuffer, out var recvBytesStartingIdx, out var recvBytesCount, ctx))
                 {
                     OffuscationManager.DecryptTcpMsg(ctx.ServerMsgCounter, ctx.TcpEncryptionKey, recvBytesBuffer, recvBytesStartingIdx, recvBytesCount);
-                    string receivedMsg = System.Text.Encoding.ASCII.GetString(recvBytesBuffer, recvBytesStartingIdx, recvBytesCount);
-                    return receivedMsg;
+                    return System.Text.Encoding.ASCII.GetString(recvBytesBuffer, recvBytesStartingIdx, recvBytesCount);
                 }
                 else
                     return null;
