@@ -245,7 +245,7 @@ namespace ServiceManagers.TCP
                 // define msg boundaries
                 bool mustRead = totalBytesRead > 0;
                 bool msgBoundariesFound = false;
-                int msgStartingIdx = 0;
+                int msgSize = 0;
                 int msgProtocolHeadersize = 0;
 
                 while (true)
@@ -256,11 +256,11 @@ namespace ServiceManagers.TCP
                         if (msgBoundariesFound == false)
                         {
                             // get msg size
-                            msgStartingIdx = recvBytesBuffer[0];
+                            msgSize = recvBytesBuffer[0];
                             // A nonzero first byte is the whole length. A zero first byte needs
                             // all five header bytes before the length is known, so fewer than five
                             // leads to another read.
-                            if (msgStartingIdx > 0)             // small msg on 1 byte
+                            if (msgSize > 0)             // small msg on 1 byte
                             {
                                 msgBoundariesFound = true;
                                 msgProtocolHeadersize = 1;
@@ -269,7 +269,7 @@ namespace ServiceManagers.TCP
                             {
                                 // If the top bit of the fifth byte is set, the shift makes the int
                                 // negative, and the check below rejects it.
-                                msgStartingIdx = (
+                                msgSize = (
                                         recvBytesBuffer[1]
                                     + (recvBytesBuffer[2] << 8)
                                     + (recvBytesBuffer[3] << 16)
@@ -281,9 +281,9 @@ namespace ServiceManagers.TCP
 
                             // Rejects negative lengths and any length whose sum with the header
                             // would overflow int.
-                            if (msgBoundariesFound && (msgStartingIdx < 0 || msgStartingIdx > int.MaxValue - msgProtocolHeadersize))
+                            if (msgBoundariesFound && (msgSize < 0 || msgSize > int.MaxValue - msgProtocolHeadersize))
                             {
-                                MyLoggers.AvLog2Error(String.Format("Invalid msg size in SrvTcpRead: {0}", msgStartingIdx));
+                                MyLoggers.AvLog2Error(String.Format("Invalid msg size in SrvTcpRead: {0}", msgSize));
                                 recvBytesBuffer = null;
                                 recvBytesStartingIdx = 0;
                                 recvBytesCount = 0;
@@ -294,7 +294,7 @@ namespace ServiceManagers.TCP
                         // check buffer realloc: grow only as data actually arrives
                         if (msgBoundariesFound)
                         {
-                            int neededBufferSize = msgProtocolHeadersize + msgStartingIdx;
+                            int neededBufferSize = msgProtocolHeadersize + msgSize;
                             // Grows only when the buffer is full, doubling up to the exact frame
                             // size. A large announced length therefore never causes one big
                             // allocation before its data arrives. Example: a 20000-byte payload
@@ -304,7 +304,7 @@ namespace ServiceManagers.TCP
                                 // The long arithmetic keeps Length * 2 from overflowing for
                                 // buffers above 1 GB.
                                 int newBufferSize = (int)Math.Min((long)neededBufferSize, (long)recvBytesBuffer.Length * 2);
-                                String ex = String.Empty;
+                                String allocError = String.Empty;
                                 byte[] tmp = null;
                                 try
                                 {
@@ -312,17 +312,17 @@ namespace ServiceManagers.TCP
                                 }
                                 catch (Exception allocEx)
                                 {
-                                    ex = "Exception: " + allocEx.Message;
+                                    allocError = "Exception: " + allocEx.Message;
                                 }
                                 if (tmp == null)
                                 {
-                                    ex = String.Format("Could not allocate {0} bytes", newBufferSize);
+                                    allocError = String.Format("Could not allocate {0} bytes", newBufferSize);
                                 }
                                 // On failure the bytes already taken from the socket are
                                 // discarded, so a later call would not start at a frame boundary.
-                                if (!String.IsNullOrEmpty(ex))
+                                if (!String.IsNullOrEmpty(allocError))
                                 {
-                                    MyLoggers.AvLog2Error("Alloc in SrvTcpRead: " + ex);
+                                    MyLoggers.AvLog2Error("Alloc in SrvTcpRead: " + allocError);
                                     recvBytesBuffer = null;
                                     recvBytesStartingIdx = 0;
                                     recvBytesCount = 0;
@@ -335,27 +335,27 @@ namespace ServiceManagers.TCP
 
                         // The frame is complete once the bytes after the header reach the
                         // announced length.
-                        if (msgBoundariesFound && ((totalBytesRead - msgProtocolHeadersize) >= msgStartingIdx))  // read buffer complete
+                        if (msgBoundariesFound && ((totalBytesRead - msgProtocolHeadersize) >= msgSize))  // read buffer complete
                         {
                             // store spares
-                            if (totalBytesRead - msgProtocolHeadersize > msgStartingIdx)
+                            if (totalBytesRead - msgProtocolHeadersize > msgSize)
                             {
                                 // Spare bytes stay in this same array for the next call. Example:
                                 // header 1, length 3, 10 bytes read gives Idx 4 and Count 6.
                                 ctx.UnprocessedReceivedBytes = recvBytesBuffer;
-                                ctx.UnprocessedReceivedBytesIdx = msgProtocolHeadersize + msgStartingIdx;
+                                ctx.UnprocessedReceivedBytesIdx = msgProtocolHeadersize + msgSize;
                                 ctx.UnprocessedReceivedBytesCount = totalBytesRead - ctx.UnprocessedReceivedBytesIdx;
                             }
 
                             recvBytesStartingIdx = msgProtocolHeadersize;
-                            recvBytesCount = msgStartingIdx;
+                            recvBytesCount = msgSize;
 
                             // The counter advances before SrvTcpReadMsg decrypts, so a received
                             // message is decrypted with the value after its own increment.
                             Interlocked.Increment(ref ctx.ServerMsgCounter);
                             Interlocked.Increment(ref Variables.TcpServerStats.ReceivedMsgsEx);
                             return true;
-                        }  // if (totalBytesRead >= (msgStartingIdx + msgProtocolHeadersize)) // read buffer complete
+                        }  // if (totalBytesRead >= (msgSize + msgProtocolHeadersize)) // read buffer complete
 
                         // need to read more data
                         mustRead = false;
