@@ -108,11 +108,11 @@ namespace ServiceManagers.TCP
 
         internal void EstablishConnection()
         {
-            var retBool = false;
+            var readOk = false;
                         
             // negocierea 
-            retBool = TcpRead(out var clientRandomNumb, out var clientRandNumbStartingIdx, out var clientRandNumbLength);
-            if (!retBool)
+            readOk = TcpRead(out var clientRandomNumb, out var clientRandNumbStartingIdx, out var clientRandNumbLength);
+            if (!readOk)
             {
                 MyDisconnectSafe(Localizer.Res("IDS__ConnectionProtocolError:Connection protocol error"));
                 return;
@@ -136,8 +136,8 @@ namespace ServiceManagers.TCP
             ctx.TcpEncryptionKey = OffuscationManager.ComputeEncryptionKey(clientRandomNumb, clientRandNumbStartingIdx, serverRandomNumb, 0, licKeyForEnc);
                                                 
             // verificare criptare
-            retBool = TcpRead(out var clientEncryptedTestBytes, out var clientEncryptRespStartingIdx, out var clientEncryptRespLength);
-            if (!retBool)
+            readOk = TcpRead(out var clientEncryptedTestBytes, out var clientEncryptRespStartingIdx, out var clientEncryptRespLength);
+            if (!readOk)
             {
                 MyLogManager.MyLoggers.AvLog2Error("EstablishConnection() - Could not read client response");
                 return;
@@ -156,8 +156,8 @@ namespace ServiceManagers.TCP
 
             if (mustExit)
             {
-                var rawClientMsg = new byte[5]; // exit signal
-                TcpWrite(rawClientMsg);
+                var exitSignal = new byte[5]; // exit signal
+                TcpWrite(exitSignal);
 
                 MyLogManager.MyLoggers.AvLog2Error("EstablishConnection() - Wrong client response");
                 if (LicensingManager.ReloadLicenseIfChanged(licKeyForEnc))
@@ -852,12 +852,12 @@ namespace ServiceManagers.TCP
                                     category = ThreatCategory.Unknown;
                                 }
 
-                                var eSec = DateTime.TryParse(logParts[0], out DateTime tempEsec) ? tempEsec : DateTime.MinValue;
+                                var detectionTime = DateTime.TryParse(logParts[0], out DateTime parsedTime) ? parsedTime : DateTime.MinValue;
 
                                 var detectionDetails = new DetectionDetails
                                 {
                                     ThreatName = logParts[3],
-                                    DetectionTime = eSec,
+                                    DetectionTime = detectionTime,
                                     ThreatAction = TranslateActionOnDetectionIntoThreatAction(actionOnDetection),
                                     ProcessName = processName,
                                     ThreatCategory = category,
@@ -1071,18 +1071,18 @@ namespace ServiceManagers.TCP
                             throw new Exception(string.Format("Wrong param count '{0}'", arr.Length));
                         }
 
-                        var idxScanType = Util.SafeConvertEnum(arr[0], ICoreAntiVirusGw.ScanType.QuickScan);
-                        var scanType = idxScanType == ICoreAntiVirusGw.ScanType.FullScan ? GlobalStuff.Enums.ScanType.Full :
-                                       idxScanType == ICoreAntiVirusGw.ScanType.QuickScan ? GlobalStuff.Enums.ScanType.Quick :
-                                       idxScanType == ICoreAntiVirusGw.ScanType.CustomScan ? GlobalStuff.Enums.ScanType.Custom :
-                                       throw new Exception("Invalid ScanType: " + idxScanType);
+                        var requestedScanType = Util.SafeConvertEnum(arr[0], ICoreAntiVirusGw.ScanType.QuickScan);
+                        var scanType = requestedScanType == ICoreAntiVirusGw.ScanType.FullScan ? GlobalStuff.Enums.ScanType.Full :
+                                       requestedScanType == ICoreAntiVirusGw.ScanType.QuickScan ? GlobalStuff.Enums.ScanType.Quick :
+                                       requestedScanType == ICoreAntiVirusGw.ScanType.CustomScan ? GlobalStuff.Enums.ScanType.Custom :
+                                       throw new Exception("Invalid ScanType: " + requestedScanType);
 
-                        var idxActionOnDetection = Util.SafeConvertEnum(arr[1], ICoreAntiVirusGw.ActionOnDetection.Delete);
-                        var actionOnDetection = idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.Ignore ? ODActionOnDetection.ProvideFeedback :
-                                                idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.MoveToQuarantine ? ODActionOnDetection.Quarantine :
-                                                idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.Delete ? ODActionOnDetection.Delete :
-                                                idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.DenyAccess ? ODActionOnDetection.ScanEvenInArchives :
-                                                idxActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.Rename ? ODActionOnDetection.Rename :
+                        var requestedActionOnDetection = Util.SafeConvertEnum(arr[1], ICoreAntiVirusGw.ActionOnDetection.Delete);
+                        var actionOnDetection = requestedActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.Ignore ? ODActionOnDetection.ProvideFeedback :
+                                                requestedActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.MoveToQuarantine ? ODActionOnDetection.Quarantine :
+                                                requestedActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.Delete ? ODActionOnDetection.Delete :
+                                                requestedActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.DenyAccess ? ODActionOnDetection.ScanEvenInArchives :
+                                                requestedActionOnDetection == ICoreAntiVirusGw.ActionOnDetection.Rename ? ODActionOnDetection.Rename :
                                                 throw new Exception("Invalid ActionOnDetection: " + arr[1]);
 
                         var customPath = arr[2];
