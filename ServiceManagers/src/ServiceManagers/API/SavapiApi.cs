@@ -22,11 +22,11 @@ namespace ServiceManagers.API
       {
         MyLoggers.AvLog2("SAVAPI TOOGLE | Called with init='" + savapiEnabled + "'");
         MyLoggers.AvLog2("SAVAPI TOOGLE | START | Savapi='" + Savapi.IsInitialized.ToString() + "', Savapi.OnAccess='" + Savapi.IsOnAccessInitialized.ToString() + "'");
-        SavapiState outPut = savapiEnabled
+        SavapiState state = savapiEnabled
                         ? ToogleBridge.Service_InitSavapi()
                         : ToogleBridge.Service_DeInitSavapi();
 
-        TCP.StaticSocket.SrvTcpWriteMsg(OffuscationManager.DtoEncrypt(new Dto(SvCmd.SavapiApiAnswer, outPut)), ctx);
+        TCP.StaticSocket.SrvTcpWriteMsg(OffuscationManager.DtoEncrypt(new Dto(SvCmd.SavapiApiAnswer, state)), ctx);
         MyLoggers.AvLog2("SAVAPI TOOGLE | EXIT | Savapi='" + Savapi.IsInitialized.ToString() + "', Savapi.OnAccess='" + Savapi.IsOnAccessInitialized.ToString() + "'");
       }
       catch (Exception ex)
@@ -47,10 +47,10 @@ namespace ServiceManagers.API
       {
         MyLoggers.AvLog2("ONACCESS TOOGLE " + onAccessEnabled);
         MyLoggers.AvLog2("ONACCESS TOOGLE | START | Savapi='" + Savapi.IsInitialized.ToString() + "', Savapi.OnAccess='" + Savapi.IsOnAccessInitialized.ToString() + "'");
-        SavapiState outPut =
+        SavapiState state =
                         ToogleBridge.Service_ToggleOnAccess(onAccessEnabled);
         MyLoggers.AvLog2("ONACCESS TOOGLE | EXIT | Savapi='" + Savapi.IsInitialized.ToString() + "', Savapi.OnAccess='" + Savapi.IsOnAccessInitialized.ToString() + "'");
-        return outPut;
+        return state;
       }
       catch (Exception ex)
       {
