@@ -125,7 +125,7 @@ namespace ServiceManagers.API
             try
             {
                 // Rejects when no scan thread is running, or when a cancel has already been
-                // requested, so a second cancel gets CancelScanRejected.
+                // requested, so a second cancel gets NothingToCancel.
                 if (ScanThread == null || !ScanThread.IsAlive || SavapiBridge.CancelScanCmdReceived)
                 {
                     StaticSocket.SrvTcpWriteMsg(new Dto(SvCmd.NothingToCancel), ctx);
@@ -878,7 +878,7 @@ namespace ServiceManagers.API
             private void DoScheduledScan()
             {
                 // Read on each firing, so a change to the on-demand action applies to the next
-                // scheduled scan. A missing or unparsable value falls back to ReportOnly.
+                // scheduled scan. A missing or unparsable value falls back to ProvideFeedback.
                 ODActionOnDetection scheduledActionOnDetection =
                     ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, "")
                         .SafeConvertEnum(ODActionOnDetection.ProvideFeedback);

@@ -36,7 +36,7 @@ namespace ServiceManagers.API
 
         private static string crtSavapiFolder = Variables.SavapiFolder;
         private static string secondarySavapiFolder = Variables.SavapiFolder2;
-        // The "not OK" start value of the engine reload result (an SDK Status, so it lives on this side, not in GlobalStuff.Variables).
+        // The "not OK" start value of the engine reload result.
         private static readonly Status KrnlModeSavapiVersionClassError = Status.InternalError;
 
         private static bool newVersionFound = false;
