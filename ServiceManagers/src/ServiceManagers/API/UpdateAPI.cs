@@ -37,7 +37,7 @@ namespace ServiceManagers.API
         private static string crtSavapiFolder = Variables.SavapiFolder;
         private static string secondarySavapiFolder = Variables.SavapiFolder2;
         // The "not OK" start value of the engine reload result.
-        private static readonly Status KrnlModeSavapiVersionClassError = Status.InternalError;
+        private static readonly Status EngineNotReloaded = Status.InternalError;
 
         private static bool newVersionFound = false;
 
@@ -371,7 +371,7 @@ namespace ServiceManagers.API
                 // Note: in case the UpdateSecondaryFolder updated the engine itself, UpdateSecondaryFolder() will fail due to files in use 
                 //          but in Savapi.ReloadEngine( new folder ) all the modules will be refreshed; so the next time UpdateSecondaryFolder() runs, it will find 
                 //          nothing new to do there to update.
-                var r = KrnlModeSavapiVersionClassError;
+                var r = EngineNotReloaded;
                 for (int i = 0; i < 4; i++)                // if engine version and vidus definition version are not matching each other we can try again to synchronize them.
                 {
                     r = ReloadEngine(secondarySavapiFolder, ref errMsg);
