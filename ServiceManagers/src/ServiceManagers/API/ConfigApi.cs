@@ -13,8 +13,7 @@ namespace ServiceManagers.API
   {
     public static string GetValue(string key, string defaultValue = "")
     {
-      string outVal = ConfigManager.ConfigAPI.GetValue(key, defaultValue);
-      return outVal;
+      return ConfigManager.ConfigAPI.GetValue(key, defaultValue);
     }
 
     public static string GetValue(ConfigKeys key, string defaultValue = "")
@@ -32,21 +31,16 @@ namespace ServiceManagers.API
       string[] newKeys = new string[keys.Length];
       for (int i = 0; i < keys.Length; i++)
       {
-        newKeys[i] = ((ConfigKeys)keys[i]).ToString();
+        newKeys[i] = keys[i].ToString();
       }
-      string[] outArray = ConfigManager.ConfigAPI.GetValues(newKeys, defaultValues);
-
-      return outArray;
+      return ConfigManager.ConfigAPI.GetValues(newKeys, defaultValues);
     }
 
     public static bool GetBoolValue(ConfigKeys key, bool defaultValue = false)
     {
       try
       {
-        bool outValue = defaultValue;
-        outValue = Util.SafeConvertBool(ConfigApi.GetValue(key.ToString(), ""), defaultValue);
-
-        return outValue;
+        return Util.SafeConvertBool(ConfigApi.GetValue(key.ToString(), ""), defaultValue);
       }
       catch (Exception ex)
       {
@@ -59,10 +53,7 @@ namespace ServiceManagers.API
     {
       try
       {
-        int outValue = defaultValue;
-        outValue = Util.SafeConvertInt(ConfigApi.GetValue(key.ToString(), ""), defaultValue);
-
-        return outValue;
+        return Util.SafeConvertInt(ConfigApi.GetValue(key.ToString(), ""), defaultValue);
       }
       catch (Exception ex)
       {
@@ -318,7 +309,7 @@ namespace ServiceManagers.API
       updateHistoryFileRaw.Add(new UpdateHistoryFileRaw
       {
         LastUpdate = LASTUPDATE_VALUE,
-        ProductVersion = "1.0.181.0",
+        ProductVersion = Variables.Version,
         SAVAPIVersion = SAVAPI_VER,
         EngineVersion = ENGINE_VER,
         VDFVersion = VDF_VER
@@ -330,7 +321,7 @@ namespace ServiceManagers.API
     public static List<string> GetAboutViewSettings()
     {
       List<string> rawUISettings = new List<string>();
-      rawUISettings.Add("1.0.181.0");
+      rawUISettings.Add(Variables.Version);
       rawUISettings.Add(GetValue(ConfigKeys.LastUpdate, ""));
 
       rawUISettings.Add(GetValue(ConfigKeys.Eng, ""));

@@ -125,7 +125,7 @@ namespace ServiceManagers.API
             try
             {
                 // Rejects when no scan thread is running, or when a cancel has already been
-                // requested, so a second cancel gets CancelScanRejected.
+                // requested, so a second cancel gets NothingToCancel.
                 if (ScanThread == null || !ScanThread.IsAlive || SavapiBridge.CancelScanCmdReceived)
                 {
                     StaticSocket.SrvTcpWriteMsg(new Dto(SvCmd.NothingToCancel), ctx);
@@ -751,7 +751,7 @@ namespace ServiceManagers.API
                     {
                         // Created only once. The period given here is replaced by ScheduleNextScan
                         // right after, which switches the timer to one-shot mode.
-                        scheduledScanTimer = new Timer(arg => DoScheduledScan(), null, 0x02932E00, 0x05265C00);
+                        scheduledScanTimer = new Timer(arg => DoScheduledScan(), null, 0x02932E00, Variables.ScanSchedulerIntervalMs);
                     }
                     // The stored schedule, not the fields' defaults, decides the first scan.
                     foreach (ConfigKeys key in ScheduleKeys)
@@ -878,7 +878,7 @@ namespace ServiceManagers.API
             private void DoScheduledScan()
             {
                 // Read on each firing, so a change to the on-demand action applies to the next
-                // scheduled scan. A missing or unparsable value falls back to ReportOnly.
+                // scheduled scan. A missing or unparsable value falls back to ProvideFeedback.
                 ODActionOnDetection scheduledActionOnDetection =
                     ConfigApi.GetValue(ConfigKeys.ODActionOnDetection, "")
                         .SafeConvertEnum(ODActionOnDetection.ProvideFeedback);
@@ -901,7 +901,7 @@ namespace ServiceManagers.API
                 // disabled feature or an unknown scan type. In every case the scan is retried
                 // after a fixed delay instead of being skipped until the next interval.
                 MyLogManager.MyLoggers.AvLog2("Rescheduling automatic scan because: " + errMsg);
-                ScheduleScanAfter(0x000DBBA0); //-- 15 minutes
+                ScheduleScanAfter(Variables.ScanRetryWaitDurationMs); //-- 15 minutes
             }
             
         }

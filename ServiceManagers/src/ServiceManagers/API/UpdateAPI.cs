@@ -36,8 +36,8 @@ namespace ServiceManagers.API
 
         private static string crtSavapiFolder = Variables.SavapiFolder;
         private static string secondarySavapiFolder = Variables.SavapiFolder2;
-        // The "not OK" start value of the engine reload result (an SDK Status, so it lives on this side, not in GlobalStuff.Variables).
-        private static readonly Status KrnlModeSavapiVersionClassError = Status.InternalError;
+        // The "not OK" start value of the engine reload result.
+        private static readonly Status EngineNotReloaded = Status.InternalError;
 
         private static bool newVersionFound = false;
 
@@ -213,7 +213,7 @@ namespace ServiceManagers.API
             {
                 // W A R N I N G: DO NOT use MyLoggers.AvLogError or TrackException - this code is run inside an API callback 
                 MyLoggers.AvLog2Error("UpdateEngine copy folder1 '" + crtSavapiFolder + "' to '" + secondarySavapiFolder + "'", e);
-                errMsg = string.Format("Failed copying folder");
+                errMsg = "Failed copying folder";
                 return false;
             }
 
@@ -291,7 +291,7 @@ namespace ServiceManagers.API
                 var sw = Stopwatch.StartNew();
                 MyLoggers.AvLog2("--ReloadEngine({0})", reloadfolder);
 
-                var r = Savapi.ReloadEngine(new SavapiGlobalInitProperties() { ProductId = 12485u, EngineDirectoryPath = reloadfolder, VdfsDirectoryPath = reloadfolder });
+                var r = Savapi.ReloadEngine(new SavapiGlobalInitProperties() { ProductId = Variables.SavapiProdId, EngineDirectoryPath = reloadfolder, VdfsDirectoryPath = reloadfolder });
 
                 MyLoggers.AvLog2("--ReloadEngine => " + r.ToString() + " in " + sw.Elapsed.ToString() + " sec");
 
@@ -371,7 +371,7 @@ namespace ServiceManagers.API
                 // Note: in case the UpdateSecondaryFolder updated the engine itself, UpdateSecondaryFolder() will fail due to files in use 
                 //          but in Savapi.ReloadEngine( new folder ) all the modules will be refreshed; so the next time UpdateSecondaryFolder() runs, it will find 
                 //          nothing new to do there to update.
-                var r = KrnlModeSavapiVersionClassError;
+                var r = EngineNotReloaded;
                 for (int i = 0; i < 4; i++)                // if engine version and vidus definition version are not matching each other we can try again to synchronize them.
                 {
                     r = ReloadEngine(secondarySavapiFolder, ref errMsg);
@@ -611,7 +611,7 @@ namespace ServiceManagers.API
                             {
                                 if (repeatedCount >= 10)
                                 {
-                                    MyLoggers.AvLog2("UpdateApp() - idx already checked {0} times", (short)10);
+                                    MyLoggers.AvLog2("UpdateApp() - idx already checked {0} times", 10);
                                     ReportStatus("Update failed - error 121");
                                     return false;
                                 }
