@@ -61,7 +61,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
             try
             {
                 /// parte random senza crittografia
-                byte[] clientRandom = Util.RandomByteArray(32);
+                byte[] clientRandom = Util.RandomByteArray(Variables.ConnChallengeByteSize);
                 ClnTcpWrite(OffuscationManager.BuildTcpMsg(clientRandom));
                 if (!ClnTcpRead(out byte[] bufferToReceive, out int recvBytesStartingIdx, out int recvBytesCount))
                 {
@@ -72,7 +72,7 @@ namespace GlobalStuff.ComBasic.LowLevelLogic
                 // the data starts at index 1, and be exactly 32 bytes long. Any other framing or
                 // size ends the handshake.
                 if (recvBytesStartingIdx != 1
-                    || recvBytesCount != 32)
+                    || recvBytesCount != Variables.ConnChallengeByteSize)
                 {
                     MyLogManager.MyLoggers.OnInternalError("ComUi.Init() - Wrong server response");
                     return null;
