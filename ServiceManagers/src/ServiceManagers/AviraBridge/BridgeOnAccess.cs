@@ -374,7 +374,7 @@ namespace ServiceManagers.AviraBridge
                     OnAccessInitialized = true;
 
                     if (LogLevel >= OnAccessMinLogLevel)
-                        SvcLoggers.OALog($"------------------------ 1.0.181.0 / {SysInfoStr} / {crtActionOnDetection} / {oaExtensions} -------------------");
+                        SvcLoggers.OALog($"------------------------ {Variables.Version} / {SysInfoStr} / {crtActionOnDetection} / {oaExtensions} -------------------");
 
                     MyLoggers.AvLog2("OnAccess succesfully initialized");
                 }

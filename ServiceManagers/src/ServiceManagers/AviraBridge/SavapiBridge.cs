@@ -353,7 +353,7 @@ namespace ServiceManagers.AviraBridge
                     return;
                 }
 
-                Managers.SvcLoggers.SingleScanLog("Product version: 1.0.181.0");
+                Managers.SvcLoggers.SingleScanLog("Product version: " + Variables.Version);
                 Managers.SvcLoggers.SingleScanLog("Engine version: " + scanner.Options.SavapiEngineVersion.ToString());
                 Managers.SvcLoggers.SingleScanLog("VDF version: " + scanner.Options.VdfVersion.ToString());
                 Managers.SvcLoggers.SingleScanLog("Enable False Positive Control: " + scanner.Options.Fpc.ToString());

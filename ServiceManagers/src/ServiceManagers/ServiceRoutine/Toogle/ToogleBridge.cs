@@ -117,7 +117,7 @@ namespace ServiceManagers.ServiceRoutine.Toogle
                 var savapi_header_heuristic = ConfigApi.GetBoolValue(ConfigKeys.security__is_savapi_header_heuristics, false);
 
                 Avira.SavapiNET.Savapi.Initialize(
-                            12485u,
+                            Variables.SavapiProdId,
                             savapi_header_heuristic ? ProtectionCloud.ONLINE : ProtectionCloud.OFFLINE, EngineReloadHandling.SWITCH_PTR
                         );
 
