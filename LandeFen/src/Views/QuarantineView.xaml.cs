@@ -314,32 +314,32 @@ namespace LandeFen.Views
                 var txt = new TxtDeserializer(response.DataStr, 2);
                 // Record layout: count, then for each file: id, file name, directory, detection
                 // count, that many triples of malware name, info and type, then timestamp and
-                // quarantine file name (read below as ts, scriptNames/malwareNames/tags, hash).
+                // quarantine file name.
                 var qparamsCount = txt.GetNextInt();
                 lstRaw = new List<QuarantineFileRaw>(qparamsCount);
                 for (var i = 0; i < qparamsCount; i++)
                 {
-                    var ts = txt.GetNextInt();
+                    var id = txt.GetNextInt();
                     var originalFileName = txt.GetNextString();
                     // E.g. directory "C:\Temp" and name "a.exe" give "C:\Temp\a.exe".
                     var originalFullPath = txt.GetNextString() + "\\" + originalFileName;
                     var malwareCount = txt.GetNextInt();
                     var malwareCountStr = malwareCount.ToString();
-                    var scriptNames = new List<string>(malwareCount);
                     var malwareNames = new List<string>(malwareCount);
-                    var tags = new List<string>(malwareCount);
+                    var infos = new List<string>(malwareCount);
+                    var malwareTypes = new List<string>(malwareCount);
 
                     for (var c = 0; c < malwareCount; c++)
                     {
-                        scriptNames.Add(txt.GetNextString());
                         malwareNames.Add(txt.GetNextString());
-                        tags.Add(txt.GetNextString());
+                        infos.Add(txt.GetNextString());
+                        malwareTypes.Add(txt.GetNextString());
                     }
 
-                    var hash = txt.GetNextString();
+                    var ts = txt.GetNextString();
                     var quarantineFileName = txt.GetNextString();
                     lstRaw.Add(new QuarantineFileRaw(quarantineFileName, originalFileName, originalFullPath,
-                        scriptNames, malwareNames, tags, hash, malwareCountStr, ts));
+                        malwareNames, infos, malwareTypes, ts, malwareCountStr, id));
                 }
             }
             catch (Exception e)
