@@ -43,7 +43,7 @@ namespace LandeFen.Views
             var st = Stopwatch.StartNew();
             var defaultCursor = Mouse.OverrideCursor;
 
-            OverviewToggleButton.Rectangle.Fill = (Brush)OverviewToggleButton.Off;
+            OverviewToggleButton.Rectangle.Fill = OverviewToggleButton.Off;
             OverviewToggleButton.Toggled = false;
             OverviewToggleButton.Circle.Margin = OverviewToggleButton.LeftSide;
 
@@ -151,7 +151,7 @@ namespace LandeFen.Views
                 MyLogManager.MyLoggers.AvLog2Error($"OverviewToggleButton_MouseDown ServiceCommand failed");
                 return;
             }
-            OverviewToggleButton.Rectangle.Fill = (Brush)OverviewToggleButton.On;
+            OverviewToggleButton.Rectangle.Fill = OverviewToggleButton.On;
             OverviewToggleButton.Toggled = true;
             OverviewToggleButton.Circle.Margin = OverviewToggleButton.RightSide;
 

@@ -127,9 +127,8 @@ namespace LandeFen.Views
                 {
                     try
                     {
-                        foreach (var item in ViewModel)
+                        foreach (var quarantineVm in ViewModel)
                         {
-                            var quarantineVm = (QuarantineViewModel) item;
                             // The Restore flag is the row's selection mark for Rescan, Restore and
                             // Delete alike.
                             if (!quarantineVm.Restore)
@@ -189,9 +188,8 @@ namespace LandeFen.Views
                     try
                     {
                         var sb = new StringBuilder();
-                        foreach (var item in ViewModel)
+                        foreach (var quarantineVm in ViewModel)
                         {
-                            var quarantineVm = (QuarantineViewModel) item;
                             if (!quarantineVm.Restore)
                             {
                                 continue;
@@ -240,9 +238,8 @@ namespace LandeFen.Views
                     try
                     {
                         var deleteTheseItems = new List<string>();
-                        foreach (var item in ViewModel)
+                        foreach (var quarantineVm in ViewModel)
                         {
-                            var quarantineVm = (QuarantineViewModel) item;
                             if (!quarantineVm.Restore)
                             {
                                 continue;
