@@ -80,7 +80,7 @@ namespace LandeFen.Views
                     log.AvLog2Error("GetRealtimeWindowParams received wrong response " + RealtimeWindowParams.DataStr);
                 }
             } else {
-                log.OnInternalError($"GetRealtimeWindowParams ServiceQuery received undexpected DTO {RealtimeWindowParams?.Type} / {RealtimeWindowParams?.DataStr}", 92);
+                log.OnInternalError($"GetRealtimeWindowParams ServiceQuery received undexpected DTO {RealtimeWindowParams?.Type} / {RealtimeWindowParams?.DataStr}");
                 // Deferred through the dispatcher so the modal box does not block the constructor.
                 Dispatcher.BeginInvoke(new Action(() => {
                     MessageBox.Show(Res("IDS_OV_CantConnectSvc:Can't connect to the scanning service. Please restart your computer."), "Core Antivirus");
@@ -180,7 +180,7 @@ namespace LandeFen.Views
                     UpdateOaStatus(SafeConvertBool(RealtimeWindowParams.DataStr, false));
                 }));
             } else {
-                log.OnInternalError($"RealtimeView UpdateOaStatus ServiceQuery received unexpected DTO {RealtimeWindowParams?.Type} / {RealtimeWindowParams?.DataStr}", 262);
+                log.OnInternalError($"RealtimeView UpdateOaStatus ServiceQuery received unexpected DTO {RealtimeWindowParams?.Type} / {RealtimeWindowParams?.DataStr}");
                 Dispatcher.BeginInvoke(new Action(() => {
                     MessageBox.Show(Res("IDS_OV_CantConnectSvc:Can't connect to the scanning service. Please restart your computer."), "Core Antivirus");
                 }));
