@@ -257,12 +257,12 @@ namespace LandeFen.Windows
 				{
 					// Fixed order: scanned files, scanned items, detected files, detected items,
 					// errors.
-					var tmpHandlerScannedItems = GlobalStuff.Util.StringToUInt64Array(dtoStr);
-					ScannedFiles = tmpHandlerScannedItems[0];
-					ScannedItems = tmpHandlerScannedItems[1];
-					DetectedFiles = tmpHandlerScannedItems[2];
-					DetectedItems = tmpHandlerScannedItems[3];
-					NrOfErrors = tmpHandlerScannedItems[4];
+					var tmpStatistics = GlobalStuff.Util.StringToUInt64Array(dtoStr);
+					ScannedFiles = tmpStatistics[0];
+					ScannedItems = tmpStatistics[1];
+					DetectedFiles = tmpStatistics[2];
+					DetectedItems = tmpStatistics[3];
+					NrOfErrors = tmpStatistics[4];
 				}
 				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_ActionOnDetectionStatistics)
 				{
@@ -271,13 +271,13 @@ namespace LandeFen.Windows
 				}
 				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_ActionOnDetectionStarted)
 				{
-					ulong tmpHandlerScannedItems = Convert.ToUInt64(dtoStr);
+					ulong tmpFilesToQuarantine = Convert.ToUInt64(dtoStr);
 					// A goal of zero leaves the status text and counters untouched.
-					if(tmpHandlerScannedItems != 0)
+					if(tmpFilesToQuarantine != 0)
 					{
 						ActionTextBlock.Text = GlobalStuff.Localizer.Res("IDS_SW_ApplyingActionToDetections:Applying selected action to detected files");
 						this.ProgressPercent = 0;
-						FilesToBeQuarantinedCount = tmpHandlerScannedItems;
+						FilesToBeQuarantinedCount = tmpFilesToQuarantine;
 						QuarantinedFilesCount = 0;
 					}		
 				}
