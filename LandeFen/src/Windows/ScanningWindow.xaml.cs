@@ -223,7 +223,6 @@ namespace LandeFen.Windows
 					// Any other count drops the message.
 					var tmpDtoStr = dtoStr.Split(Variables.TcpInfoDelimiter);
 					if (tmpDtoStr.Length != 4) return;
-					var tmpListView = ScanFeedbackDataGrid.Items;
 					var tmpItem = new ScanningViewModel()
 					{
 						FileName = tmpDtoStr[3].Split('\\').Last(),
@@ -232,7 +231,7 @@ namespace LandeFen.Windows
 						ActionOnDetection = tmpDtoStr[2],
 						FilePath = tmpDtoStr[3]
 					};
-					tmpListView.Add(tmpItem);
+					ScanFeedbackDataGrid.Items.Add(tmpItem);
 					CrtScannedFile = tmpDtoStr[3];
 				}
 				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanClean)
@@ -266,8 +265,7 @@ namespace LandeFen.Windows
 				}
 				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_ActionOnDetectionStatistics)
 				{
-					ulong tmpHandlerScannedItems = Convert.ToUInt64(dtoStr);
-					QuarantinedFilesCount = tmpHandlerScannedItems;
+					QuarantinedFilesCount = Convert.ToUInt64(dtoStr);
 				}
 				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_ActionOnDetectionStarted)
 				{
@@ -316,10 +314,9 @@ namespace LandeFen.Windows
 				}
 				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_TransferScanResultsFinished)
 				{
-					var tmpSd = new ScanResults();
 					// Modal inside Invoke, so the service caller stays blocked until this dialog
 					// closes.
-					tmpSd.ShowDialog();
+					new ScanResults().ShowDialog();
 				}
 				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_ScanFinished)
 				{
