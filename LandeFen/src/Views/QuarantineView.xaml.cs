@@ -254,14 +254,14 @@ namespace LandeFen.Views
                             // serialized and counted, both before RemoveRange. For example, 250
                             // selected names go out as 100, 100 and 50; after a failed batch the
                             // rest is not sent.
-                            var temp = deleteTheseItems.Take(100); // send in batches of 100 items
-                            var suicideNote = JsonConvert.SerializeObject(temp);
-                            var rslt = StaticComUi.QuarantineAction(SvCmd.DeleteQuarantinedFiles, suicideNote);
+                            var batch = deleteTheseItems.Take(100); // send in batches of 100 items
+                            var batchJson = JsonConvert.SerializeObject(batch);
+                            var rslt = StaticComUi.QuarantineAction(SvCmd.DeleteQuarantinedFiles, batchJson);
                             if (StaticComUi.ServiceCmdSucceeded(rslt, SvCmd.DeleteQuarantinedFiles))
                             {
                                 // Drops exactly the names just confirmed, so the loop ends when
                                 // the list is empty.
-                                deleteTheseItems.RemoveRange(0, temp.Count());
+                                deleteTheseItems.RemoveRange(0, batch.Count());
                             }
                             else
                             {

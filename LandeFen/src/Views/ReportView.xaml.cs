@@ -93,12 +93,12 @@ namespace LandeFen.Views
 
                 foreach (var alert in alerts)
                 {
-                    var nsr = new FileInfo(alert);
+                    var file = new FileInfo(alert);
                     var ur = new ReportViewModel.AlertReportViewModel
                     {
-                        Date = nsr.CreationTime.ToString(),
-                        Path = nsr.FullName,
-                        Filename = nsr.Name,
+                        Date = file.CreationTime.ToString(),
+                        Path = file.FullName,
+                        Filename = file.Name,
                         Detections = "0",
                         Action = ""
                     };
@@ -153,8 +153,8 @@ namespace LandeFen.Views
                                         // The extracted text must equal a case label exactly. Any
                                         // other text, including trailing spaces, leaves the Type
                                         // column empty.
-                                        var typeNo = line.SafeSubstring(idx + 2, 21);
-                                        switch (typeNo) {
+                                        var typeName = line.SafeSubstring(idx + 2, 21);
+                                        switch (typeName) {
                                             case "RemoteAdmin":
                                                 typeStr = Localizer.Res("IDS_RE_Console:Console");
                                                 break;
