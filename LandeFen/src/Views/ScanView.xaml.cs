@@ -211,7 +211,7 @@ namespace LandeFen.Views
                 return;
 
             MyLoggers.AvLog("ODActionOnDetection = Ignore");
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ODActionOnDetection, Core.Enums.ODActionOnDetection.ProvideFeedback);
+            Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ODActionOnDetection, Core.Enums.ODActionOnDetection.ProvideFeedback);
         }
 
         private void ODMoveToQuarantine_Checked(object sender, RoutedEventArgs e)
@@ -220,7 +220,7 @@ namespace LandeFen.Views
                 return;
 
             MyLoggers.AvLog("ODActionOnDetection = MoveToQuarantine");
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ODActionOnDetection, Core.Enums.ODActionOnDetection.Quarantine);
+            Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ODActionOnDetection, Core.Enums.ODActionOnDetection.Quarantine);
         }
 
         private void ODDeleteFile_Checked(object sender, RoutedEventArgs e)
@@ -229,7 +229,7 @@ namespace LandeFen.Views
                 return;
 
             MyLoggers.AvLog("ODActionOnDetection = Delete");
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ODActionOnDetection, Core.Enums.ODActionOnDetection.Delete);
+            Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ODActionOnDetection, Core.Enums.ODActionOnDetection.Delete);
         }
 
         private void OdRenameFile_Checked(object sender, RoutedEventArgs e)
@@ -238,7 +238,7 @@ namespace LandeFen.Views
                 return;
 
             MyLoggers.AvLog("ODActionOnDetection = Rename");
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ODActionOnDetection, Core.Enums.ODActionOnDetection.Rename);
+            Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.ODActionOnDetection, Core.Enums.ODActionOnDetection.Rename);
         }
 
         private void ODScanArchives_Click(object sender, RoutedEventArgs e)
@@ -251,7 +251,7 @@ namespace LandeFen.Views
             bool newValue = cb.IsChecked.GetValueOrDefault();
             MyLoggers.AvLog("ODScanArchives = " + newValue);
 
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.OdScanInsideCompressedFiles, newValue);
+            Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.OdScanInsideCompressedFiles, newValue);
         }
 
         private void ODScanEmails_Click(object sender, RoutedEventArgs e)
@@ -263,7 +263,7 @@ namespace LandeFen.Views
             bool newValue = cb.IsChecked.GetValueOrDefault();
             MyLoggers.AvLog("ODScanEmails = " + newValue);
 
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.OdScanMimAttachSeparately, newValue);
+            Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.OdScanMimAttachSeparately, newValue);
         }
 
         #region ScheduledScan
@@ -376,7 +376,7 @@ namespace LandeFen.Views
             ScheduledScanDayOfWeek.Visibility = newValue != Core.Enums.ScheduledScanIntervalType.Monthly ? Visibility.Visible : Visibility.Hidden;
             SpinButtonDayOfTheMonth.Visibility = newValue == Core.Enums.ScheduledScanIntervalType.Monthly ? Visibility.Visible : Visibility.Hidden;
 
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.AutomaticScanIntervalType, newValue);
+            Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.AutomaticScanIntervalType, newValue);
         }
 
         private void ScheduledScanDayOfWeek_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -388,7 +388,7 @@ namespace LandeFen.Views
             DayOfWeek newValue = (DayOfWeek)(sender as ComboBox).SelectedIndex;
             MyLoggers.AvLog("ScheduledScanDayOfWeek = " + newValue);
 
-            bool retVal = Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.AutomaticScanDayInWeek, newValue);
+            Core.ComBasic.LowLevelLogic.StaticComUi.SetConfigValue(ConfigKeys.AutomaticScanDayInWeek, newValue);
         }
         #endregion ScheduledScan
     }
