@@ -358,8 +358,7 @@ namespace LandeFen.Views
                         opts => opts.MapFrom(source => string.Join(",", source.MalwareName)));
             });
             var iMapper = config.CreateMapper();
-            var lstVm = MapQuarantineFileToQuarantineViewModel(lstRaw, iMapper);
-            return lstVm;
+            return MapQuarantineFileToQuarantineViewModel(lstRaw, iMapper);
         }
 
         private void RefreshDataGrid()

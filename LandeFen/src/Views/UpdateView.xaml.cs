@@ -78,8 +78,7 @@ namespace LandeFen.Views
             }
 
             UpdateDataGrid.Items.Clear();
-            string updateRow = ret.DataStr;
-            var updateDetailList = JsonConvert.DeserializeObject<System.Collections.Generic.List<ViewModels.UpdateViewModel>>(updateRow);
+            var updateDetailList = JsonConvert.DeserializeObject<System.Collections.Generic.List<ViewModels.UpdateViewModel>>(ret.DataStr);
 
             // The grid is filled in reverse, so the last entry of the service list appears first.
             for (int i = updateDetailList.Count - 1; i >= 0; i--)
