@@ -173,14 +173,14 @@ namespace LandeFen.Views
         /// <summary> Вызывается извне </summary>
         public void UpdateOaStatus() {
             // UI changes go through the dispatcher, so this can be called off the UI thread.
-            var RealtimeWindowParams = StaticComUi.ServiceQuery(SvCmd.RaGetOnAccessActualStatus, string.Empty);
-            if (RealtimeWindowParams?.Type == SvCmd.RaGetOnAccessActualStatus) {
+            var onAccessStatus = StaticComUi.ServiceQuery(SvCmd.RaGetOnAccessActualStatus, string.Empty);
+            if (onAccessStatus?.Type == SvCmd.RaGetOnAccessActualStatus) {
                 Dispatcher.BeginInvoke(new Action(() => {
                     // A response that does not convert shows protection as off.
-                    UpdateOaStatus(SafeConvertBool(RealtimeWindowParams.DataStr, false));
+                    UpdateOaStatus(SafeConvertBool(onAccessStatus.DataStr, false));
                 }));
             } else {
-                log.OnInternalError($"RealtimeView UpdateOaStatus ServiceQuery received unexpected DTO {RealtimeWindowParams?.Type} / {RealtimeWindowParams?.DataStr}");
+                log.OnInternalError($"RealtimeView UpdateOaStatus ServiceQuery received unexpected DTO {onAccessStatus?.Type} / {onAccessStatus?.DataStr}");
                 Dispatcher.BeginInvoke(new Action(() => {
                     MessageBox.Show(Res("IDS_OV_CantConnectSvc:Can't connect to the scanning service. Please restart your computer."), "Core Antivirus");
                 }));
