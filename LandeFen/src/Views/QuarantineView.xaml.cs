@@ -127,9 +127,8 @@ namespace LandeFen.Views
                 {
                     try
                     {
-                        foreach (var item in ViewModel)
+                        foreach (var quarantineVm in ViewModel)
                         {
-                            var quarantineVm = (QuarantineViewModel) item;
                             // The Restore flag is the row's selection mark for Rescan, Restore and
                             // Delete alike.
                             if (!quarantineVm.Restore)
@@ -189,9 +188,8 @@ namespace LandeFen.Views
                     try
                     {
                         var sb = new StringBuilder();
-                        foreach (var item in ViewModel)
+                        foreach (var quarantineVm in ViewModel)
                         {
-                            var quarantineVm = (QuarantineViewModel) item;
                             if (!quarantineVm.Restore)
                             {
                                 continue;
@@ -240,9 +238,8 @@ namespace LandeFen.Views
                     try
                     {
                         var deleteTheseItems = new List<string>();
-                        foreach (var item in ViewModel)
+                        foreach (var quarantineVm in ViewModel)
                         {
-                            var quarantineVm = (QuarantineViewModel) item;
                             if (!quarantineVm.Restore)
                             {
                                 continue;
@@ -257,14 +254,14 @@ namespace LandeFen.Views
                             // serialized and counted, both before RemoveRange. For example, 250
                             // selected names go out as 100, 100 and 50; after a failed batch the
                             // rest is not sent.
-                            var temp = deleteTheseItems.Take(100); // send in batches of 100 items
-                            var suicideNote = JsonConvert.SerializeObject(temp);
-                            var rslt = StaticComUi.QuarantineAction(SvCmd.DeleteQuarantinedFiles, suicideNote);
+                            var batch = deleteTheseItems.Take(100); // send in batches of 100 items
+                            var batchJson = JsonConvert.SerializeObject(batch);
+                            var rslt = StaticComUi.QuarantineAction(SvCmd.DeleteQuarantinedFiles, batchJson);
                             if (StaticComUi.ServiceCmdSucceeded(rslt, SvCmd.DeleteQuarantinedFiles))
                             {
                                 // Drops exactly the names just confirmed, so the loop ends when
                                 // the list is empty.
-                                deleteTheseItems.RemoveRange(0, temp.Count());
+                                deleteTheseItems.RemoveRange(0, batch.Count());
                             }
                             else
                             {
@@ -314,32 +311,32 @@ namespace LandeFen.Views
                 var txt = new TxtDeserializer(response.DataStr, 2);
                 // Record layout: count, then for each file: id, file name, directory, detection
                 // count, that many triples of malware name, info and type, then timestamp and
-                // quarantine file name (read below as ts, scriptNames/malwareNames/tags, hash).
+                // quarantine file name.
                 var qparamsCount = txt.GetNextInt();
                 lstRaw = new List<QuarantineFileRaw>(qparamsCount);
                 for (var i = 0; i < qparamsCount; i++)
                 {
-                    var ts = txt.GetNextInt();
+                    var id = txt.GetNextInt();
                     var originalFileName = txt.GetNextString();
                     // E.g. directory "C:\Temp" and name "a.exe" give "C:\Temp\a.exe".
                     var originalFullPath = txt.GetNextString() + "\\" + originalFileName;
                     var malwareCount = txt.GetNextInt();
                     var malwareCountStr = malwareCount.ToString();
-                    var scriptNames = new List<string>(malwareCount);
                     var malwareNames = new List<string>(malwareCount);
-                    var tags = new List<string>(malwareCount);
+                    var infos = new List<string>(malwareCount);
+                    var malwareTypes = new List<string>(malwareCount);
 
                     for (var c = 0; c < malwareCount; c++)
                     {
-                        scriptNames.Add(txt.GetNextString());
                         malwareNames.Add(txt.GetNextString());
-                        tags.Add(txt.GetNextString());
+                        infos.Add(txt.GetNextString());
+                        malwareTypes.Add(txt.GetNextString());
                     }
 
-                    var hash = txt.GetNextString();
+                    var ts = txt.GetNextString();
                     var quarantineFileName = txt.GetNextString();
                     lstRaw.Add(new QuarantineFileRaw(quarantineFileName, originalFileName, originalFullPath,
-                        scriptNames, malwareNames, tags, hash, malwareCountStr, ts));
+                        malwareNames, infos, malwareTypes, ts, malwareCountStr, id));
                 }
             }
             catch (Exception e)
@@ -361,8 +358,7 @@ namespace LandeFen.Views
                         opts => opts.MapFrom(source => string.Join(",", source.MalwareName)));
             });
             var iMapper = config.CreateMapper();
-            var lstVm = MapQuarantineFileToQuarantineViewModel(lstRaw, iMapper);
-            return lstVm;
+            return MapQuarantineFileToQuarantineViewModel(lstRaw, iMapper);
         }
 
         private void RefreshDataGrid()

@@ -223,7 +223,6 @@ namespace LandeFen.Windows
 					// Any other count drops the message.
 					var tmpDtoStr = dtoStr.Split(Variables.TcpInfoDelimiter);
 					if (tmpDtoStr.Length != 4) return;
-					var tmpListView = ScanFeedbackDataGrid.Items;
 					var tmpItem = new ScanningViewModel()
 					{
 						FileName = tmpDtoStr[3].Split('\\').Last(),
@@ -232,7 +231,7 @@ namespace LandeFen.Windows
 						ActionOnDetection = tmpDtoStr[2],
 						FilePath = tmpDtoStr[3]
 					};
-					tmpListView.Add(tmpItem);
+					ScanFeedbackDataGrid.Items.Add(tmpItem);
 					CrtScannedFile = tmpDtoStr[3];
 				}
 				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanClean)
@@ -257,27 +256,26 @@ namespace LandeFen.Windows
 				{
 					// Fixed order: scanned files, scanned items, detected files, detected items,
 					// errors.
-					var tmpHandlerScannedItems = GlobalStuff.Util.StringToUInt64Array(dtoStr);
-					ScannedFiles = tmpHandlerScannedItems[0];
-					ScannedItems = tmpHandlerScannedItems[1];
-					DetectedFiles = tmpHandlerScannedItems[2];
-					DetectedItems = tmpHandlerScannedItems[3];
-					NrOfErrors = tmpHandlerScannedItems[4];
+					var tmpStatistics = GlobalStuff.Util.StringToUInt64Array(dtoStr);
+					ScannedFiles = tmpStatistics[0];
+					ScannedItems = tmpStatistics[1];
+					DetectedFiles = tmpStatistics[2];
+					DetectedItems = tmpStatistics[3];
+					NrOfErrors = tmpStatistics[4];
 				}
 				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_ActionOnDetectionStatistics)
 				{
-					ulong tmpHandlerScannedItems = Convert.ToUInt64(dtoStr);
-					QuarantinedFilesCount = tmpHandlerScannedItems;
+					QuarantinedFilesCount = Convert.ToUInt64(dtoStr);
 				}
 				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_ActionOnDetectionStarted)
 				{
-					ulong tmpHandlerScannedItems = Convert.ToUInt64(dtoStr);
+					ulong tmpFilesToQuarantine = Convert.ToUInt64(dtoStr);
 					// A goal of zero leaves the status text and counters untouched.
-					if(tmpHandlerScannedItems != 0)
+					if(tmpFilesToQuarantine != 0)
 					{
 						ActionTextBlock.Text = GlobalStuff.Localizer.Res("IDS_SW_ApplyingActionToDetections:Applying selected action to detected files");
 						this.ProgressPercent = 0;
-						FilesToBeQuarantinedCount = tmpHandlerScannedItems;
+						FilesToBeQuarantinedCount = tmpFilesToQuarantine;
 						QuarantinedFilesCount = 0;
 					}		
 				}
@@ -316,10 +314,9 @@ namespace LandeFen.Windows
 				}
 				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_TransferScanResultsFinished)
 				{
-					var tmpSd = new ScanResults();
 					// Modal inside Invoke, so the service caller stays blocked until this dialog
 					// closes.
-					tmpSd.ShowDialog();
+					new ScanResults().ShowDialog();
 				}
 				else if (dtoType == GlobalStuff.Enums.SvCmd.ScanStage_ScanFinished)
 				{
